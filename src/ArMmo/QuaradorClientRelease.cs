@@ -93,7 +93,7 @@ namespace ArMmo
                 // and the old file stays.
                 File.Move(temp, file);
             }
-            catch (Exception caught) { Debug.LogWarning("Launcher startup acknowledgement failed: " + caught.GetType().Name); }
+            catch (Exception caught) { UnityEngine.Debug.LogWarning("Launcher startup acknowledgement failed: " + caught.GetType().Name); }
             // Runs whether or not the write succeeded, so the runner object is always removed.
             UnityEngine.Object.Destroy(runner.gameObject);
         }
