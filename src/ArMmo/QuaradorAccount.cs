@@ -37,10 +37,13 @@ namespace ArMmo
             return true;
         }
 
-        public static string IsolatedTestBaseUrl { get { return null; } }
         /// <summary>
-        /// IsolatedTestBaseUrl always returns null here, so this is always false and BaseUrl is
-        /// always the production URL.
+        /// QUARADOR_TEST_BASE_URL when TryLoopbackTestUrl accepts it, else null.
+        /// </summary>
+        public static string IsolatedTestBaseUrl { get { var value = Environment.GetEnvironmentVariable("QUARADOR_TEST_BASE_URL"); return TryLoopbackTestUrl(value, out _) ? value : null; } }
+        /// <summary>
+        /// True while IsolatedTestBaseUrl is set; BaseUrl is then the loopback test service instead of
+        /// the production URL.
         /// </summary>
         public static bool IsolatedTestMode { get { return IsolatedTestBaseUrl != null; } }
         public static string BaseUrl { get { return IsolatedTestBaseUrl ?? ProductionBaseUrl; } }

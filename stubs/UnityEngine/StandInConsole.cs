@@ -241,7 +241,7 @@ namespace UnityEngine.StandIn
                 if (selectable is InputField f)
                 {
                     string shown = f.textComponent ? f.textComponent.text : f.text;
-                    lines.Add($"field \"{Label(f)}\" = \"{shown}\"{(f.isFocused ? " (focused)" : "")}{state}");
+                    lines.Add($"field \"{f.name}\"{(Label(f) != f.name ? $" (\"{Label(f)}\")" : "")} = \"{shown}\"{(f.isFocused ? " (focused)" : "")}{state}");
                 }
                 else lines.Add($"button \"{Label(selectable)}\"{state}");
                 foreach (var g in t.GetComponentsInChildren<Graphic>()) owned.Add(g);
@@ -284,9 +284,15 @@ namespace UnityEngine.StandIn
         {
             string label, text;
             if (rest.StartsWith("\"")) { int end = rest.IndexOf('"', 1); if (end < 0) { Say("usage: type LABEL TEXT"); return; } label = rest.Substring(1, end - 1); text = rest.Substring(end + 1).TrimStart(); }
-            else { var (first, remainder) = Split(rest); label = rest.Substring(0, first.Length); text = remainder; }
+            else
+            {
+                // Unquoted, the label is the longest run of leading words that names a field.
+                var words = rest.Split(' ');
+                int n = Enumerable.Range(1, words.Length).Reverse().FirstOrDefault(k => FindField(string.Join(" ", words.Take(k))) != null, 1);
+                label = string.Join(" ", words.Take(n)); text = string.Join(" ", words.Skip(n));
+            }
             text = Unquote(text);
-            var field = (InputField)(Find(label, s => s is InputField) ?? FieldAfterLabel(label));
+            var field = FindField(label);
             if (!field) { Say($"no field \"{label}\""); return; }
             if (!field.IsInteractable()) { Say($"\"{label}\" is disabled"); return; }
             if (!Press(field, label)) return;
@@ -294,6 +300,8 @@ namespace UnityEngine.StandIn
             RunFrames(1);
             Say($"typed into \"{label}\"");
         }
+
+        static InputField FindField(string label) => (InputField)(Find(label, s => s is InputField) ?? FieldAfterLabel(label));
 
         /// <summary>A field found by the label shown just before it among its siblings.</summary>
         static Selectable FieldAfterLabel(string label)

@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
 
 namespace Quarador.Tests
 {
@@ -11,24 +16,65 @@ namespace Quarador.Tests
         public readonly string DataPath = Directory.CreateTempSubdirectory("quarador-test-").FullName;
         public readonly Dictionary<string, string> Environment = new();
 
-        public string Run(params string[] commands) => RunScene(null, commands);
+        /// <summary>One run from start to quit with these commands.</summary>
+        public string Run(params string[] commands) { using var session = Start(); return session.Do(commands) + session.Quit(); }
 
-        public string RunScene(string scene, params string[] commands)
+        public Session Start(string scene = null)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Quarador.dll"));
             if (scene != null) start.ArgumentList.Add(scene);
             start.Environment["UNITY_PERSISTENT_DATA_PATH"] = DataPath;
             foreach (var pair in Environment) start.Environment[pair.Key] = pair.Value;
-            using var process = Process.Start(start);
-            var error = process.StandardError.ReadToEndAsync();
-            process.StandardInput.WriteLine(string.Join("\n", commands));
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            if (!process.WaitForExit(120_000)) { process.Kill(true); throw new TimeoutException("the game did not quit:\n" + output); }
-            return output + "\n--- stderr ---\n" + error.Result;
+            return new Session(Process.Start(start));
         }
 
         public void Dispose() { try { Directory.Delete(DataPath, true); } catch (IOException) { } }
+
+        /// <summary>A running program: each Do waits until the commands are done (a `scene` line marks the end).</summary>
+        public sealed class Session : IDisposable
+        {
+            readonly Process process;
+            readonly Task<string> errors;
+            internal Session(Process process) { this.process = process; errors = process.StandardError.ReadToEndAsync(); }
+            public string Do(params string[] commands)
+            {
+                foreach (var command in commands) process.StandardInput.WriteLine(command);
+                process.StandardInput.WriteLine("scene");
+                var output = new StringBuilder();
+                var read = Task.Run(() => { string line; while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("scene ")) output.AppendLine(line); });
+                if (!read.Wait(120_000)) throw new TimeoutException("the game did not answer:\n" + output);
+                return output.ToString();
+            }
+            /// <summary>Runs frames until the screen shows the text (about 20 seconds at most) and returns that screen.</summary>
+            public string WaitFor(string text)
+            {
+                string screen = "";
+                for (int i = 0; i < 120 && !screen.Contains(text); i++) screen = Do("frames 10", "screen");
+                return screen;
+            }
+            public string Quit()
+            {
+                process.StandardInput.Close();
+                string rest = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(60_000)) process.Kill(true);
+                return rest + "\n--- stderr ---\n" + errors.Result;
+            }
+            public void Dispose() { if (!process.HasExited) { process.Kill(true); process.WaitForExit(); } process.Dispose(); }
+        }
+    }
+
+    /// <summary>The online service stand-in, started in this process on a free loopback port.</summary>
+    public sealed class Service : IAsyncDisposable
+    {
+        WebApplication app;
+        public readonly int Port = FreePort();
+        public string BaseUrl => $"http://127.0.0.1:{Port}/api/v1";
+        static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+        public async Task Start() { app = QuaradorService.ServiceHost.Create($"http://127.0.0.1:{Port}"); await app.StartAsync(); }
+        public async Task Stop() { if (app != null) { await app.StopAsync(); await app.DisposeAsync(); app = null; } }
+        public ValueTask DisposeAsync() => new(Stop());
+        /// <summary>A name the service has not seen: letters only, as character names must be.</summary>
+        public static string Unique(string prefix) { var r = new Random(); var s = new char[8]; for (int i = 0; i < s.Length; i++) s[i] = (char)('a' + r.Next(26)); return prefix + new string(s); }
     }
 }
