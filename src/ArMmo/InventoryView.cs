@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Quarador;
-using ArMmo.Networking;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -19,6 +18,8 @@ namespace ArMmo
         [Serializable] public class Container
         {
             public string id, name, kind, parent_id;
+            /// <summary>The bag item whose space this container is; such a bag is not sold or offered while it holds the container.</summary>
+            public string supplied_by_item_id;
             public int capacity, used;
             public Item[] items;
         }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Input System: the keyboard and mouse the console presses, and the UI input module.
+// Stand-in for the Unity engine's Input System: the keyboard and mouse the console presses, no touchscreen, the compass sensors fed by UNITY_COMPASS_HEADING, and the UI input module.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -13,19 +13,66 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         internal TValue value;
-        public TValue ReadValue() => value;
-        public TValue ReadUnprocessedValue() => value;
+        internal Func<TValue> source;
+        public TValue ReadValue() => source != null ? source() : value;
+        public TValue ReadUnprocessedValue() => ReadValue();
     }
     public class InputDevice : InputControl
     {
         public bool added { get; internal set; } = true;
         public bool enabled { get; internal set; } = true;
-        public double lastUpdateTime { get; internal set; }
+        internal double lastUpdate;
+        public double lastUpdateTime => Sampled();
+        internal virtual double Sampled() => lastUpdate;
     }
     public static class InputSystem
     {
         public static void EnableDevice(InputDevice device) => device.enabled = true;
-        public static void DisableDevice(InputDevice device, bool keepSendingEvents = false) => device.enabled = false;
+        public static void DisableDevice(InputDevice device, bool keepSendingEvents = false) { if (device.enabled) device.lastUpdate = device.Sampled(); device.enabled = false; }
+    }
+
+    /// <summary>
+    /// The phone the compass sensors belong to exists only when UNITY_COMPASS_HEADING is set (degrees clockwise from magnetic north that the back camera faces).
+    /// It is held upright in the screen's orientation, so gravity points to the bottom of the screen (0, -9.81, 0 in portrait), and the magnetic field
+    /// (20 µT horizontal towards magnetic north, 40 µT down) is what that heading gives. Device axes: x right, y top and z out of the screen in portrait.
+    /// </summary>
+    public class Sensor : InputDevice
+    {
+        internal Sensor() { enabled = false; }
+        internal static float? Heading => float.TryParse(Environment.GetEnvironmentVariable("UNITY_COMPASS_HEADING"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var h) && float.IsFinite(h) ? h : null;
+        internal static Vector3 Gravity => -9.81f * Screen.orientation switch { ScreenOrientation.LandscapeLeft => Vector3.left, ScreenOrientation.LandscapeRight => Vector3.right, ScreenOrientation.PortraitUpsideDown => Vector3.down, _ => Vector3.up };
+        internal static Vector3 MagneticField
+        {
+            get
+            {
+                Vector3 down = Gravity.normalized, facing = Vector3.back, side = Vector3.Cross(facing, down); float h = (Heading ?? 0) * Mathf.Deg2Rad;
+                return (facing * MathF.Cos(h) - side * MathF.Sin(h)) * 20 + down * 40;
+            }
+        }
+        /// <summary>An enabled sensor sends a sample every frame.</summary>
+        internal override double Sampled() => enabled ? LowLevel.InputState.currentTime : lastUpdate;
+    }
+    public class MagneticFieldSensor : Sensor
+    {
+        static readonly MagneticFieldSensor instance = new();
+        MagneticFieldSensor() { magneticField = new Vector3Control { name = "magneticField", source = () => MagneticField }; }
+        public static MagneticFieldSensor current => Heading.HasValue ? instance : null;
+        public Vector3Control magneticField { get; protected set; }
+    }
+    public class GravitySensor : Sensor
+    {
+        static readonly GravitySensor instance = new();
+        GravitySensor() { gravity = new Vector3Control { name = "gravity", source = () => Gravity }; }
+        public static GravitySensor current => Heading.HasValue ? instance : null;
+        public Vector3Control gravity { get; protected set; }
+    }
+    /// <summary>At rest it reads gravity, as the engine's accelerometer does.</summary>
+    public class Accelerometer : Sensor
+    {
+        static readonly Accelerometer instance = new();
+        Accelerometer() { acceleration = new Vector3Control { name = "acceleration", source = () => Gravity }; }
+        public static Accelerometer current => Heading.HasValue ? instance : null;
+        public Vector3Control acceleration { get; protected set; }
     }
 
     public class Keyboard : InputDevice
@@ -62,6 +109,24 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; protected set; } = new() { name = "rightButton" };
         public Vector2Control scroll { get; protected set; } = new() { name = "scroll" };
     }
+    /// <summary>A desktop has no touchscreen: current is null.</summary>
+    public class Touchscreen : Pointer
+    {
+        Touchscreen() { }
+        public static new Touchscreen current => null;
+        public TouchControl primaryTouch { get; protected set; } = new();
+    }
+}
+
+namespace UnityEngine.InputSystem.LowLevel
+{
+    public struct TouchState { public Vector2 position; public int touchId; }
+    public static class InputState { public static double currentTime => Time.realtimeSinceStartupAsDouble; }
+}
+
+namespace UnityEngine.InputSystem.OnScreen
+{
+    public abstract class OnScreenControl : MonoBehaviour { }
 }
 
 namespace UnityEngine.InputSystem.Controls
@@ -78,9 +143,22 @@ namespace UnityEngine.InputSystem.Controls
     }
     public class KeyControl : ButtonControl { public Key keyCode { get; internal set; } }
     public class Vector2Control : InputControl<Vector2> { internal void Set(Vector2 v) => value = v; }
+    public class Vector3Control : InputControl<Vector3> { }
+    public class TouchPressControl : ButtonControl { }
+    public class TouchControl : InputControl<LowLevel.TouchState>
+    {
+        public Vector2Control position { get; set; } = new() { name = "position" };
+        public TouchPressControl press { get; set; } = new() { name = "press" };
+    }
 }
 
 namespace UnityEngine.InputSystem.UI
 {
     public class InputSystemUIInputModule : BaseInputModule { public void AssignDefaultActions() { } }
+    public enum UIPointerType { None = 0, MouseOrPen = 1, Touch = 2, Tracked = 3 }
+    public class ExtendedPointerEventData : PointerEventData
+    {
+        public ExtendedPointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public UIPointerType pointerType { get; set; }
+    }
 }

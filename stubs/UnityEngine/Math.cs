@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: vectors, colours, rects and the math helpers the game calls.
+// Stand-in for the Unity engine: vectors, colours, rects, bounds, rays, planes, matrices and the math helpers the game calls.
 using System;
 using System.Globalization;
 
@@ -64,6 +64,7 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+        public void Normalize() => this = normalized;
         public float this[int i] { get => i == 0 ? x : i == 1 ? y : z; set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; } }
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -112,6 +113,7 @@ namespace UnityEngine
         public static Vector2Int down => new(0, -1);
         public static Vector2Int left => new(-1, 0);
         public static Vector2Int right => new(1, 0);
+        public int sqrMagnitude => x * x + y * y;
         public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new(a.x + b.x, a.y + b.y);
         public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new(a.x - b.x, a.y - b.y);
         public static Vector2Int operator *(Vector2Int a, int d) => new(a.x * d, a.y * d);
@@ -139,6 +141,28 @@ namespace UnityEngine
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
         public static Quaternion AngleAxis(float angle, Vector3 axis) { axis = axis.normalized; float s = MathF.Sin(angle * Mathf.Deg2Rad / 2); return new(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(angle * Mathf.Deg2Rad / 2)); }
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection) => StandIn.Engine.FromToRotation(fromDirection, toDirection);
+        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            var f = forward.normalized; if (f.sqrMagnitude == 0) return identity;
+            var r = Vector3.Cross(upwards, f).normalized; if (r.sqrMagnitude == 0) return FromToRotation(Vector3.forward, f);
+            var u = Vector3.Cross(f, r);
+            float m00 = r.x, m10 = r.y, m20 = r.z, m01 = u.x, m11 = u.y, m21 = u.z, m02 = f.x, m12 = f.y, m22 = f.z, t = m00 + m11 + m22, s;
+            if (t > 0) { s = MathF.Sqrt(t + 1) * 2; return new((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, .25f * s); }
+            if (m00 > m11 && m00 > m22) { s = MathF.Sqrt(1 + m00 - m11 - m22) * 2; return new(.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s); }
+            if (m11 > m22) { s = MathF.Sqrt(1 + m11 - m00 - m22) * 2; return new((m01 + m10) / s, .25f * s, (m12 + m21) / s, (m02 - m20) / s); }
+            s = MathF.Sqrt(1 + m22 - m00 - m11) * 2; return new((m02 + m20) / s, (m12 + m21) / s, .25f * s, (m10 - m01) / s);
+        }
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t); float d = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+            if (d < 0) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; }
+            float wa = 1 - t, wb = t;
+            if (d < .9995f) { float th = MathF.Acos(d), sn = MathF.Sin(th); wa = MathF.Sin((1 - t) * th) / sn; wb = MathF.Sin(t * th) / sn; }
+            var q = new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
+            float m = MathF.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w); return new(q.x / m, q.y / m, q.z / m, q.w / m);
+        }
         public static Quaternion operator *(Quaternion a, Quaternion b) => new(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y, a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
             a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x, a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
@@ -160,6 +184,7 @@ namespace UnityEngine
         public static Color red => new(1, 0, 0, 1);
         public static Color green => new(0, 1, 0, 1);
         public static Color blue => new(0, 0, 1, 1);
+        public static Color cyan => new(0, 1, 1, 1);
         public static Color yellow => new(1, 0.921568632f, 0.0156862754f, 1);
         public static Color gray => new(.5f, .5f, .5f, 1);
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
@@ -184,6 +209,23 @@ namespace UnityEngine
         public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 
+    public class ColorUtility
+    {
+        static readonly System.Collections.Generic.Dictionary<string, string> named = new() { ["red"] = "f00", ["cyan"] = "0ff", ["aqua"] = "0ff", ["blue"] = "00f", ["darkblue"] = "0000a0", ["lightblue"] = "add8e6", ["purple"] = "800080", ["yellow"] = "ff0", ["lime"] = "0f0", ["fuchsia"] = "f0f", ["magenta"] = "f0f", ["white"] = "fff", ["silver"] = "c0c0c0", ["grey"] = "808080", ["gray"] = "808080", ["black"] = "000", ["orange"] = "ffa500", ["brown"] = "a52a2a", ["maroon"] = "800000", ["green"] = "008000", ["olive"] = "808000", ["navy"] = "000080", ["teal"] = "008080" };
+        /// <summary>#RGB, #RGBA, #RRGGBB, #RRGGBBAA or a colour name, as the engine reads them.</summary>
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = new Color(0, 0, 0, 0);
+            if (string.IsNullOrEmpty(htmlString)) return false;
+            string h = htmlString[0] == '#' ? htmlString.Substring(1) : named.TryGetValue(htmlString.ToLowerInvariant(), out var n) ? n : null;
+            if (h == null || !(h.Length is 3 or 4 or 6 or 8) || !uint.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _)) return false;
+            if (h.Length <= 4) { var sb = new System.Text.StringBuilder(); foreach (var ch in h) sb.Append(ch).Append(ch); h = sb.ToString(); }
+            if (h.Length == 6) h += "ff";
+            float C(int i) => Convert.ToInt32(h.Substring(i * 2, 2), 16) / 255f;
+            color = new Color(C(0), C(1), C(2), C(3)); return true;
+        }
+    }
+
     public struct Rect : IEquatable<Rect>
     {
         float xm, ym, w, h;
@@ -199,7 +241,8 @@ namespace UnityEngine
         public float yMax { get => ym + h; set => h = value - ym; }
         public Vector2 position { get => new(xm, ym); set { xm = value.x; ym = value.y; } }
         public Vector2 size { get => new(w, h); set { w = value.x; h = value.y; } }
-        public Vector2 center => new(xm + w / 2, ym + h / 2);
+        public Vector2 center { get => new(xm + w / 2, ym + h / 2); set { xm = value.x - w / 2; ym = value.y - h / 2; } }
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
         public Vector2 min => new(xMin, yMin);
         public Vector2 max => new(xMax, yMax);
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
@@ -214,12 +257,145 @@ namespace UnityEngine
 
     public struct Bounds
     {
-        public Vector3 center, extents;
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * .5f; }
-        public Vector3 size { get => extents * 2; set => extents = value * .5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
-        public void Encapsulate(Vector3 p) { var lo = Vector3.Min(min, p); var hi = Vector3.Max(max, p); center = (lo + hi) * .5f; extents = (hi - lo) * .5f; }
+        Vector3 c, e;
+        public Bounds(Vector3 center, Vector3 size) { c = center; e = size * .5f; }
+        public Vector3 center { get => c; set => c = value; }
+        public Vector3 extents { get => e; set => e = value; }
+        public Vector3 size { get => e * 2; set => e = value * .5f; }
+        public Vector3 min { get => c - e; set => SetMinMax(value, max); }
+        public Vector3 max { get => c + e; set => SetMinMax(min, value); }
+        public void SetMinMax(Vector3 min, Vector3 max) { e = (max - min) * .5f; c = min + e; }
+        public bool Contains(Vector3 point) { Vector3 lo = min, hi = max; return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z; }
+        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+        public void Encapsulate(Bounds bounds) { Encapsulate(bounds.c - bounds.e); Encapsulate(bounds.c + bounds.e); }
+        public float SqrDistance(Vector3 point) { float s = 0; for (int i = 0; i < 3; i++) { float d = MathF.Max(MathF.Abs(point[i] - c[i]) - e[i], 0); s += d * d; } return s; }
+        /// <summary>Slab test; a ray starting inside reports distance 0.</summary>
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            float near = float.NegativeInfinity, far = float.PositiveInfinity; Vector3 o = ray.origin, d = ray.direction, lo = min, hi = max; distance = 0;
+            for (int i = 0; i < 3; i++)
+            {
+                if (MathF.Abs(d[i]) < 1e-12f) { if (o[i] < lo[i] || o[i] > hi[i]) return false; continue; }
+                float a = (lo[i] - o[i]) / d[i], b = (hi[i] - o[i]) / d[i];
+                near = MathF.Max(near, MathF.Min(a, b)); far = MathF.Min(far, MathF.Max(a, b));
+            }
+            if (far < MathF.Max(near, 0)) return false;
+            distance = MathF.Max(near, 0); return true;
+        }
+        public override string ToString() => "Center: " + c + ", Extents: " + e;
+    }
+
+    public struct Ray
+    {
+        Vector3 o, d;
+        public Ray(Vector3 origin, Vector3 direction) { o = origin; d = direction.normalized; }
+        public Vector3 origin { get => o; set => o = value; }
+        public Vector3 direction { get => d; set => d = value.normalized; }
+        public Vector3 GetPoint(float distance) => o + d * distance;
+        public override string ToString() => "Origin: " + o + ", Dir: " + d;
+    }
+
+    public struct Plane
+    {
+        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public bool Raycast(Ray ray, out float enter)
+        {
+            float along = Vector3.Dot(ray.direction, normal), toPlane = -Vector3.Dot(ray.origin, normal) - distance;
+            if (Mathf.Approximately(along, 0)) { enter = 0; return false; }
+            enter = toPlane / along; return enter > 0;
+        }
+    }
+
+    public struct Pose
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+        public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public Vector3 up => rotation * Vector3.up;
+    }
+
+    public struct RectInt : IEquatable<RectInt>
+    {
+        int xm, ym, w, h;
+        public RectInt(int xMin, int yMin, int width, int height) { xm = xMin; ym = yMin; w = width; h = height; }
+        public int x { get => xm; set => xm = value; }
+        public int y { get => ym; set => ym = value; }
+        public int width { get => w; set => w = value; }
+        public int height { get => h; set => h = value; }
+        public int xMin { get => Math.Min(xm, xm + w); set { int m = xMax; xm = value; w = m - xm; } }
+        public int yMin { get => Math.Min(ym, ym + h); set { int m = yMax; ym = value; h = m - ym; } }
+        public int xMax { get => Math.Max(xm, xm + w); set => w = value - xm; }
+        public int yMax { get => Math.Max(ym, ym + h); set => h = value - ym; }
+        public bool Contains(Vector2Int position) => position.x >= xMin && position.y >= yMin && position.x < xMax && position.y < yMax;
+        public static bool operator ==(RectInt lhs, RectInt rhs) => lhs.Equals(rhs);
+        public static bool operator !=(RectInt lhs, RectInt rhs) => !lhs.Equals(rhs);
+        public bool Equals(RectInt o) => xm == o.xm && ym == o.ym && w == o.w && h == o.h;
+        public override bool Equals(object o) => o is RectInt r && Equals(r);
+        public override int GetHashCode() => HashCode.Combine(xm, ym, w, h);
+        public override string ToString() => $"(x:{xm}, y:{ym}, width:{w}, height:{h})";
+    }
+
+    /// <summary>Row-major fields as the engine names them (mRowColumn); points are columns.</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+        public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+        public static Matrix4x4 zero => new();
+        public float this[int row, int column]
+        {
+            get => row switch { 0 => column switch { 0 => m00, 1 => m01, 2 => m02, _ => m03 }, 1 => column switch { 0 => m10, 1 => m11, 2 => m12, _ => m13 }, 2 => column switch { 0 => m20, 1 => m21, 2 => m22, _ => m23 }, _ => column switch { 0 => m30, 1 => m31, 2 => m32, _ => m33 } };
+            set
+            {
+                switch (row * 4 + column)
+                {
+                    case 0: m00 = value; break; case 1: m01 = value; break; case 2: m02 = value; break; case 3: m03 = value; break;
+                    case 4: m10 = value; break; case 5: m11 = value; break; case 6: m12 = value; break; case 7: m13 = value; break;
+                    case 8: m20 = value; break; case 9: m21 = value; break; case 10: m22 = value; break; case 11: m23 = value; break;
+                    case 12: m30 = value; break; case 13: m31 = value; break; case 14: m32 = value; break; default: m33 = value; break;
+                }
+            }
+        }
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            float x = q.x, y = q.y, z = q.z, w = q.w;
+            return new Matrix4x4
+            {
+                m00 = (1 - 2 * (y * y + z * z)) * s.x, m01 = 2 * (x * y - w * z) * s.y, m02 = 2 * (x * z + w * y) * s.z, m03 = pos.x,
+                m10 = 2 * (x * y + w * z) * s.x, m11 = (1 - 2 * (x * x + z * z)) * s.y, m12 = 2 * (y * z - w * x) * s.z, m13 = pos.y,
+                m20 = 2 * (x * z - w * y) * s.x, m21 = 2 * (y * z + w * x) * s.y, m22 = (1 - 2 * (x * x + y * y)) * s.z, m23 = pos.z, m33 = 1
+            };
+        }
+        public static Matrix4x4 Scale(Vector3 vector) => new() { m00 = vector.x, m11 = vector.y, m22 = vector.z, m33 = 1 };
+        public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
+        {
+            var r = new Matrix4x4();
+            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = lhs[i, 0] * rhs[0, j] + lhs[i, 1] * rhs[1, j] + lhs[i, 2] * rhs[2, j] + lhs[i, 3] * rhs[3, j];
+            return r;
+        }
+        public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
+        /// <summary>Gauss-Jordan with partial pivoting; a singular matrix gives zero, as the engine does.</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                var a = new double[4, 8];
+                for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = this[i, j]; a[i, i + 4] = 1; }
+                for (int c = 0; c < 4; c++)
+                {
+                    int p = c; for (int i = c + 1; i < 4; i++) if (Math.Abs(a[i, c]) > Math.Abs(a[p, c])) p = i;
+                    if (Math.Abs(a[p, c]) < 1e-12) return zero;
+                    for (int j = 0; j < 8; j++) (a[c, j], a[p, j]) = (a[p, j], a[c, j]);
+                    double d = a[c, c]; for (int j = 0; j < 8; j++) a[c, j] /= d;
+                    for (int i = 0; i < 4; i++) if (i != c) { double f = a[i, c]; for (int j = 0; j < 8; j++) a[i, j] -= f * a[c, j]; }
+                }
+                var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = (float)a[i, j + 4]; return r;
+            }
+        }
+        public Vector3 MultiplyPoint(Vector3 point) { var p = MultiplyPoint3x4(point); float w = m30 * point.x + m31 * point.y + m32 * point.z + m33; return w != 0 ? p / w : p; }
+        public Vector3 MultiplyPoint3x4(Vector3 point) => new(m00 * point.x + m01 * point.y + m02 * point.z + m03, m10 * point.x + m11 * point.y + m12 * point.z + m13, m20 * point.x + m21 * point.y + m22 * point.z + m23);
+        public Vector3 MultiplyVector(Vector3 vector) => new(m00 * vector.x + m01 * vector.y + m02 * vector.z, m10 * vector.x + m11 * vector.y + m12 * vector.z, m20 * vector.x + m21 * vector.y + m22 * vector.z);
     }
 
     public static class Mathf
@@ -260,6 +436,17 @@ namespace UnityEngine
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0, length);
         public static float PingPong(float t, float length) { t = Repeat(t, length * 2); return length - MathF.Abs(t - length); }
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
+        {
+            smoothTime = Max(.0001f, smoothTime); float omega = 2f / smoothTime, x = omega * deltaTime, exp = 1f / (1f + x + .48f * x * x + .235f * x * x * x);
+            float change = current - target, originalTo = target, maxChange = maxSpeed * smoothTime;
+            change = Clamp(change, -maxChange, maxChange); target = current - change;
+            float temp = (currentVelocity + omega * change) * deltaTime; currentVelocity = (currentVelocity - omega * temp) * exp;
+            float output = target + (change + temp) * exp;
+            if (originalTo - current > 0 == output > originalTo) { output = originalTo; currentVelocity = deltaTime > 0 ? (output - originalTo) / deltaTime : 0; }
+            return output;
+        }
+        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime) => SmoothDamp(current, current + DeltaAngle(current, target), ref currentVelocity, smoothTime, maxSpeed, deltaTime);
         public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360); if (d > 180) d -= 360; return d; }
         public static float Floor(float f) => MathF.Floor(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
@@ -287,6 +474,7 @@ namespace UnityEngine
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
+        public static Vector3 onUnitSphere { get { float z = Range(-1f, 1f), a = value * MathF.PI * 2, r = MathF.Sqrt(1 - z * z); return new(MathF.Cos(a) * r, MathF.Sin(a) * r, z); } }
         public static Vector2 insideUnitCircle { get { float a = value * MathF.PI * 2, r = MathF.Sqrt(value); return new(MathF.Cos(a) * r, MathF.Sin(a) * r); } }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the object model (Object, GameObject, Component, Behaviour, MonoBehaviour, Transform, ScriptableObject).
+// Stand-in for the Unity engine: the object model (Object, GameObject, Component, Behaviour, MonoBehaviour, Transform, ScriptableObject), Instantiate and the script attributes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,9 +11,15 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0;
+        public Type m_Type0, m_Type1;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }
+    [AttributeUsage(AttributeTargets.Class)] public class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)] public sealed class ExecuteAlways : Attribute { }
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)] public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
+    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)] public abstract class PropertyAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)] public sealed class RangeAttribute : PropertyAttribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
     public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
@@ -28,7 +34,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = --nextId;
+        int id = --nextId;
         internal bool destroyed;
         string objectName = "";
         public string name { get => GetName(); set => SetName(value ?? ""); }
@@ -53,11 +59,19 @@ namespace UnityEngine
         }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => Engine.AllComponents().OfType<T>().Cast<Object>().Concat(Engine.Assets.OfType<T>()).Cast<T>().Where(o => o && (o is not Component c || c.gameObject.activeInHierarchy)).ToArray();
+        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Clone(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, false, (position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, false, (position, rotation));
+        /// <summary>A copy of an asset (ScriptableObject, Material, Mesh...) for Instantiate: same type, serialized fields copied.</summary>
+        internal virtual Object CloneAsset() { var copy = (Object)MemberwiseClone(); copy.id = --nextId; return copy; }
     }
 
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
+        internal override Object CloneAsset() { var copy = (Object)Activator.CreateInstance(GetType(), true); Cloner.CopyFields(this, copy, new Dictionary<object, object>(), 0); return copy; }
     }
 
     public sealed class GameObject : Object
@@ -69,6 +83,7 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; transformValue = new Transform(); Attach(transformValue); Engine.Track(this); }
         public GameObject(string name, params Type[] components) : this(name) { foreach (var type in components) AddComponent(type); }
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
         public Transform transform => transformValue;
         public GameObject gameObject => this;
         public int layer { get; set; }
@@ -88,7 +103,8 @@ namespace UnityEngine
                 rect.gameObject = this; transformValue.destroyed = true; transformValue = rect; return rect;
             }
             foreach (RequireComponent need in type.GetCustomAttributes(typeof(RequireComponent), true))
-                if (need.m_Type0 != null && GetComponent(need.m_Type0) == null) AddComponent(need.m_Type0);
+                foreach (var required in new[] { need.m_Type0, need.m_Type1 })
+                    if (required != null && GetComponent(required) == null) AddComponent(required);
             var component = (Component)Activator.CreateInstance(type, true);
             Attach(component);
             Engine.Added(component);
@@ -143,6 +159,8 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public bool CompareTag(string value) => owner.tag == value;
         internal override void DestroyNow() { if (this is Transform) { owner.DestroyNow(); return; } Engine.DestroyComponent(this); }
+        /// <summary>Instantiate's hook for engine components whose state is not all in read-write properties.</summary>
+        internal virtual void CloneFrom(Component source, Func<Object, Object> remap) { }
     }
 
     public class Behaviour : Component
@@ -232,6 +250,8 @@ namespace UnityEngine
             get => parentValue is null ? localRotationValue : parentValue.rotation * localRotationValue;
             set => localRotationValue = parentValue is null ? value : Quaternion.Inverse(parentValue.rotation) * value;
         }
+        public Matrix4x4 localToWorldMatrix { get { var local = Matrix4x4.TRS(GetLocalPosition(), localRotationValue, localScaleValue); return parentValue is null || IsOverlayRoot ? local : parentValue.localToWorldMatrix * local; } }
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 lossyScale => parentValue is null || IsOverlayRoot ? localScaleValue : Vector3.Scale(parentValue.lossyScale, localScaleValue);
         /// <summary>An overlay canvas places itself on the screen whatever its parents' transforms are.</summary>
         internal virtual bool IsOverlayRoot => false;
@@ -261,6 +281,107 @@ namespace UnityEngine
         {
             var q = Quaternion.AngleAxis(angle, axis);
             if (relativeTo == Space.Self) localRotationValue = localRotationValue * q; else rotation = q * rotation;
+        }
+    }
+
+    /// <summary>
+    /// Instantiate. A GameObject is rebuilt inactive: children, the same components, the read-write properties of engine components,
+    /// the serialized fields (public or [SerializeField]) of the game's scripts, with references into the copied hierarchy pointing at the copies.
+    /// Then it is placed and activated as the original was, so Awake and OnEnable see the copied fields. Assets are copied by CloneAsset.
+    /// </summary>
+    static class Cloner
+    {
+        static readonly object Skip = new();
+        static readonly HashSet<string> derived = new() { "name", "tag", "material", "materials", "sharedMaterial", "mesh", "bounds", "offsetMin", "offsetMax", "normalizedPosition", "horizontalNormalizedPosition", "verticalNormalizedPosition" };
+        internal static T Clone<T>(T original, Transform parent, bool worldPositionStays, (Vector3 position, Quaternion rotation)? at) where T : Object
+        {
+            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is not GameObject && original is not Component) { var asset = original.CloneAsset(); asset.name = original.name + "(Clone)"; return (T)asset; }
+            var source = original as GameObject ?? ((Component)(Object)original).gameObject;
+            var map = new Dictionary<object, object>();
+            var root = Build(source, map, null);
+            foreach (var pair in map.ToList()) if (pair.Key is Component from && from is not Transform) { CopyState(from, (Component)pair.Value, map); ((Component)pair.Value).CloneFrom(from, o => o is not null && map.TryGetValue(o, out var copy) ? (Object)copy : o); }
+            root.name = source.name + "(Clone)";
+            var t = root.transform;
+            if (parent is not null) t.SetParent(parent, false);
+            if (at is { } place) { t.position = place.position; t.rotation = place.rotation; }
+            else if (parent is null || worldPositionStays) { t.position = source.transform.position; t.rotation = source.transform.rotation; }
+            if (source.activeSelf) root.SetActive(true);
+            return (T)map[original];
+        }
+        static GameObject Build(GameObject source, Dictionary<object, object> map, GameObject parentCopy)
+        {
+            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag };
+            if (parentCopy is null) go.SetActive(false);
+            if (source.transform is RectTransform) go.AddComponent(typeof(RectTransform));
+            if (parentCopy is not null) { go.transform.SetParent(parentCopy.transform, false); if (!source.activeSelf) go.SetActive(false); }
+            map[source] = go; map[source.transform] = go.transform;
+            var from = source.transform; var to = go.transform;
+            CopyState(from, to, map);
+            to.localPosition = from is RectTransform ? new Vector3(to.localPosition.x, to.localPosition.y, from.localPosition.z) : from.localPosition;
+            to.localRotation = from.localRotation; to.localScale = from.localScale;
+            foreach (var c in source.components.ToArray())
+            {
+                if (!c || c is Transform) continue;
+                var made = go.components.FirstOrDefault(x => x.GetType() == c.GetType() && !map.ContainsValue(x));
+                map[c] = made ?? go.AddComponent(c.GetType());
+            }
+            foreach (var child in source.transform.children.ToArray()) Build(child.gameObject, map, go);
+            return go;
+        }
+        static bool Engine(Type type) => type.Assembly == typeof(Object).Assembly;
+        static void CopyState(Component from, Component to, Dictionary<object, object> map)
+        {
+            for (var type = from.GetType(); type != null && type != typeof(Component); type = type.BaseType)
+            {
+                if (!Engine(type)) { CopyDeclared(type, from, to, map, 0); continue; }
+                foreach (var property in type.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (!property.CanRead || property.SetMethod is not { IsPublic: true } || property.GetIndexParameters().Length > 0 || derived.Contains(property.Name) || type == typeof(Transform)) continue;
+                    try { var value = Remap(property.GetValue(from), map, 0); if (value != Skip) property.SetValue(to, value); } catch (Exception) { }
+                }
+            }
+        }
+        /// <summary>Copies the serialized fields of a script or serializable object, stopping at the engine's own classes.</summary>
+        internal static void CopyFields(object from, object to, Dictionary<object, object> map, int depth)
+        {
+            for (var type = from.GetType(); type != null && type != typeof(object) && !Engine(type); type = type.BaseType) CopyDeclared(type, from, to, map, depth);
+        }
+        static void CopyDeclared(Type type, object from, object to, Dictionary<object, object> map, int depth)
+        {
+            foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+            {
+                if (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute), false) || !(field.IsPublic || field.IsDefined(typeof(SerializeField), false))) continue;
+                var value = Remap(field.GetValue(from), map, depth);
+                if (value != Skip) field.SetValue(to, value);
+            }
+        }
+        static object Remap(object value, Dictionary<object, object> map, int depth)
+        {
+            switch (value)
+            {
+                case null: return null;
+                case Object o: return map.TryGetValue(o, out var copy) ? copy : o;
+                case string or ValueType: return value;
+                case Delegate or Events.UnityEventBase: return Skip;
+                case Array array:
+                    {
+                        var result = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
+                        for (int i = 0; i < array.Length; i++) { var v = Remap(array.GetValue(i), map, depth + 1); result.SetValue(v == Skip ? null : v, i); }
+                        return result;
+                    }
+                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                    {
+                        var result = (IList)Activator.CreateInstance(value.GetType());
+                        foreach (var item in list) { var v = Remap(item, map, depth + 1); result.Add(v == Skip ? null : v); }
+                        return result;
+                    }
+            }
+            var type = value.GetType();
+            if (!type.IsDefined(typeof(SerializableAttribute), false) || depth >= 10 || (type.Namespace ?? "").StartsWith("System")) return Skip;
+            var made = type.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null) is { } ctor ? ctor.Invoke(null) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+            CopyFields(value, made, map, depth + 1);
+            return made;
         }
     }
 }

@@ -105,7 +105,7 @@ namespace UnityEngine
 
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17 }
 
     public class Texture : Object
     {
@@ -141,7 +141,7 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
     }
 
-    /// <summary>Loads from the Resources folder copied beside the program: text as TextAsset, images (their PNG size) as Texture2D or Sprite, fonts, ScriptableObjects from JSON.</summary>
+    /// <summary>Loads from the Resources folder copied beside the program: text as TextAsset, images (their PNG size) as Texture2D or Sprite, fonts, materials, ScriptableObjects from JSON.</summary>
     public sealed class Resources
     {
         static readonly Dictionary<(string, Type), Object> loaded = new();
@@ -167,6 +167,11 @@ namespace UnityEngine
             {
                 var (w, h) = ImageSize(file); var texture = new Texture2D(w, h) { name = Path.GetFileNameWithoutExtension(file) };
                 asset = typeof(T) == typeof(Sprite) ? Sprite.Create(texture, new Rect(0, 0, w, h), new Vector2(.5f, .5f)) : texture;
+            }
+            else if (typeof(T) == typeof(Material) && extension == ".mat")
+            {
+                // A material file names its shader on its first line; a blank placeholder uses the standard shader.
+                var shader = File.ReadLines(file).FirstOrDefault()?.Trim(); asset = new Material(Shader.Find(string.IsNullOrEmpty(shader) ? "Standard" : shader));
             }
             else if (typeof(ScriptableObject).IsAssignableFrom(typeof(T)) && extension is ".json" or ".asset")
             {

@@ -34,7 +34,9 @@ namespace UnityEngine.StandIn
             {
                 var rect = (RectTransform)canvas.transform; float s = canvas.scaleFactor; rect.localScale = new Vector3(s, s, s);
                 Layout.Run(rect);
-                foreach (var g in canvas.GetComponentsInChildren<Graphic>()) if (g.enabled) g.Rebuild();
+                CanvasUpdateRegistry.rebuilding = true;
+                try { foreach (var g in canvas.GetComponentsInChildren<Graphic>()) if (g.enabled) g.Rebuild(); }
+                finally { CanvasUpdateRegistry.rebuilding = false; }
             }
         }
         /// <summary>Graphics in drawing order, the last one on top.</summary>
@@ -243,6 +245,7 @@ namespace UnityEngine.StandIn
                     string shown = f.textComponent ? f.textComponent.text : f.text;
                     lines.Add($"field \"{f.name}\"{(Label(f) != f.name ? $" (\"{Label(f)}\")" : "")} = \"{shown}\"{(f.isFocused ? " (focused)" : "")}{state}");
                 }
+                else if (selectable is Slider slider) lines.Add($"slider \"{Label(selectable)}\" = {slider.value:0.###} ({slider.minValue:0.###} to {slider.maxValue:0.###}){state}");
                 else lines.Add($"button \"{Label(selectable)}\"{state}");
                 foreach (var g in t.GetComponentsInChildren<Graphic>()) owned.Add(g);
             }

@@ -20,7 +20,7 @@ namespace UnityEngine
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
-    public struct UIVertex { public Vector3 position; public Color32 color; public Vector4 uv0; public static UIVertex simpleVert => new() { color = new Color32(255, 255, 255, 255) }; }
+    public struct UIVertex { public Vector3 position; public Color32 color; public Vector4 uv0, uv1; public static UIVertex simpleVert => new() { color = new Color32(255, 255, 255, 255) }; }
 }
 
 namespace UnityEngine.UI
@@ -51,6 +51,10 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => (RectTransform)transform;
         public Canvas canvas => GetComponentInParent<Canvas>();
+        static Material defaultMaterial;
+        Material materialValue;
+        public static Material defaultGraphicMaterial => defaultMaterial ??= new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
+        public virtual Material material { get => materialValue ?? defaultGraphicMaterial; set => materialValue = value; }
         public virtual void SetVerticesDirty() => dirty = true;
         public virtual void SetMaterialDirty() { }
         public virtual void SetAllDirty() => dirty = true;
@@ -89,6 +93,7 @@ namespace UnityEngine.UI
         public int fillOrigin { get; set; }
         public bool fillClockwise { get; set; } = true;
         public float fillAmount { get => fill; set { fill = Mathf.Clamp01(value); SetVerticesDirty(); } }
+        public override Material material { get => base.material; set => base.material = value; }
         internal override float PreferredWidth => sprite ? sprite.rect.width : 0;
         internal override float PreferredHeightFor(float width) => sprite ? sprite.rect.height : 0;
     }
@@ -217,6 +222,7 @@ namespace UnityEngine.UI
         public Text textComponent { get => textValue; set { textValue = value; Show(); } }
         public Graphic placeholder { get => placeholderValue; set { placeholderValue = value; Show(); } }
         public int characterLimit { get; set; }
+        public bool readOnly { get; set; }
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
         public Color caretColor { get; set; }
@@ -246,7 +252,40 @@ namespace UnityEngine.UI
         internal override void OnSelectChange(bool selected) { if (selected) ActivateInputField(); else DeactivateInputField(); }
         protected override void OnDisable() { base.OnDisable(); focused = false; }
         /// <summary>Typing as the keyboard does it: replaces the text, then Enter on a single line submits and ends the edit.</summary>
-        internal void Type(string typed) { ActivateInputField(); text = typed; }
+        internal void Type(string typed) { ActivateInputField(); if (!readOnly) text = typed; }
+    }
+
+    public class Slider : Selectable, IDragHandler
+    {
+        public class SliderEvent : UnityEvent<float> { }
+        float valueField;
+        public RectTransform fillRect { get; set; }
+        public RectTransform handleRect { get; set; }
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new();
+        public virtual float value { get => valueField; set { if (Set(value)) onValueChanged.Invoke(valueField); } }
+        public float normalizedValue => Mathf.Approximately(minValue, maxValue) ? 0 : Mathf.InverseLerp(minValue, maxValue, valueField);
+        public virtual void SetValueWithoutNotify(float input) => Set(input);
+        bool Set(float input)
+        {
+            input = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
+            if (wholeNumbers) input = Mathf.Round(input);
+            if (input == valueField) return false;
+            valueField = input;
+            if (fillRect) { fillRect.anchorMin = Vector2.zero; fillRect.anchorMax = new Vector2(normalizedValue, 1); }
+            if (handleRect) { handleRect.anchorMin = new Vector2(normalizedValue, 0); handleRect.anchorMax = new Vector2(normalizedValue, 1); }
+            return true;
+        }
+        /// <summary>A press or drag sets the value where the pointer is along the slider, left to right.</summary>
+        void Follow(PointerEventData data)
+        {
+            var r = ((RectTransform)transform).ScreenRect;
+            if (IsActive() && IsInteractable() && r.width > 0) value = Mathf.Lerp(minValue, maxValue, (data.position.x - r.xMin) / r.width);
+        }
+        public override void OnPointerDown(PointerEventData eventData) { base.OnPointerDown(eventData); Follow(eventData); }
+        public virtual void OnDrag(PointerEventData eventData) => Follow(eventData);
     }
 
     public class Scrollbar : Selectable
@@ -411,6 +450,48 @@ namespace UnityEngine.UI
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { public VerticalLayoutGroup() { IsVertical = true; } }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { public HorizontalLayoutGroup() { IsVertical = false; } }
 
+    public class GridLayoutGroup : LayoutGroup
+    {
+        public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
+        public Vector2 cellSize { get; set; } = new(100, 100);
+        public Vector2 spacing { get; set; }
+        public Constraint constraint { get; set; }
+        public int constraintCount { get; set; } = 2;
+        int Columns(float width) => constraint == Constraint.FixedColumnCount ? Math.Max(1, constraintCount)
+            : constraint == Constraint.FixedRowCount ? Math.Max(1, (int)Math.Ceiling(Children.Count() / (float)Math.Max(1, constraintCount)))
+            : Math.Max(1, (int)((width - padding.horizontal + spacing.x) / (cellSize.x + spacing.x)));
+        internal override float PreferredWidth => padding.horizontal + Columns(float.MaxValue / 4) * (cellSize.x + spacing.x) - spacing.x;
+        internal override float PreferredHeightFor(float width) { int n = Children.Count(), rows = (n + Columns(width) - 1) / Columns(width); return padding.vertical + Math.Max(0, rows * (cellSize.y + spacing.y) - spacing.y); }
+        internal override void Arrange(RectTransform self)
+        {
+            int columns = Columns(self.rect.width), i = 0;
+            foreach (var c in Children)
+            {
+                c.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, padding.left + i % columns * (cellSize.x + spacing.x), cellSize.x);
+                c.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, padding.top + i / columns * (cellSize.y + spacing.y), cellSize.y);
+                i++;
+            }
+        }
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class AspectRatioFitter : UIBehaviour
+    {
+        public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
+        public AspectMode aspectMode { get; set; }
+        public float aspectRatio { get; set; } = 1;
+        internal void Fit(RectTransform self)
+        {
+            if (aspectMode is not (AspectMode.FitInParent or AspectMode.EnvelopeParent) || self.parent is not RectTransform parent) return;
+            var p = parent.rect.size; if (p.x <= 0 || p.y <= 0 || aspectRatio <= 0) return;
+            bool byWidth = (p.x / p.y < aspectRatio) == (aspectMode == AspectMode.FitInParent);
+            var size = byWidth ? new Vector2(p.x, p.x / aspectRatio) : new Vector2(p.y * aspectRatio, p.y);
+            self.anchorMin = Vector2.zero; self.anchorMax = Vector2.one; self.anchoredPosition = Vector2.zero; self.sizeDelta = size - p;
+        }
+    }
+
+    public class CanvasUpdateRegistry { internal static bool rebuilding; public static bool IsRebuildingGraphics() => rebuilding; }
+
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
@@ -461,6 +542,8 @@ namespace UnityEngine.StandIn
                 if (fitter.horizontalFit == ContentSizeFitter.FitMode.PreferredSize) root.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Preferred(root, 0, 0));
                 if (fitter.verticalFit == ContentSizeFitter.FitMode.PreferredSize) root.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Preferred(root, 1, root.rect.width));
             }
+            var aspect = root.GetComponent<AspectRatioFitter>();
+            if (aspect && aspect.enabled) aspect.Fit(root);
             var group = root.GetComponent<LayoutGroup>();
             if (group && group.enabled) group.Arrange(root);
             foreach (var child in root.children.OfType<RectTransform>().ToList()) Run(child);

@@ -120,8 +120,7 @@ namespace Quarador.Tests
             s.Do("click " + name + "  ·  Lv 1 Mage");
             Assert.Contains("Ready for adventure", s.WaitFor("button \"Enter world\"\n"));
             s.Do("click Enter world");
-            var entered = s.WaitFor("The world scene is unavailable.");
-            Assert.Contains("The world scene is unavailable.", entered);
+            Assert.True(s.WaitForScene("Town"));
         }
 
         [Fact]

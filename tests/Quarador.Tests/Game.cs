@@ -36,13 +36,15 @@ namespace Quarador.Tests
         {
             readonly Process process;
             readonly Task<string> errors;
+            /// <summary>The active scene after the last Do.</summary>
+            public string Scene { get; private set; }
             internal Session(Process process) { this.process = process; errors = process.StandardError.ReadToEndAsync(); }
             public string Do(params string[] commands)
             {
                 foreach (var command in commands) process.StandardInput.WriteLine(command);
                 process.StandardInput.WriteLine("scene");
                 var output = new StringBuilder();
-                var read = Task.Run(() => { string line; while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("scene ")) output.AppendLine(line); });
+                var read = Task.Run(() => { string line; while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("scene ")) output.AppendLine(line); Scene = line?.Substring(6); });
                 if (!read.Wait(120_000)) throw new TimeoutException("the game did not answer:\n" + output);
                 return output.ToString();
             }
@@ -53,6 +55,8 @@ namespace Quarador.Tests
                 for (int i = 0; i < 120 && !screen.Contains(text); i++) screen = Do("frames 10", "screen");
                 return screen;
             }
+            /// <summary>Runs frames until the scene is active (about 20 seconds at most).</summary>
+            public bool WaitForScene(string scene) { for (int i = 0; i < 120 && Scene != scene; i++) Do("frames 10"); return Scene == scene; }
             public string Quit()
             {
                 process.StandardInput.Close();

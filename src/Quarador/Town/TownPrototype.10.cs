@@ -293,7 +293,7 @@ namespace Quarador.Town
             foreach (TrailRenderer trail in instance.GetComponentsInChildren<TrailRenderer>()) trail.widthMultiplier *= 1.15f;
         }
 
-        private IEnumerator SpellAura(Vector3 position, Color color, float duration, bool impact)
+        private IEnumerator SpellAura(Vector3 position, Color color, float duration, bool impact = false)
         {
             var go = new GameObject(impact ? "Spell impact halo" : "Spell cast sigil"); go.transform.SetParent(transform);
             // 49 points at π/24 spacing cover angles 0 to 2π, so the last point closes the ring.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ArMmo;
 using UnityEngine;
 using UnityEngine.UI;
+using static Quarador.Town.TownPrototype.TownAlphaFormValidation;
 
 namespace Quarador.Town
 {

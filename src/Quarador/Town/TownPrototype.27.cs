@@ -1,7 +1,5 @@
 using ArMmo;
 using Quarador.Local;
-using Quarador.Named;
-using Quarador.RiftcutWitness;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

@@ -398,6 +398,8 @@ namespace Quarador.Town
             public TownShopEntry listing;
             public ArMmo.InventoryView.Item item;
             public int price;
+            /// <summary>Row order key, compared by StarterMerchant.Compare.</summary>
+            public int sortPrice;
             public string Name => item?.name ?? listing.name;
             public string Code => listing.item_code;
         }
@@ -440,7 +442,6 @@ namespace Quarador.Town
         /// a change and triggers a redraw.
         /// </summary>
         Vector2Int minimapCell = new Vector2Int(int.MinValue, int.MinValue);
-        readonly Dictionary<string, RemoteAvatar> visitors = new Dictionary<string, RemoteAvatar>();
         readonly TownRoutePlanningIntent routePlanningIntent = new TownRoutePlanningIntent();
         int runeUseFrame = -1;
         readonly Dictionary<string, OutgoingPartyInvite> outgoingPartyInvites = new Dictionary<string, OutgoingPartyInvite>();
@@ -477,7 +478,6 @@ namespace Quarador.Town
         Vector2Int goblinCell = new Vector2Int(2, -1);
         float enemyImpactAt = -1f;
         float playerImpactAt = -1f;
-        readonly Dictionary<Material,Material> wornCreatureMaterials = new Dictionary<Material,Material>();
         readonly List<BindingRowUi> bindingRows = new List<BindingRowUi>();
         readonly Text[] hotbarKeyLabels = new Text[11];
         // Small retained set: the player sees each headline skill/ability once,
@@ -500,7 +500,7 @@ namespace Quarador.Town
         readonly Stack<string> interfaceHistory = new Stack<string>();
         readonly Dictionary<string,float> interfaceScroll = new Dictionary<string,float>();
         string spellSearch = "";
-        readonly List<(TownAbility,RectTransform)> spellBrowserRows = new List<(TownAbility,RectTransform)>();
+        readonly List<(TownAbility ability,RectTransform row)> spellBrowserRows = new List<(TownAbility ability,RectTransform row)>();
         readonly Dictionary<Vector2Int, KingdomData> kingdomData = new Dictionary<Vector2Int, KingdomData>();
         readonly Dictionary<Vector2Int, GameObject> kingdomChunks = new Dictionary<Vector2Int, GameObject>();
         Vector2Int kingdomCell = new Vector2Int(int.MinValue,int.MinValue);

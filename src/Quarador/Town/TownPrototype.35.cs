@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArMmo.InventoryView;
-using ArMmo.ProgressionView;
+using static ArMmo.InventoryView;
+using static ArMmo.ProgressionView;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;

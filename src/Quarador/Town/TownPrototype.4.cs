@@ -2,8 +2,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;
-using ArMmo.Data;
-using ArMmo.World;
 using ArMmo.Presentation;
 using System.Collections.Generic;
 using System.Collections;

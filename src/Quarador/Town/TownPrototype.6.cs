@@ -5,7 +5,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ArMmo.InventoryView;
+using static ArMmo.InventoryView;
 using ArMmo;
 
 namespace Quarador.Town
@@ -87,11 +87,11 @@ namespace Quarador.Town
                         // A container that currently supplies a backpack container is hidden from
                         // selling, so its contents are not sold out from under it.
                         if (item.is_container && Array.Exists(townProfile?.loadout?.containers ?? new Container[0], container => container.supplied_by_item_id == item.id)) continue;
-                        merchantChoices.Add(new MerchantChoice { key = item.id, item = item, listing = listing, price = listing.sell_price });
+                        merchantChoices.Add(new MerchantChoice { key = item.id, item = item, listing = listing, price = listing.sell_price, sortPrice = listing.sell_price });
                     }
                 }
                 else foreach (TownShopEntry listing in source)
-                    if (listing.buy_price > 0) merchantChoices.Add(new MerchantChoice { key = listing.item_code, listing = listing, price = listing.buy_price });
+                    if (listing.buy_price > 0) merchantChoices.Add(new MerchantChoice { key = listing.item_code, listing = listing, price = listing.buy_price, sortPrice = listing.buy_price });
                 // Rows are sorted before the search filter runs, so filtering keeps the sorted
                 // order and the first remaining row is deterministic.
                 merchantChoices.Sort((a, b) => StarterMerchant.Compare(a.sortPrice, b.sortPrice, a.Code, b.Code));

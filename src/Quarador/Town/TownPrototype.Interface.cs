@@ -43,11 +43,11 @@ namespace Quarador.Town
             Text number = UIText(UIRect(row, "Value", Vector2.one, Vector2.one, new Vector2(-12, -8), new Vector2(60, 25)), format(value), 14);
             number.alignment = TextAnchor.MiddleRight;
             number.color = BattleTeal;
-            RectTransform track = Quarador.Town.ArMmo.InventoryWidgets.Rect(row, "Slider", Vector2.zero, new Vector2(1, 0), new Vector2(18, 18), new Vector2(-18, 34));
+            RectTransform track = global::ArMmo.InventoryWidgets.Rect(row, "Slider", Vector2.zero, new Vector2(1, 0), new Vector2(18, 18), new Vector2(-18, 34));
             track.gameObject.AddComponent<Image>().color = new Color(0.11f, 0.14f, 0.18f);
-            RectTransform fill = Quarador.Town.ArMmo.InventoryWidgets.Rect(track, "Fill", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            RectTransform fill = global::ArMmo.InventoryWidgets.Rect(track, "Fill", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             fill.gameObject.AddComponent<Image>().color = BattleTeal;
-            RectTransform handle = Quarador.Town.ArMmo.InventoryWidgets.Rect(track, "Handle", Vector2.zero, Vector2.zero, new Vector2(-6, -5), new Vector2(6, 21));
+            RectTransform handle = global::ArMmo.InventoryWidgets.Rect(track, "Handle", Vector2.zero, Vector2.zero, new Vector2(-6, -5), new Vector2(6, 21));
             Image handle_image = handle.gameObject.AddComponent<Image>(); handle_image.color = Paper;
             Slider slider = track.gameObject.AddComponent<Slider>(); slider.fillRect = fill; slider.handleRect = handle; slider.targetGraphic = handle_image;
             slider.minValue = min; slider.maxValue = max; slider.value = value;

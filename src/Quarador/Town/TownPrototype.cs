@@ -629,14 +629,14 @@ namespace Quarador.Town
         /// Sends one adventure request to the world server. Calling this again overwrites
         /// pendingAdventure, so only the most recent request is tracked.
         /// </summary>
-        void AdventureAction(string operation, string npc = null, string item = null,
-            string code = null, int quantity = 1)
+        void AdventureAction(string operation, string npc_id = null, string item_id = null,
+            string item_code = null, int quantity = 1)
         {
-            // A null npc is sent as an empty target_id, never as null. Each request gets a fresh
+            // A null npc_id is sent as an empty target_id, never as null. Each request gets a fresh
             // GUID as its action_id, so every request is unique, including retries of the same
             // operation.
             pendingAdventure = new TownCommand { type = "adventure", operation = operation,
-                target_id = npc ?? "", item_id = item, item_code = code, quantity = quantity,
+                target_id = npc_id ?? "", item_id = item_id, item_code = item_code, quantity = quantity,
                 action_id = Guid.NewGuid().ToString() };
             SendWorld(pendingAdventure);
         }
