@@ -40,6 +40,6 @@ namespace Quarador
         }
 
         /// <summary>A prefab the scene file would reference: a blank GameObject standing in for missing art.</summary>
-        static GameObject Prefab(string name) => new GameObject(name + " (placeholder prefab)");
+        static GameObject Prefab(string name) => Engine.Asset(new GameObject(name + " (placeholder prefab)"));
     }
 }

@@ -63,10 +63,13 @@ namespace UnityEngine.StandIn
             SceneLoaded?.Invoke(name);
         }
 
-        internal static IEnumerable<GameObject> Roots() => gameObjects.Where(g => g && g.transform.parent is null).ToList();
+        internal static IEnumerable<GameObject> Roots() => gameObjects.Where(g => g && g.transform.parent is null && g.scene != AssetScene).ToList();
+        public const int AssetScene = -2;
+        /// <summary>Makes an object an asset, as a prefab is: outside every scene, never updated or found, kept across loads, and a source for Instantiate.</summary>
+        public static GameObject Asset(GameObject prefab) { prefab.scene = AssetScene; return prefab; }
         static readonly List<GameObject> gameObjects = new();
         internal static void Track(GameObject go) => gameObjects.Add(go);
-        internal static IEnumerable<Component> AllComponents() => behaviours.Where(b => b).Cast<Component>().ToList();
+        internal static IEnumerable<Component> AllComponents() => Roots().SelectMany(r => r.GetComponentsInChildren<Component>(true)).ToList();
 
         /// <summary>Every active root object of the loaded scenes, in creation order.</summary>
         public static IEnumerable<GameObject> RootObjects() => Roots().Where(g => g.activeSelf).ToList();

@@ -182,6 +182,7 @@ namespace UnityEngine.StandIn
                 case "frames": RunFrames(int.TryParse(rest, out var n) && n > 0 ? n : 1); break;
                 case "screen": foreach (var l in ScreenLines()) Say(l); break;
                 case "scene": Say("scene " + Engine.ActiveScene); break;
+                case "world": foreach (var l in WorldLines(Unquote(rest))) Say(l); break;
                 case "quit": Quit = true; break;
                 case "click": ClickLabel(Unquote(rest)); break;
                 case "type": TypeInto(rest); break;
@@ -205,7 +206,7 @@ namespace UnityEngine.StandIn
                     if (a.Length < 3 || !Num(a[0], out var x) || !Num(a[1], out var y) || !Num(a[2], out var d)) { Say("usage: scroll X Y D"); return; }
                     var hit = Pointing.Scroll(new Vector2(x, y), d); RunFrames(3); Say(hit != null ? "scrolled " + hit : "scrolled the world"); break;
                 }
-                default: Say("unknown command: " + command + " (frames, screen, click, type, key, pointer, drag, scroll, scene, quit)"); break;
+                default: Say("unknown command: " + command + " (frames, screen, world, click, type, key, pointer, drag, scroll, scene, quit)"); break;
             }
         }
 
@@ -252,6 +253,22 @@ namespace UnityEngine.StandIn
             foreach (var text in t.GetComponents<Text>())
                 if (!owned.Contains(text) && text.Shown.Trim().Length > 0 && UI.Shows(text)) lines.Add(OneLine(text.Shown));
             foreach (var child in t.children.ToList()) Walk(child, lines, owned);
+        }
+
+        /// <summary>Where the world objects whose name starts with NAME stand, and where the main camera shows them on the screen.</summary>
+        static IEnumerable<string> WorldLines(string name)
+        {
+            var camera = Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).LastOrDefault(c => c.isActiveAndEnabled && c.targetTexture == null);
+            var found = Engine.Roots().Where(r => r.activeInHierarchy).SelectMany(r => r.GetComponentsInChildren<Transform>())
+                .Where(t => t is not RectTransform && t.gameObject.name.StartsWith(name, StringComparison.OrdinalIgnoreCase)).Take(20).ToList();
+            if (found.Count == 0) return new[] { $"nothing named \"{name}\" in the world" };
+            return found.Select(t =>
+            {
+                var p = t.position; string line = string.Format(CultureInfo.InvariantCulture, "{0} at ({1:0.##}, {2:0.##}, {3:0.##})", t.gameObject.name, p.x, p.y, p.z);
+                if (camera == null) return line;
+                var s = camera.WorldToScreenPoint(p);
+                return line + (s.z > 0 ? string.Format(CultureInfo.InvariantCulture, " on screen at ({0:0}, {1:0})", s.x, s.y) : " behind the camera");
+            }).ToList();
         }
 
         static List<Selectable> Controls() => UI.RootCanvases().SelectMany(c => c.GetComponentsInChildren<Selectable>()).Where(s => s is not Scrollbar && s.enabled).ToList();

@@ -48,12 +48,18 @@ namespace Quarador.Tests
                 if (!read.Wait(120_000)) throw new TimeoutException("the game did not answer:\n" + output);
                 return output.ToString();
             }
-            /// <summary>Runs frames until the screen shows the text (about 20 seconds at most) and returns that screen.</summary>
-            public string WaitFor(string text)
+            /// <summary>Runs frames until the screen shows the text (about 20 seconds at most unless told) and returns that screen.</summary>
+            public string WaitFor(string text, int seconds = 20)
             {
                 string screen = "";
-                for (int i = 0; i < 120 && !screen.Contains(text); i++) screen = Do("frames 10", "screen");
+                for (int i = 0; i < seconds * 6 && !screen.Contains(text); i++) screen = Do("frames 10", "screen");
                 return screen;
+            }
+            /// <summary>Where the `world` command shows the named object on the screen.</summary>
+            public string PointAt(string name)
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(Do("world " + name), @"on screen at \((-?\d+), (-?\d+)\)");
+                return m.Success ? m.Groups[1].Value + " " + m.Groups[2].Value : throw new InvalidOperationException(name + " is not on screen");
             }
             /// <summary>Runs frames until the scene is active (about 20 seconds at most).</summary>
             public bool WaitForScene(string scene) { for (int i = 0; i < 120 && Scene != scene; i++) Do("frames 10"); return Scene == scene; }

@@ -17,13 +17,12 @@ namespace Quarador.Town
         /// </summary>
         void ApplyWorldSnapshot(TownPacket packet)
         {
-            if (packet == null) return;
             // Any snapshot keeps the watchdog quiet and re-bases the estimated server clock.
             lastSnapshot = Time.realtimeSinceStartup; worldServerTime = packet.server_time_ms;
             // A snapshot of another map waits for that map's region packet; stale ticks are dropped.
             if (currentRegion == null || (!string.IsNullOrEmpty(packet.map_id) && packet.map_id != currentRegion.id) || packet.tick <= lastTick) return;
             string selfId = worldSelf ?? OnlineSession.Character?.id;
-            TownPlayerState self = Array.Find(packet.players ?? Array.Empty<TownPlayerState>(), p => p != null && p.id == selfId);
+            TownPlayerState self = Array.Find(packet.players ?? Array.Empty<TownPlayerState>(), p => p.id == selfId);
             if (self == null) return;
             lastTick = packet.tick; networkReady = true;
             ownState = self; PlayerHealth = self.hp;
@@ -48,7 +47,7 @@ namespace Quarador.Town
             var present = new HashSet<string>();
             foreach (TownPlayerState state in packet.players)
             {
-                if (state == null || state == self) continue;
+                if (state == self) continue;
                 present.Add(state.id);
                 bool fresh = !visitors.TryGetValue(state.id, out RemoteAvatar avatar);
                 if (fresh) avatar = AddVisitor(state.id);
@@ -71,7 +70,7 @@ namespace Quarador.Town
             // Events arrive in id order; those from before this client arrived are only recorded.
             foreach (TownEvent evt in packet.events ?? Array.Empty<TownEvent>())
             {
-                if (evt == null || evt.id <= lastEvent) continue;
+                if (evt.id <= lastEvent) continue;
                 lastEvent = evt.id;
                 if (firstSnapshot) continue;
                 if (evt.type == "spell") ConfirmedSpell(evt, ResolveCombatActor(evt.source_id), ResolveCombatActor(evt.target_id));
@@ -169,7 +168,7 @@ namespace Quarador.Town
         /// <summary>While the hero lies defeated online, explains recovery and offers it.</summary>
         void TickRecoveryNotice()
         {
-            if (!networkMode || !networkReady || PlayerHealth > 0 || menuVisible)
+            if ((networkMode && !networkReady) || PlayerHealth > 0 || menuVisible)
             {
                 if (recoveryNotice) recoveryNotice.gameObject.SetActive(false);
                 return;
@@ -190,17 +189,17 @@ namespace Quarador.Town
 
         public void InspectPlayer(string playerId)
         {
-            if (playerId == null || !visitors.TryGetValue(playerId, out RemoteAvatar avatar) || avatar.state == null) return;
+            if (!visitors.TryGetValue(playerId, out RemoteAvatar avatar) || avatar.state == null) return;
             CloseWorldContext();
             if (!inspectWindow) BuildPlayerInspection();
             inspectedPlayerId = playerId; inspectedState = avatar.state;
-            inspectWindow.gameObject.SetActive(true); inspectWindow.SetAsLastSibling();
+            inspectWindow.SetAsLastSibling();
             RefreshPlayerInspection(); TickPvpControl(); SuppressWorldBriefly();
         }
 
         public void OpenPlayerContext(string playerId, Vector2 screen)
         {
-            if (playerId == null || !visitors.TryGetValue(playerId, out RemoteAvatar avatar)) return;
+            if (!visitors.TryGetValue(playerId, out RemoteAvatar avatar)) return;
             var choices = new List<(string, Action)> { ("Inspect", () => InspectPlayer(playerId)), ("Whisper", () => WhisperPlayer(playerId)) };
             if (!PartyAlly(playerId)) choices.Add(("Invite to party", () => InvitePlayer(playerId)));
             choices.Add(("Add friend", () => AdventureAction("friend-request", playerId)));
@@ -208,10 +207,11 @@ namespace Quarador.Town
             ShowPointerChoices(avatar.name ?? "Player", screen, choices.ToArray());
         }
 
+        /// <summary>The window is destroyed, so TickPvpControl's checks on its controls turn false.</summary>
         void ClosePlayerInspection()
         {
-            if (inspectWindow) inspectWindow.gameObject.SetActive(false);
-            inspectedPlayerId = null; inspectedState = null;
+            if (inspectWindow) Destroy(inspectWindow.gameObject);
+            inspectWindow = null; inspectedPlayerId = null; inspectedState = null;
             SuppressWorldBriefly();
         }
 
@@ -251,7 +251,7 @@ namespace Quarador.Town
         /// </summary>
         void RefreshPlayerInspection()
         {
-            if (!inspectWindow || !inspectWindow.gameObject.activeSelf) return;
+            if (!inspectWindow) return;
             RemoteAvatar avatar = null;
             bool nearby = inspectedPlayerId != null && visitors.TryGetValue(inspectedPlayerId, out avatar) && avatar.state != null;
             if (nearby) inspectedState = avatar.state;
@@ -301,7 +301,7 @@ namespace Quarador.Town
         void TickPartyHud()
         {
             if (!partyHudRoot) return;
-            TownPartyMember[] members = networkReady && townParty?.members != null ? Array.FindAll(townParty.members, m => m != null && m.id != worldSelf) : Array.Empty<TownPartyMember>();
+            TownPartyMember[] members = networkReady && townParty?.members != null ? Array.FindAll(townParty.members, m => m.id != worldSelf) : Array.Empty<TownPartyMember>();
             partyRewardBanner.transform.parent.gameObject.SetActive(members.Length > 0);
             if (members.Length > 0) partyRewardBanner.text = townParty.reward_rule ?? "Rewards follow individual contributions.";
             while (partyHudRows.Count > members.Length) { Destroy(partyHudRows[partyHudRows.Count - 1].root.gameObject); partyHudRows.RemoveAt(partyHudRows.Count - 1); }
