@@ -11,13 +11,19 @@ namespace Quarador
     /// with and builds its root objects with the real components, then runs the player loop with the console on standard
     /// input. The first scene is QuaradorOpening, or the one named on the command line.
     /// </summary>
-    public static class Program
+    public static partial class Program
     {
         public static int Main(string[] args)
         {
-            Engine.RegisterScene("QuaradorOpening", () => new GameObject("Quarador opening").AddComponent<QuaradorOpening>());
+            // --world SCENE names the scene the title screen enters after sign-in, as the opening's inspector field does (default Town).
+            var rest = new System.Collections.Generic.List<string>(args); string world = "Town";
+            int option = rest.IndexOf("--world"); if (option >= 0 && option + 1 < rest.Count) { world = rest[option + 1]; rest.RemoveRange(option, 2); }
+            Engine.RegisterScene("QuaradorOpening", () => { var opening = new GameObject("Quarador opening"); opening.SetActive(false); opening.AddComponent<QuaradorOpening>().worldScene = world; opening.SetActive(true); });
             Engine.RegisterScene("Town", BuildTown);
-            string first = args.Length > 0 ? args[0] : "QuaradorOpening";
+            Engine.RegisterScene("Encounter", BuildEncounter);
+            Engine.RegisterScene("PresentationDemo", BuildPresentationDemo);
+            Engine.RegisterScene("AssetReview", BuildAssetReview);
+            string first = rest.Count > 0 ? rest[0] : "QuaradorOpening";
             if (!Application.CanStreamedLevelBeLoaded(first)) { Console.Error.WriteLine("No scene named " + first); return 2; }
             Engine.Boot(first);
             Commands.Run(Console.In, Console.Out);

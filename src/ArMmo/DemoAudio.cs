@@ -5,6 +5,8 @@ namespace ArMmo
     /// <summary>Procedurally generated sound cues.</summary>
     public sealed class DemoAudio : MonoBehaviour
     {
+        /// <summary>The clips in the order Awake makes them.</summary>
+        public static class Cue { public const int Cast = 0, Hit = 1, Heal = 2, Victory = 3; }
         private AudioSource source;
         private AudioClip[] clips;
 

@@ -13,6 +13,8 @@ namespace ArMmo
         public string Status { get; private set; } = "Starting sensors";
         MagneticFieldSensor magnetic; GravitySensor gravity; Accelerometer acceleration; Vector3 lastField;
         bool ownsMagnetic, ownsGravity, ownsAcceleration; float nextDiscovery, nextDeclination, declination; bool hasDeclination;
+        /// <summary>The geomagnetic north pole of the dipole field (IGRF 2020), in degrees.</summary>
+        const double PoleLatitude = 80.65, PoleLongitude = -72.68;
         /// <summary>
         /// Only devices this instance enabled are marked owned, so Stop never disables a sensor
         /// something else had already turned on.
@@ -74,6 +76,15 @@ return false; }
             if (!TryHeading(field, gravityVector, Screen.orientation, out heading))
             {
                 Status = "Hold phone steady, away from magnets"; return false;
+            }
+            // The declination comes from a centred dipole field: magnetic north lies along the
+            // great circle towards the geomagnetic north pole. It is worked out again at most once
+            // a minute, which is far more often than it drifts as the player walks.
+            if (locationValid && Time.unscaledTime >= nextDeclination)
+            {
+                nextDeclination = Time.unscaledTime + 60f;
+                declination = Mathf.DeltaAngle(0f, MapDirection.Bearing(latitude, longitude, PoleLatitude, PoleLongitude));
+                hasDeclination = true;
             }
             // The magnetic heading is only returned once a declination is known, so callers never
             // receive an uncorrected magnetic bearing as true north.

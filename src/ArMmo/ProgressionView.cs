@@ -27,7 +27,8 @@ namespace ArMmo
             root = (RectTransform)transform;
             root.SetParent(parent, false);
             root.anchorMin = Vector2.zero; root.anchorMax = Vector2.one;
-            root.offsetMin = new Vector2(10, 10); root.offsetMax = new Vector2(-10, -10);
+            // The bottom 70 is left to the page's Back to Map button, as the inventory view leaves it.
+            root.offsetMin = new Vector2(10, 70); root.offsetMax = new Vector2(-10, -10);
             heading = InventoryWidgets.Label(root, "Progression title", "", 13, Vector2.up, Vector2.one, new Vector2(0, -26), Vector2.zero);
             heading.alignment = TextAnchor.MiddleLeft;
             if (InventoryWidgets.TitleFont) heading.font = InventoryWidgets.TitleFont;
@@ -47,6 +48,8 @@ namespace ArMmo
         /// <summary>Shows "Skills" (ranks first) or "Level" (level and attributes first); character adds the account character's name, class and gold.</summary>
         public void Open(string page, bool character)
         {
+            // The character overview sits above the map's sign-out button (up to 136, as the map's journal does).
+            if (character != this.character) root.offsetMin += new Vector2(0, character ? 66 : -66);
             this.page = page; this.character = character;
             if (!town) town = FindObjectsByType<Quarador.Town.TownPrototype>(FindObjectsSortMode.None).FirstOrDefault();
             gameObject.SetActive(true);

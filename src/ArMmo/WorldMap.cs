@@ -336,6 +336,10 @@ public sealed class WorldMap : MonoBehaviour
             yield break;
         }
         StartMapCompass();
+        // The view recenters only on the first fix. Later fixes move the player marker without
+        // panning a map the user may have dragged. It is judged before waiting, because Update
+        // reads the fix as soon as the service runs.
+        bool first = !hasFix;
         // The location service is requested with 5 m desired accuracy and a 3 m update distance.
         Input.location.Start(5f, 3f);
         networkStatus = "Acquiring location…";
@@ -349,9 +353,6 @@ public sealed class WorldMap : MonoBehaviour
             loading = false;
             yield break;
         }
-        // The view recenters only on the first fix. Later fixes move the player marker without
-        // panning a map the user may have dragged.
-        bool first = !hasFix;
         ReadFix();
         if (first) Recenter();
         yield return LoadTiles();
@@ -859,7 +860,7 @@ public sealed class WorldMap : MonoBehaviour
     {
         if (!compassPanel) return;
         compassPanel.gameObject.SetActive(currentPage == "World Map");
-        float target;
+        float target = 0;
         // The sensor is told whether a fix under 60 s old exists.
         bool reading = !preview && mapSensor.Read(latitude, longitude, hasFix && Age <= 60, out target);
         if (reading)

@@ -61,12 +61,15 @@ public static class ServiceHost
             await Write(status.HttpContext, reply);
         });
         Map(app.MapGroup("/api/v1"));
+        WorldMapService.Map(app);
+        app.UseWebSockets(); app.Map("/town", new World().Serve);
         return app;
     }
 
     static void Map(RouteGroupBuilder api)
     {
         api.MapGet("/health", () => Ok(new { status = "ready", database = "memory" }));
+        World.MapTicket(api);
 
         api.MapPost("/auth/register", async (HttpContext c) =>
         {
@@ -135,6 +138,9 @@ public static class ServiceHost
         api.MapGet("/characters/{id}/abilities", (HttpContext c, string id) =>
             OwnCharacter(c, id, ch => (Store.FindClass(ch.ClassId)?.Abilities ?? Array.Empty<Ability>())
                 .Select(a => new { code = a.Code, name = a.Name, mana_cost = a.ManaCost }).ToArray()));
+
+        Loadouts.Map(api);
+        Encounters.Map(api);
     }
 
     static IResult OwnCharacter(HttpContext c, string id, Func<Character, object> read)
@@ -144,7 +150,7 @@ public static class ServiceHost
         return data == null ? Fail(404, "not_found", "That character was not found.") : Ok(data);
     }
 
-    static string Bearer(HttpContext c)
+    internal static string Bearer(HttpContext c)
     {
         var header = c.Request.Headers.Authorization.ToString();
         return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header.Substring(7).Trim() : null;
@@ -167,18 +173,18 @@ public static class ServiceHost
 
     static string Str(Dictionary<string, string> body, string key) => body.TryGetValue(key, out var v) && v != null ? v : "";
 
-    static IResult Ok(object data, int status = 200) => Results.Json(new { data }, Json, statusCode: status);
+    internal static IResult Ok(object data, int status = 200) => Results.Json(new { data }, Json, statusCode: status);
 
     static IResult TokenReply(Issued issued, int status) =>
         Ok(new { access_token = issued.Token, expires_at = Store.Iso(issued.ExpiresAt) }, status);
 
-    static IResult Fail(int status, string code, string message, Dictionary<string, string[]> details = null) =>
+    internal static IResult Fail(int status, string code, string message, Dictionary<string, string[]> details = null) =>
         Results.Json(details == null ? new { error = new { code, message } } : (object)new { error = new { code, message, details } },
             Json, statusCode: status);
 
-    static IResult BadBody() => Fail(400, "bad_request", "The request body must be a JSON object.");
+    internal static IResult BadBody() => Fail(400, "bad_request", "The request body must be a JSON object.");
 
-    static IResult Unauthenticated() => Fail(401, "unauthenticated", Expired);
+    internal static IResult Unauthenticated() => Fail(401, "unauthenticated", Expired);
 
     static Task Write(HttpContext c, IResult result) => result.ExecuteAsync(c);
 }

@@ -153,4 +153,14 @@ public static class Store
             return c == null ? null : read(c);
         }
     }
+
+    /// <summary>Runs read under the lock on a character by id alone (the world server's calls); null when it is unknown.</summary>
+    public static T WithCharacter<T>(string id, Func<Character, T> read) where T : class
+    {
+        lock (Gate)
+        {
+            var c = Characters.FirstOrDefault(x => x.Id == id);
+            return c == null ? null : read(c);
+        }
+    }
 }

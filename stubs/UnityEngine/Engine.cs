@@ -76,7 +76,8 @@ namespace UnityEngine.StandIn
 
         internal static void Added(Component component)
         {
-            if (component is not MonoBehaviour mono) return;
+            // A script on an asset (a prefab) is never woken or updated; its copies are.
+            if (component is not MonoBehaviour mono || component.transform.root.gameObject.scene == AssetScene) return;
             behaviours.Add(mono);
             if (mono.gameObject.activeInHierarchy) { Awake(mono); if (mono.enabled && !mono.destroyed) Send(mono, "OnEnable"); }
         }
@@ -141,7 +142,7 @@ namespace UnityEngine.StandIn
         /// <summary>Sends a message with arguments to every live behaviour (OnApplicationPause, OnApplicationFocus, OnApplicationQuit).</summary>
         public static void Broadcast(string name, params object[] args) { foreach (var b in behaviours.ToList()) if (b && b.gameObject.activeInHierarchy) Send(b, name, args); }
 
-        /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, canvas update, end of frame, destruction, paced to FrameRate.</summary>
+        /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, OnGUI, canvas update, end of frame, destruction, paced to Application.targetFrameRate when set, else FrameRate.</summary>
         public static void Frame()
         {
             Time.BeginFrame();
@@ -152,6 +153,9 @@ namespace UnityEngine.StandIn
             Coroutine.Resume(Coroutine.Phase.Update);
             AsyncScene.Tick();
             foreach (var b in behaviours.ToList()) if (b && b.started && b.isActiveAndEnabled) Send(b, "LateUpdate");
+            GUI.BeginPass();
+            foreach (var b in behaviours.ToList()) if (b && b.started && b.isActiveAndEnabled) Send(b, "OnGUI");
+            GUI.EndPass();
             UI.UpdateCanvases();
             Coroutine.Resume(Coroutine.Phase.EndOfFrame);
             EndOfFrame?.Invoke();
@@ -159,7 +163,7 @@ namespace UnityEngine.StandIn
                 if (at <= Time.time) { pendingDestroy.Remove((target, at)); if (target) target.DestroyNow(); }
             gameObjects.RemoveAll(g => !g);
             if (AsyncScene.PendingLoad is { } load) { AsyncScene.PendingLoad = null; LoadSceneNow(load); }
-            Time.EndFrame(FrameRate);
+            Time.EndFrame(Application.targetFrameRate > 0 ? Application.targetFrameRate : FrameRate);
         }
 
         internal static Vector3 EulerAngles(Quaternion q)

@@ -32,7 +32,8 @@ namespace UnityEngine.InputSystem
     }
 
     /// <summary>
-    /// The phone the compass sensors belong to exists only when UNITY_COMPASS_HEADING is set (degrees clockwise from magnetic north that the back camera faces).
+    /// The phone the compass sensors belong to exists only when UNITY_COMPASS_HEADING is set (degrees clockwise from magnetic north that the back camera faces;
+    /// the console's heading command sets it).
     /// It is held upright in the screen's orientation, so gravity points to the bottom of the screen (0, -9.81, 0 in portrait), and the magnetic field
     /// (20 µT horizontal towards magnetic north, 40 µT down) is what that heading gives. Device axes: x right, y top and z out of the screen in portrait.
     /// </summary>

@@ -120,8 +120,9 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
-            void Walk(Transform t) { if (!includeInactive && !t.gameObject.activeInHierarchy) return; found.AddRange(t.gameObject.GetComponents<T>()); foreach (var child in t.children) Walk(child); }
-            Walk(transformValue); return found.ToArray();
+            // As the engine does: the object it is called on is always searched; inactive children are skipped unless asked.
+            void Walk(Transform t, bool self) { if (!includeInactive && !self && !t.gameObject.activeSelf) return; found.AddRange(t.gameObject.GetComponents<T>()); foreach (var child in t.children) Walk(child, false); }
+            Walk(transformValue, true); return found.ToArray();
         }
         public T GetComponentInParent<T>() { for (var t = transformValue; t is not null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null && (c is not Object o || o)) return c; } return default; }
         public void SetActive(bool value)

@@ -45,16 +45,18 @@ namespace UnityEngine
         public static void OpenURL(string url) => Console.Error.WriteLine("[open url] " + url);
     }
 
+    /// <summary>The display: 1280x720 unless UNITY_SCREEN_SIZE (WIDTHxHEIGHT, e.g. 1080x1920 for a phone) says otherwise; taller than wide is portrait.</summary>
     public sealed class Screen
     {
-        static int w = 1280, h = 720;
+        static int w = Size(0, 1280), h = Size(1, 720);
+        static int Size(int part, int fallback) { var p = Environment.GetEnvironmentVariable("UNITY_SCREEN_SIZE")?.Split('x'); return p?.Length == 2 && int.TryParse(p[part], out var v) && v > 0 ? v : fallback; }
         static bool full;
         public static int width => w;
         public static int height => h;
         public static Rect safeArea => new(0, 0, w, h);
         public static Resolution currentResolution => new() { width = 1920, height = 1080 };
         public static bool fullScreen { get => full; set { if (value == full) return; var r = value ? currentResolution : new Resolution { width = w, height = h }; SetResolution(r.width, r.height, value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed); } }
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        public static ScreenOrientation orientation { get; set; } = h > w ? ScreenOrientation.Portrait : ScreenOrientation.LandscapeLeft;
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { w = Math.Max(1, width); h = Math.Max(1, height); full = fullscreenMode != FullScreenMode.Windowed; }
     }
 

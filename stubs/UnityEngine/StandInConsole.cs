@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the screen and the input devices. Canvases are laid out and their meshes built each frame,
-// pointer presses are raycast against graphics, and the console reads commands (frames, screen, click, type, key, pointer, drag, scroll, scene, quit).
+// pointer presses are raycast against graphics, and the console reads commands (frames, screen, click, type, key, pointer, drag, hold, scroll,
+// location and heading for the GPS and compass, scene, quit).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -105,19 +106,21 @@ namespace UnityEngine.StandIn
                 {
                     Handler<IPointerUpHandler>(data.pointerPress)?.OnPointerUp(data);
                     var click = HandlerObject<IPointerClickHandler>(hit);
-                    if (click && click == data.pointerPress) Handler<IPointerClickHandler>(click).OnPointerClick(data);
+                    // As the engine's event system does, every enabled click handler on that object gets the click; the click goes to
+                    // the click handler under the pointer (its pointerClick) even when a parent took the press.
+                    if (click) foreach (var h in click.GetComponents<MonoBehaviour>()) if (h is IPointerClickHandler c && h.isActiveAndEnabled) c.OnPointerClick(data);
                 });
             });
             return hit ? hit.name : null;
         }
-        internal static string Drag(Vector2 from, Vector2 to, int steps)
+        internal static string Drag(Vector2 from, Vector2 to, int steps, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             var hit = Over(from).FirstOrDefault()?.gameObject;
             Devices.At(1, () =>
             {
                 Position = from; Mouse.current.position.Set(from);
                 if (!hit) { Mouse.current.leftButton.Set(true); for (int i = 1; i <= steps; i++) { var p = Vector2.Lerp(from, to, i / (float)steps); Devices.At(i, () => { Position = p; Mouse.current.position.Set(p); }); } Devices.At(steps + 1, () => Mouse.current.leftButton.Set(false)); return; }
-                var data = EventAt(from, PointerEventData.InputButton.Left);
+                var data = EventAt(from, button);
                 var down = Handler<IPointerDownHandler>(hit); down?.OnPointerDown(data);
                 data.pointerPress = (down as Component)?.gameObject;
                 data.pointerDrag = HandlerObject<IDragHandler>(hit);
@@ -197,8 +200,16 @@ namespace UnityEngine.StandIn
                 case "drag":
                 {
                     var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (a.Length < 4 || !Num(a[0], out var x1) || !Num(a[1], out var y1) || !Num(a[2], out var x2) || !Num(a[3], out var y2)) { Say("usage: drag X1 Y1 X2 Y2"); return; }
-                    var hit = Pointing.Drag(new Vector2(x1, y1), new Vector2(x2, y2), 6); RunFrames(9); Say(hit != null ? "dragged " + hit : "dragged the world"); break;
+                    if (a.Length < 4 || !Num(a[0], out var x1) || !Num(a[1], out var y1) || !Num(a[2], out var x2) || !Num(a[3], out var y2)) { Say("usage: drag X1 Y1 X2 Y2 [right] [shift]"); return; }
+                    // With shift the key is held from before the press until after the release.
+                    var keys = Keyboard.current; if (a.Skip(4).Contains("shift")) { Devices.At(1, () => { keys.leftShiftKey.Set(true); keys.shiftKey.Set(true); }); Devices.At(9, () => { keys.leftShiftKey.Set(false); keys.shiftKey.Set(false); }); }
+                    var hit = Pointing.Drag(new Vector2(x1, y1), new Vector2(x2, y2), 6, a.Skip(4).Contains("right") ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left); RunFrames(9); Say(hit != null ? "dragged " + hit : "dragged the world"); break;
+                }
+                case "hold":
+                {
+                    var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (a.Length < 3 || !Num(a[0], out var x) || !Num(a[1], out var y) || !int.TryParse(a[2], out var held) || held < 1) { Say("usage: hold X Y FRAMES"); return; }
+                    var hit = Pointing.Drag(new Vector2(x, y), new Vector2(x, y), held); RunFrames(held + 3); Say(hit != null ? "held " + hit : "held the world"); break;
                 }
                 case "scroll":
                 {
@@ -206,7 +217,21 @@ namespace UnityEngine.StandIn
                     if (a.Length < 3 || !Num(a[0], out var x) || !Num(a[1], out var y) || !Num(a[2], out var d)) { Say("usage: scroll X Y D"); return; }
                     var hit = Pointing.Scroll(new Vector2(x, y), d); RunFrames(3); Say(hit != null ? "scrolled " + hit : "scrolled the world"); break;
                 }
-                default: Say("unknown command: " + command + " (frames, screen, world, click, type, key, pointer, drag, scroll, scene, quit)"); break;
+                case "location":
+                {
+                    // The device moves: the GPS settings change, and the location service reports the new fix from the next read.
+                    var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (a.Length < 2 || !Num(a[0], out var lat) || !Num(a[1], out var lon) || a.Length > 2 && !Num(a[2], out _)) { Say("usage: location LAT LON [ACC]"); return; }
+                    Environment.SetEnvironmentVariable("UNITY_GPS_LATITUDE", a[0]); Environment.SetEnvironmentVariable("UNITY_GPS_LONGITUDE", a[1]);
+                    if (a.Length > 2) Environment.SetEnvironmentVariable("UNITY_GPS_ACCURACY", a[2]);
+                    RunFrames(1); Say("location " + rest); break;
+                }
+                case "heading":
+                {
+                    if (!Num(rest, out _)) { Say("usage: heading DEG"); return; }
+                    Environment.SetEnvironmentVariable("UNITY_COMPASS_HEADING", rest); RunFrames(1); Say("heading " + rest); break;
+                }
+                default: Say("unknown command: " + command + " (frames, screen, world, click, type, key, pointer, drag, scroll, location, heading, scene, quit)"); break;
             }
         }
 
@@ -230,6 +255,8 @@ namespace UnityEngine.StandIn
             var owned = new HashSet<Graphic>();
             foreach (var canvas in UI.RootCanvases())
                 Walk(canvas.transform, lines, owned);
+            foreach (var c in GUI.Drawn)
+                lines.Add(c.kind == "label" ? OneLine(c.text) : c.kind == "toggle" ? $"toggle \"{c.text}\" = {c.state}" : c.kind == "slider" ? $"slider \"{c.text}\" = {c.state}" : $"button \"{c.text}\"");
             if (lines.Count == 1) lines.Add("(nothing on screen)");
             return lines;
         }
@@ -295,6 +322,7 @@ namespace UnityEngine.StandIn
         static void ClickLabel(string label)
         {
             var control = Find(label, s => s is not InputField) ?? Find(label, s => true);
+            if (!control && GUI.Drawn.Any(c => c.text == label && c.kind is "button" or "toggle")) { GUI.pending[label] = 0; RunFrames(3); Say($"clicked \"{label}\""); return; }
             if (!control) { Say($"no control \"{label}\""); return; }
             if (!control.IsInteractable()) { Say($"\"{label}\" is disabled"); return; }
             if (Press(control, label)) Say($"clicked \"{label}\"");
@@ -303,6 +331,13 @@ namespace UnityEngine.StandIn
         static void TypeInto(string rest)
         {
             string label, text;
+            // A slider of the immediate-mode GUI takes the number typed after its name.
+            var plain = rest.Replace("\"", "");
+            if (GUI.Drawn.FirstOrDefault(c => c.kind == "slider" && plain.StartsWith(c.text + " ")) is { } slider)
+            {
+                if (!Num(plain.Substring(slider.text.Length).Trim(), out var v)) { Say("usage: type SLIDER NUMBER"); return; }
+                GUI.pending[slider.text] = v; RunFrames(3); Say($"set \"{slider.text}\""); return;
+            }
             if (rest.StartsWith("\"")) { int end = rest.IndexOf('"', 1); if (end < 0) { Say("usage: type LABEL TEXT"); return; } label = rest.Substring(1, end - 1); text = rest.Substring(end + 1).TrimStart(); }
             else
             {
@@ -341,7 +376,7 @@ namespace UnityEngine.StandIn
         {
             var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) { Say("usage: key NAME [shift|ctrl|alt]"); return; }
-            if (!aliases.TryGetValue(parts[0], out var key) && !Enum.TryParse(parts[0], true, out key) && !(parts[0].Length == 1 && char.IsDigit(parts[0][0]) && Enum.TryParse("Digit" + parts[0], out key))) { Say("unknown key: " + parts[0]); return; }
+            if (!aliases.TryGetValue(parts[0], out var key) && !(parts[0].Length == 1 && char.IsDigit(parts[0][0]) && Enum.TryParse("Digit" + parts[0], out key)) && !(!char.IsDigit(parts[0][0]) && Enum.TryParse(parts[0], true, out key))) { Say("unknown key: " + parts[0]); return; }
             var keyboard = Keyboard.current;
             var held = new List<ButtonControl> { keyboard[key] };
             foreach (var modifier in parts.Skip(1))

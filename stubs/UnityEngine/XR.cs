@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: AR Foundation 6 as a session that is always tracking one horizontal floor plane at y = 0, seen through the main camera;
+// Stand-in for the Unity engine: AR Foundation 6 as a session that is tracking (or in the state UNITY_AR_SESSION names) one horizontal floor plane at y = 0 and, from UNITY_AR_WALL, a wall, seen through the main camera;
 // the subsystem types its managers are declared with, Awaitable<T> for TryAddAnchorAsync, and NativeArray<T>.
 using System;
 using System.Collections.Generic;
@@ -100,8 +100,8 @@ namespace UnityEngine.XR.ARFoundation
 
     public sealed class ARSession : SubsystemLifecycleManager<XRSessionSubsystem, XRSessionSubsystemDescriptor, XRSessionSubsystem.Provider>
     {
-        /// <summary>The stand-in's session is always tracking.</summary>
-        public static ARSessionState state => ARSessionState.SessionTracking;
+        /// <summary>Tracking, unless the setting UNITY_AR_SESSION names another state (for example Unsupported).</summary>
+        public static ARSessionState state => Enum.TryParse(Environment.GetEnvironmentVariable("UNITY_AR_SESSION"), out ARSessionState s) ? s : ARSessionState.SessionTracking;
     }
     public sealed class ARCameraManager : SubsystemLifecycleManager<XRCameraSubsystem, XRCameraSubsystemDescriptor, XRCameraSubsystem.Provider> { }
 
@@ -147,7 +147,8 @@ namespace UnityEngine.XR.ARFoundation
         public TrackableCollection<TTrackable> trackables { get { Discover(); tracked.RemoveAll(t => !t); return new(new List<TTrackable>(tracked)); } }
     }
 
-    /// <summary>Finds the floor: one horizontal plane at y = 0, ten meters square around the origin, once it is asked for.</summary>
+    /// <summary>Finds the floor: one horizontal plane at y = 0, ten meters square around the origin, once it is asked for; and, when
+    /// the setting UNITY_AR_WALL gives "x1,z1,x2,z2" (meters), a wall two meters high standing on the floor from (x1, z1) to (x2, z2).</summary>
     public sealed class ARPlaneManager : ARTrackableManager<XRPlaneSubsystem, XRPlaneSubsystemDescriptor, XRPlaneSubsystem.Provider, BoundedPlane, ARPlane>
     {
         public PlaneDetectionMode requestedDetectionMode { get; set; } = PlaneDetectionMode.Horizontal | PlaneDetectionMode.Vertical;
@@ -157,6 +158,18 @@ namespace UnityEngine.XR.ARFoundation
             var floor = new GameObject("ARPlane (floor)").AddComponent<ARPlane>();
             floor.points = new[] { new Vector2(-5, -5), new Vector2(5, -5), new Vector2(5, 5), new Vector2(-5, 5) };
             tracked.Add(floor);
+            var wall = (Environment.GetEnvironmentVariable("UNITY_AR_WALL") ?? "").Split(',');
+            if (wall.Length != 4 || (requestedDetectionMode & PlaneDetectionMode.Vertical) == 0 || !Array.TrueForAll(wall, v => float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))) return;
+            var at = Array.ConvertAll(wall, v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
+            Vector3 a = new(at[0], 0, at[1]), b = new(at[2], 0, at[3]);
+            if ((b - a).sqrMagnitude < 1e-4f) return;
+            // The plane's y is its normal (level), its z points up, so the boundary's x runs along the wall and its y up it.
+            var vertical = new GameObject("ARPlane (wall)").AddComponent<ARPlane>();
+            vertical.transform.position = (a + b) / 2 + Vector3.up;
+            vertical.transform.rotation = Quaternion.LookRotation(Vector3.up, Vector3.Cross(b - a, Vector3.up));
+            float half = Vector3.Distance(a, b) / 2;
+            vertical.points = new[] { new Vector2(-half, -1), new Vector2(half, -1), new Vector2(half, 1), new Vector2(-half, 1) };
+            tracked.Add(vertical);
         }
     }
 

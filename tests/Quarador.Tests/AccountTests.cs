@@ -8,7 +8,6 @@ namespace Quarador.Tests
     {
         const string Secret = "riverstone2024";
 
-        static Game Client(Service service) { var game = new Game(); game.Environment["QUARADOR_TEST_BASE_URL"] = service.BaseUrl; return game; }
 
         static string SignInForm(Game.Session s) { s.WaitFor("button \"Enter Quarador\"\n"); s.Do("click Enter Quarador"); return s.WaitFor("button \"Create account\"\n"); }
 
@@ -30,7 +29,7 @@ namespace Quarador.Tests
         public async Task ServiceCheckWaitsForTheServiceAndRetries()
         {
             await using var service = new Service();
-            using var game = Client(service);
+            using var game = Game.For(service);
             using var s = game.Start();
             s.WaitFor("button \"Enter Quarador\"\n"); s.Do("click Enter Quarador");
             var down = s.WaitFor("button \"Retry connection\"\n");
@@ -48,7 +47,7 @@ namespace Quarador.Tests
         public async Task RegisterSignsInAndRefusesBadPasswordsAndTakenEmails()
         {
             await using var service = new Service(); await service.Start();
-            using var game = Client(service);
+            using var game = Game.For(service);
             using var s = game.Start();
             string email = Service.Unique("reg") + "@example.com";
             SignInForm(s);
@@ -71,7 +70,7 @@ namespace Quarador.Tests
         public async Task SignInRefusesAWrongPasswordAndRemembersTheEmail()
         {
             await using var service = new Service(); await service.Start();
-            using var game = Client(service);
+            using var game = Game.For(service);
             using var s = game.Start();
             string email = Service.Unique("sign") + "@example.com";
             Register(s, email);
@@ -90,7 +89,7 @@ namespace Quarador.Tests
         public async Task CreateCharacterChecksTheNameAndSelectsIt()
         {
             await using var service = new Service(); await service.Start();
-            using var game = Client(service);
+            using var game = Game.For(service);
             using var s = game.Start();
             Register(s, Service.Unique("char") + "@example.com");
             s.Do("click Create character");
@@ -111,7 +110,7 @@ namespace Quarador.Tests
         public async Task EnterWorldLoadsTheCharacterAndStartsTheWorldScene()
         {
             await using var service = new Service(); await service.Start();
-            using var game = Client(service);
+            using var game = Game.For(service);
             using var s = game.Start();
             Register(s, Service.Unique("enter") + "@example.com");
             string name = Service.Unique("Oren");
@@ -127,7 +126,7 @@ namespace Quarador.Tests
         public async Task SignOutForgetsTheSessionAndASavedSessionResumes()
         {
             await using var service = new Service(); await service.Start();
-            using var game = Client(service);
+            using var game = Game.For(service);
             string email = Service.Unique("resume") + "@example.com";
             using (var first = game.Start()) { Register(first, email); first.Quit(); }
             Assert.True(File.Exists(Path.Combine(game.DataPath, "session.json")));

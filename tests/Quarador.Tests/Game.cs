@@ -19,11 +19,15 @@ namespace Quarador.Tests
         /// <summary>One run from start to quit with these commands.</summary>
         public string Run(params string[] commands) { using var session = Start(); return session.Do(commands) + session.Quit(); }
 
-        public Session Start(string scene = null)
+        /// <summary>A player of the service's isolated test world.</summary>
+        public static Game For(Service service) { var game = new Game(); game.Environment["QUARADOR_TEST_BASE_URL"] = service.BaseUrl; return game; }
+
+        /// <summary>Starts the program with these command-line arguments (a scene name, --world SCENE).</summary>
+        public Session Start(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Quarador.dll"));
-            if (scene != null) start.ArgumentList.Add(scene);
+            foreach (var arg in args) start.ArgumentList.Add(arg);
             start.Environment["UNITY_PERSISTENT_DATA_PATH"] = DataPath;
             foreach (var pair in Environment) start.Environment[pair.Key] = pair.Value;
             return new Session(Process.Start(start));
@@ -60,6 +64,19 @@ namespace Quarador.Tests
             {
                 var m = System.Text.RegularExpressions.Regex.Match(Do("world " + name), @"on screen at \((-?\d+), (-?\d+)\)");
                 return m.Success ? m.Groups[1].Value + " " + m.Groups[2].Value : throw new InvalidOperationException(name + " is not on screen");
+            }
+            /// <summary>From the title screen: a new account and mage, then Enter world; returns the screen once online.</summary>
+            public string EnterWorld(string name)
+            {
+                WaitFor("button \"Enter Quarador\"\n"); Do("click Enter Quarador"); WaitFor("button \"Create account\"\n");
+                Do("click Create account", "type Account name " + name, "type Email " + Service.Unique("player") + "@example.com",
+                    "type Password riverstone2024", "type Confirm password riverstone2024", "click Create account");
+                WaitFor("button \"Create character\"\n");
+                Do("click Create character"); WaitFor("button \"Mage\"\n");
+                Do("type Character name " + name, "click Mage", "click Create character");
+                WaitFor("button \"Enter world\"\n");
+                Do("click Enter world");
+                return WaitFor("THE WORLD AWAITS") + WaitFor(" ms\n", 40);
             }
             /// <summary>Runs frames until the scene is active (about 20 seconds at most).</summary>
             public bool WaitForScene(string scene) { for (int i = 0; i < 120 && Scene != scene; i++) Do("frames 10"); return Scene == scene; }

@@ -37,6 +37,8 @@ namespace Quarador.Tests
             for (int i = 0; i < 30 && where != goal; i++) where = Tile(s.Do("frames 20", "world " + Hero));
             Assert.Equal("(-3, -5)", where);
             Assert.Equal(goal, where);
+            // The rounded tile is reached a little before the step ends; a key pressed while walking waits for none.
+            s.Do("frames 30");
             string Step(string key) => Tile(s.Do("key " + key, "frames 40", "world " + Hero));
             Assert.Equal("(-3, -4)", Step("W"));
             Assert.Equal("(-3, -5)", Step("Down"));

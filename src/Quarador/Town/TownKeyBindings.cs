@@ -4,6 +4,6 @@ namespace Quarador.Town
     public static class TownKeyBindings
     {
         public const string Interact = "interact", Party = "party", Inspect = "inspect", TogglePanel = "close_panel",
-            QuickToggle = "quick_toggle", Quests = "quests", Joystick = "joystick", QuickLabel = "Quick toggle";
+            QuickToggle = "quick_toggle", Quests = "journal", Joystick = "joystick", QuickLabel = "Quick toggle";
     }
 }

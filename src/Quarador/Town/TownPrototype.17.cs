@@ -645,7 +645,8 @@ namespace Quarador.Town
                 if (kb.leftMetaKey.isPressed || kb.rightMetaKey.isPressed) { if (bindingCaptureBanner) bindingCaptureBanner.text = "System shortcuts cannot be assigned."; return; }
                 if (AssignBindingToken(bindingCaptureAction, chord))
                 {
-                    bindingCaptureAction = null;
+                    // The shortcuts are read after this in the frame; the press that bound the key must not also fire it.
+                    bindingCaptureAction = null; suppressWorldUntil = Time.frameCount + 2;
                     RefreshBindingRows();
                     TickDesktopBindingLabels();
                     return;

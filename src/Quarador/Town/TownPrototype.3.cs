@@ -82,7 +82,7 @@ namespace Quarador.Town
             SendWorld(new TownCommand { type = "chat", channel = chatChannel,
                 target_id = whisperTarget ?? "", text = chatInput.text.Trim() });
             // Resetting the observed draft makes the next tick refresh the character counter hint.
-            chatInput.text = ""; chatObservedDraft = ""; OpenChatDock(true);
+            chatInput.text = ""; chatObservedDraft = null; OpenChatDock(true);
         }
 
         private void TickChatDock()

@@ -199,9 +199,11 @@ namespace Quarador.Town
         static bool AllowedWorldUri(Uri uri)
         {
             // Only a wss address on the default port, with this exact host and path and no
-            // credentials, query or fragment, is accepted from the ticket.
+            // credentials, query or fragment, is accepted from the ticket; in isolated test mode a
+            // ws or wss address on a loopback host with the same path is accepted too.
             return uri != null && uri.IsAbsoluteUri && string.IsNullOrEmpty(uri.UserInfo) && string.IsNullOrEmpty(uri.Query) && string.IsNullOrEmpty(uri.Fragment)
-                && uri.Scheme == "wss" && uri.Host == "us-1.town-server.example" && uri.IsDefaultPort && uri.AbsolutePath == "/town";
+                && ((uri.Scheme == "wss" && uri.Host == "us-1.town-server.example" && uri.IsDefaultPort)
+                    || (QuaradorAccount.IsolatedTestMode && (uri.Scheme == "ws" || uri.Scheme == "wss") && uri.IsLoopback)) && uri.AbsolutePath == "/town";
         }
 
         IEnumerator JoinWorld()

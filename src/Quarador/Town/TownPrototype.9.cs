@@ -142,10 +142,9 @@ namespace Quarador.Town
             // Every check above runs before anything is sent, so a failed aim consumes nothing.
             if(!RuneTarget(item,screen,out var targetId,out var cell)){ShowCastNotice("Aim at reachable ground within rune range. Nothing was consumed.",true);return;}
             // A fresh action_id per use lets a retry resend the same command and lets ResolveRune
-            // match the reply to it. target_kind is "player" only for a visitor hit by a rune that
-            // is not the mending rune. Every other case, including a ground tile with no target,
-            // sends "monster".
-            SendConsumableCast(new TownCommand{type="use_rune",item_id=item.id,item_code=item.item_code,target_id=targetId??"",target_kind=targetId!=null&&visitors.ContainsKey(targetId)&&item.item_code!="mending_rune"?"player":"monster",x=cell.x,z=cell.y,action_id=Guid.NewGuid().ToString()});
+            // match the reply to it. Only the mending rune yields a target id, the hero or an ally,
+            // so a target is of the "player" kind; a ground tile with no target sends "monster".
+            SendConsumableCast(new TownCommand{type="use_rune",item_id=item.id,item_code=item.item_code,target_id=targetId??"",target_kind=targetId!=null?"player":"monster",x=cell.x,z=cell.y,action_id=Guid.NewGuid().ToString()});
             ShowCastNotice("Using "+item.name+"…",false);
         }
 

@@ -188,6 +188,16 @@ namespace Quarador.Town
             UIButton(map, "−", Vector2.zero, Vector2.zero, new Vector2(4, 4), size, () => Zoom(1));
             UIButton(map, "+", new Vector2(1, 0), new Vector2(1, 0), new Vector2(-4, 4), size, () => Zoom(-1));
             UIButton(map, "◎", Vector2.one, Vector2.one, new Vector2(-4, DesktopCombat ? -4 : -26), size, () => { minimapFollowing = true; Redraw(); });
+            // The minimap box takes the pointer (its hint already takes the press): a click walks to the tile under it, a right or
+            // middle drag browses, a scroll zooms. Its points are scaled from the box to the smaller tile texture at its centre.
+            minimapSurface = map3D;
+            var input = map.gameObject.AddComponent<TownMinimapInput>();
+            Vector2 Tiles(Vector2 point) => new Vector2(point.x * map.rect.width / map3D.rect.width, point.y * map.rect.height / map3D.rect.height) * MinimapRadius;
+            input.CapturePoint = point => MinimapCenter + Tiles(point);
+            input.Walk = tile => MapWalk(new Vector2Int(Mathf.RoundToInt(tile.x), Mathf.RoundToInt(tile.y)));
+            input.Pan = delta => { if (minimapFollowing) minimapBrowseCenter = MinimapCenter; minimapFollowing = false; minimapBrowseCenter += Tiles(delta); Redraw(); };
+            input.Zoom = Zoom;
+            input.Open = () => OpenMmo("Map");
         }
 
         /// <summary>

@@ -304,16 +304,17 @@ namespace Quarador.Town
         /// This prefix is used for the saved binding keys. It is paired with bindingsOwner.
         /// </summary>
         const string BindingsVersion = "quarador.bindings.v1.";
-        static readonly string[] BindingActions = { "Attack", "Retreat", TownKeyBindings.Interact,
-            TownKeyBindings.Party, TownKeyBindings.Inspect, TownKeyBindings.TogglePanel,
-            TownKeyBindings.QuickToggle, "DesktopToggle", "Abilities", "Inventory", "Social", TownKeyBindings.Quests, "ChooseTarget",
-            TownKeyBindings.Joystick, "Slot1", "Slot2", "Slot3", "Slot4", "Slot5", "Slot6", "Slot7", "Slot8", "Slot9", "Slot10", "Pause" };
+        static readonly string[] BindingActions = { "move_forward", "move_back", "move_left", "move_right", "attack", "chase",
+            "bag", "skills", TownKeyBindings.Quests, "social", "chat", TownKeyBindings.Party,
+            "spell1", "spell2", "spell3", "spell4", "spell5", "spell6", "spell7", "spell8", "spell9", "spell10",
+            TownKeyBindings.QuickToggle, "map", "equipment", TownKeyBindings.Interact };
         static readonly Dictionary<string, string> BindingTitles = new()
-        { [TownKeyBindings.Joystick] = "Joystick", [TownKeyBindings.Interact] = "Interact",
-            [TownKeyBindings.Party] = "Party", [TownKeyBindings.Inspect] = "Inspect player",
-            [TownKeyBindings.TogglePanel] = "Close Open Panel", [TownKeyBindings.QuickToggle] = TownKeyBindings.QuickLabel,
-            ["DesktopToggle"] = "Show Utility Toolbar", ["Abilities"] = "Abilities", ["Inventory"] = "Inventory",
-            ["Social"] = "Social", [TownKeyBindings.Quests] = "Quests", ["ChooseTarget"] = "Choose target", ["Pause"] = "Pause game" };
+        { ["move_forward"] = "Move forward", ["move_back"] = "Move back", ["move_left"] = "Move left", ["move_right"] = "Move right",
+            ["attack"] = "Weapon attack", ["chase"] = "Chase / Hold", [TownKeyBindings.Interact] = "Interact",
+            [TownKeyBindings.Party] = "Party", ["map"] = "Map", ["equipment"] = "Equipment", ["chat"] = "Chat",
+            [TownKeyBindings.QuickToggle] = TownKeyBindings.QuickLabel,
+            ["skills"] = "Skills", ["bag"] = "Bag",
+            ["social"] = "Social", [TownKeyBindings.Quests] = "Journal" };
         string bindingsOwner;
         SavedBindings savedBindings;
         string bindingCaptureAction;

@@ -1,0 +1,117 @@
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Quarador.Tests
+{
+    public class CombatTests
+    {
+        const string Hero = "Player — town adventurer";
+
+
+
+        /// <summary>Clicks the creature's row in the Battle list (its label carries health and distance).</summary>
+        static string Row(Game.Session s, string creature)
+        {
+            var m = Regex.Match(s.WaitFor(creature), "button \"(  " + Regex.Escape(creature) + "[^\"]*)\"");
+            return s.Do("click \"" + m.Groups[1].Value + "\"");
+        }
+
+        /// <summary>The chat's Combat channel (its tab counts unread lines).</summary>
+        static string CombatLog(Game.Session s)
+        {
+            s.Do("click \"" + Regex.Match(s.Do("screen"), "button \"(Combat[^\"]*)\"").Groups[1].Value + "\"");
+            return Regex.Match(s.Do("screen"), "field \"Chat log\" = \"([^\"]*)\"").Groups[1].Value;
+        }
+
+        static string Tile(Game.Session s, string name)
+        {
+            var m = Regex.Match(s.Do("world " + name), Regex.Escape(name) + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
+            return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
+            static int R(string v) => (int)System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        [Fact]
+        public async Task AttackingACreatureFightsItToDeathForExperienceAndAttackAgainStops()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Ada"));
+            Row(s, "Goblin Scout [Lv 1]");
+            Assert.Contains("WEAPON ATTACK ON", s.WaitFor("WEAPON ATTACK ON"));
+            // Its health falls in the Battle list, then it dies and the experience floats up.
+            Assert.Matches(@"Goblin Scout \[Lv 1\]  [1-3]?\d/40", s.WaitFor("/40  1m"));
+            Assert.Contains("+30 exp", s.WaitFor("+30 exp", 40));
+            var log = CombatLog(s);
+            Assert.Contains("You lose ", log);
+            Assert.Contains("Defeated Goblin Scout [Lv 1]. You gained 30 experience.", log);
+            // A second creature: selecting it attacks, the attack key stops it.
+            Row(s, "Goblin Lookout [Lv 2]");
+            s.Do("frames 10");
+            Assert.Contains("Attack stopped.", s.Do("key Space", "frames 2", "screen"));
+        }
+
+        [Fact]
+        public async Task HotbarSpellsHitTheTargetForManaUntilTheManaRunsOut()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Cass"));
+            // Empty slots open the spellbook for them: Firebolt (8 mana) on 1, Frost Shard (10 mana) on 2.
+            s.Do("click 1", "click Assign to 1", "key Escape", "click 2", "type Find ability Frost", "frames 5", "click Assign to 2", "key Escape");
+            Row(s, "Goblin Brute [Lv 4]");
+            // Fighting, no mana returns: 50 − 8 − 10 − 8 − 10 − 8 leaves 6.
+            int mana = 50;
+            foreach (var (key, cost) in new[] { ("Digit1", 8), ("Digit2", 10), ("Digit1", 8), ("Digit2", 10), ("Digit1", 8) })
+            {
+                mana -= cost;
+                // A slot still recharging says so; the key is pressed again until the cast goes out.
+                for (int i = 0; i < 30 && !s.Do("key " + key, "frames 10", "screen").Contains($"\n{mana} / 50\n"); i++) { }
+            }
+            Assert.Contains("\n6 / 50\n", s.Do("screen"));
+            var log = CombatLog(s);
+            Assert.Matches(@"Your firebolt deals (1[4-9]|20) damage\.", log);
+            Assert.Matches(@"Your frost shard deals (1[2-8]) damage\.", log);
+            string refused = "";
+            for (int i = 0; i < 30 && !refused.Contains("Not enough mana."); i++) refused = s.Do("key Digit1", "frames 2", "screen", "frames 8");
+            Assert.Contains("Not enough mana.", refused);
+        }
+
+        [Fact]
+        public async Task EnoughExperienceAdvancesTheHeroALevel()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Dara"));
+            // The lookout gives 60 experience; level 2 starts at 50.
+            Row(s, "Goblin Lookout [Lv 2]");
+            var seen = s.WaitFor("TO LEVEL 2!", 40);
+            Assert.Contains("YOU HAVE ADVANCED / TO LEVEL 2!", seen);
+            Assert.Contains("Lv 2 Mage", s.Do("screen"));
+            Assert.Contains("Congratulations! You have advanced to level 2.", CombatLog(s));
+        }
+
+        [Fact]
+        public async Task AHeroDefeatedByACreatureRecoversAtTheTemple()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Bram"));
+            s.Do("pointer 500 300");
+            for (int i = 0; i < 30 && Tile(s, Hero) != "(-3, -5)"; i++) s.Do("frames 20");
+            Row(s, "Goblin Brute [Lv 4]");
+            var seen = s.WaitFor("YOU WERE DEFEATED", 60);
+            Assert.Contains("RETURN TO TOWN", seen);
+            Assert.Contains("0 / 100", seen);
+            s.Do("click Recover at temple");
+            Assert.Contains("100 / 100", s.WaitFor("100 / 100"));
+            s.Do("frames 30");
+            Assert.Equal("(0, -5)", Tile(s, Hero));
+            Assert.DoesNotContain("YOU WERE DEFEATED", s.Do("screen"));
+        }
+    }
+}
