@@ -45,7 +45,10 @@ namespace Quarador.Tests
         {
             var now = DateTime.UtcNow;
             var all = WorldMapService.Spawns(40.7484, -73.9857, 2000, now);
-            var creature = all.First(c => c.ExpiresAt > now.AddMinutes(10) && all.All(o => o == c || WorldMapService.Distance(c.Latitude, c.Longitude, o.Latitude, o.Longitude) > 100));
+            // The walk from 40 m south to the creature stays inside one map tile, so the map is not drawn again and keeps the selection.
+            static (int, int) Tile(double lat, double lon) { double n = 1 << 14, r = lat * Math.PI / 180; return ((int)Math.Floor((lon + 180) / 360 * n), (int)Math.Floor((1 - Math.Log(Math.Tan(r) + 1 / Math.Cos(r)) / Math.PI) / 2 * n)); }
+            static bool OneTile(WildSpawn c) { var (lat, lon) = WorldMapService.Offset(c.Latitude, c.Longitude, 40, 180); return Tile(lat, lon) == Tile(c.Latitude, c.Longitude); }
+            var creature = all.First(c => c.ExpiresAt > now.AddMinutes(10) && OneTile(c) && all.All(o => o == c || WorldMapService.Distance(c.Latitude, c.Longitude, o.Latitude, o.Longitude) > 100));
             var (lat, lon) = WorldMapService.Offset(creature.Latitude, creature.Longitude, 40, 180);
             return (lat, lon, creature);
         }
