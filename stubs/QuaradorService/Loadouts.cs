@@ -23,10 +23,10 @@ public sealed class Gear
 /// <summary>A refusal: the HTTP status and the client's error code and message.</summary>
 public sealed record Refusal(int Status, string Code, string Message);
 
-public static class Loadouts
+public static partial class Loadouts
 {
-    public const string Backpack = "backpack", Overflow = "overflow", Equipped = "equipped";
-    public const int BackpackCapacity = 12;
+    public const string Backpack = "backpack", Overflow = "overflow", Equipped = "equipped", Depot = "depot";
+    public const int BackpackCapacity = 12, DepotCapacity = 30;
     public static readonly string[] Slots = { "head", "chest", "hands", "legs", "feet", "main_hand", "off_hand", "neck", "ring_1", "ring_2" };
     static readonly string[] BothHands = { "main_hand", "off_hand" };
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = null, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -106,6 +106,39 @@ public static class Loadouts
         };
     }
 
+    /// <summary>A new item into a place (the backpack by default): onto its stacks of the same code first, then free cells; false, with nothing changed, when it doesn't fit.</summary>
+    public static bool Give(string characterId, Gear item, string place = Backpack) => Store.WithCharacter(characterId, ch =>
+    {
+        var s = For(ch);
+        int left = item.Quantity;
+        var stacks = s.Items.Where(g => g.Place == place && g.Code == item.Code && g.MaxStack > 1).ToList();
+        left -= stacks.Sum(g => g.MaxStack - g.Quantity);
+        var cells = new List<int>();
+        for (int i = 0; i < CapacityOf(s, place) && left > 0; i++) if (At(s, place, i) == null) { cells.Add(i); left -= Math.Max(1, item.MaxStack); }
+        if (left > 0) return (object)false;
+        left = item.Quantity;
+        foreach (var g in stacks) { int add = Math.Min(g.MaxStack - g.Quantity, left); g.Quantity += add; left -= add; }
+        foreach (int cell in cells) { int add = Math.Min(Math.Max(1, item.MaxStack), left); Add(s, item.Copy(add), place, cell); left -= add; }
+        s.Revision++;
+        return true;
+    }) is true;
+
+    /// <summary>Takes quantity of an unlocked item out of a place (the carried bags when null); the taken part, or null with nothing changed.</summary>
+    public static Gear Take(string characterId, string itemId, int quantity, string place = null) => Store.WithCharacter(characterId, ch =>
+    {
+        var s = For(ch);
+        var item = Find(s, itemId);
+        if (item == null || item.Locked || quantity < 1 || quantity > item.Quantity || (place == null ? !Carried(s, item.Place) : item.Place != place)) return null;
+        if (item.Capacity > 0 && s.Items.Any(g => g.Place == item.Id)) return null;
+        item.Quantity -= quantity;
+        if (item.Quantity == 0) s.Items.Remove(item);
+        s.Revision++;
+        return item.Copy(quantity);
+    });
+
+    /// <summary>How many of an item code the character carries in its bags.</summary>
+    public static int Count(string characterId, string code) => Store.WithCharacter(characterId, ch => (object)For(ch).Items.Where(g => g.Code == code && Carried(For(ch), g.Place)).Sum(g => g.Quantity)) as int? ?? 0;
+
     static (bool, string) Run(string characterId, string actionId, Func<State, Refusal> change)
     {
         var result = Store.WithCharacter(characterId, ch =>
@@ -179,7 +212,7 @@ public static class Loadouts
     static Gear Wearing(State s, string slot) => s.Items.FirstOrDefault(g => g.Place == Equipped && Array.IndexOf(Occupies(g), slot) >= 0);
     /// <summary>The backpack, or a bag item that is itself in the backpack.</summary>
     static bool Carried(State s, string place) => place == Backpack || Find(s, place) is { Capacity: > 0, Place: Backpack };
-    static int CapacityOf(State s, string container) => container == Backpack ? BackpackCapacity : Find(s, container)?.Capacity ?? 0;
+    static int CapacityOf(State s, string container) => container == Backpack ? BackpackCapacity : container == Depot ? DepotCapacity : Find(s, container)?.Capacity ?? 0;
     static Gear At(State s, string container, int slot) => s.Items.FirstOrDefault(g => g.Place == container && g.Slot == slot);
     static int FreeSlot(State s, string container, Gear ignore = null)
     {
@@ -335,7 +368,7 @@ public static class Loadouts
         return new
         {
             character_id = ch.Id, revision = s.Revision, capacity = BackpackCapacity, used = bag.Length, gold = ch.Gold,
-            items = bag, overflow = In(s, Overflow), depot = Array.Empty<object>(),
+            items = bag, overflow = In(s, Overflow), depot = In(s, Depot),
             containers = new[] { new { id = Backpack, name = "Backpack", kind = Backpack, parent_id = "", supplied_by_item_id = "", capacity = BackpackCapacity, used = bag.Length, items = bag } }
                 .Concat(bags.Select(b => { var inside = In(s, b.Id); return new { id = b.Id, name = b.Name, kind = "bag", parent_id = Backpack, supplied_by_item_id = b.Id, capacity = b.Capacity, used = inside.Length, items = inside }; }))
                 .ToArray(),

@@ -331,6 +331,7 @@ public sealed partial class World
         return new
         {
             character_id = p.Id, level = p.Level, xp = p.Xp, gold = p.Gold, abilities = Abilities(p), stats = Stats(p), friends = Friends(p.Id),
+            loadout = Loadouts.View(p.Id), alpha = AlphaState(p),
             respawn = temple.ValueKind != JsonValueKind.Object ? null : new
             {
                 temple_id = temple.GetProperty("id").GetString(), town_id = temple.GetProperty("town_id").GetString(), name = temple.GetProperty("name").GetString(),
@@ -375,7 +376,7 @@ public sealed partial class World
                 await player.Link.Send(new { type = "logout_result", seq, approved = true });
                 break;
             default:
-                if (await Combat(player, type, m, seq) || await Social(player, type, m, seq)) break;
+                if (await Combat(player, type, m, seq) || await Social(player, type, m, seq) || await Alpha(player, type, m, seq)) break;
                 await Error(player, "unsupported", "The world server does not handle that yet.", seq);
                 break;
         }

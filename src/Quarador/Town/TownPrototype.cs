@@ -16,10 +16,10 @@ namespace Quarador.Town
         TownAlphaState alphaState;
         string lastAlphaId;
         /// <summary>
-        /// These page ids belong to the alpha service pages.
+        /// These page names belong to the alpha service pages.
         /// </summary>
         static readonly HashSet<string> AlphaServicePages = new()
-        { "vitals", "add_points", "talents", "train", "wallet", "shop_locked", "trade_invites", "recent_trades", "locker" };
+        { "Equipment guide", "Bank", "Mail", "Mailbox", "Trade", "Quests", "Journal", "Trainer", "Training", "Shop", "Economy", "Market", "Safety", "Depot" };
 
         string alphaMailTargetId;
         string alphaActiveTradeId;
