@@ -288,14 +288,17 @@ namespace UnityEngine.StandIn
             var camera = Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).LastOrDefault(c => c.isActiveAndEnabled && c.targetTexture == null);
             var found = Engine.Roots().Where(r => r.activeInHierarchy).SelectMany(r => r.GetComponentsInChildren<Transform>())
                 .Where(t => t is not RectTransform && t.gameObject.name.StartsWith(name, StringComparison.OrdinalIgnoreCase)).Take(20).ToList();
-            if (found.Count == 0) return new[] { $"nothing named \"{name}\" in the world" };
+            // Interface parts of that name follow, with the centre of what shows of them.
+            var parts = UI.RootCanvases().SelectMany(c => c.GetComponentsInChildren<RectTransform>())
+                .Where(r => r.gameObject.activeInHierarchy && r.gameObject.name.StartsWith(name, StringComparison.OrdinalIgnoreCase)).Take(20).ToList();
+            if (found.Count + parts.Count == 0) return new[] { $"nothing named \"{name}\" in the world" };
             return found.Select(t =>
             {
                 var p = t.position; string line = string.Format(CultureInfo.InvariantCulture, "{0} at ({1:0.##}, {2:0.##}, {3:0.##})", t.gameObject.name, p.x, p.y, p.z);
                 if (camera == null) return line;
                 var s = camera.WorldToScreenPoint(p);
                 return line + (s.z > 0 ? string.Format(CultureInfo.InvariantCulture, " on screen at ({0:0}, {1:0})", s.x, s.y) : " behind the camera");
-            }).ToList();
+            }).Concat(parts.Select(r => { var c = UI.Visible(r).center; return string.Format(CultureInfo.InvariantCulture, "{0} on screen at ({1:0}, {2:0})", r.gameObject.name, c.x, c.y); })).ToList();
         }
 
         static List<Selectable> Controls() => UI.RootCanvases().SelectMany(c => c.GetComponentsInChildren<Selectable>()).Where(s => s is not Scrollbar && s.enabled).ToList();

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
@@ -229,19 +230,32 @@ namespace Quarador.Tests
             Assert.Equal(stopped, Tile(s.Do("frames 60", "world " + Hero)));
         }
 
+        /// <summary>Where the console places the interface parts of that name ("x y"), in their order.</summary>
+        static string[] Spots(Game.Session s, string name) =>
+            Regex.Matches(s.Do("world " + name), Regex.Escape(name) + @"[^\n]* on screen at \((\d+), (\d+)\)").Select(m => m.Groups[1].Value + " " + m.Groups[2].Value).ToArray();
+
+        static string Current(Game.Session s, string slot) => Regex.Match(s.Do("key Escape", "frames 2", "pointer " + slot + " right", "frames 3", "screen"), "Current: ([^/]*) /").Groups[1].Value;
+
         [Fact]
-        public async Task HotbarSlotCountAndHotkeyPageHoldForTheCharacterAfterARestart()
+        public async Task HotbarAssignmentsByDragSwapClearAndSlotCountHoldForTheCharacterAfterARestart()
         {
             await using var service = new Service(); await service.Start();
             using var game = Game.For(service);
             game.Environment["QUARADOR_TEST_PREFERENCES_PATH"] = System.IO.Path.Combine(game.DataPath, "preferences.json");
             string name = Service.Unique("Wynn");
+            string[] slots;
             using (var s = game.Start())
             {
                 Assert.DoesNotContain("button \"4\"", s.EnterWorld(name));
-                var hotkey = s.Do("click 1", "frames 3", "screen");
-                Assert.Contains("ASSIGN HOTKEY 1", hotkey);
-                Assert.Contains("button \"Clear slot\"", hotkey);
+                slots = Spots(s, "Ability slot");
+                // Firebolt and Frost Shard dragged from the Spellbook onto slots 1 and 3, then slot 1 dragged onto 3 swaps them.
+                s.Do("click Menu", "frames 3", "click Spellbook", "frames 5");
+                var spells = Spots(s, "Spell icon well");
+                s.Do($"drag {spells[0]} {slots[0]}", $"drag {spells[1]} {slots[2]}", "key Escape", "frames 2", $"drag {slots[0]} {slots[2]}", "frames 3");
+                Assert.Equal("Frost Shard", Current(s, slots[0]));
+                Assert.Equal("Firebolt", Current(s, slots[2]));
+                s.Do("click Clear slot", "frames 3");
+                Assert.Equal("Empty", Current(s, slots[2]));
                 s.Do("key Escape", "frames 3");
                 var more = s.Do("click Menu", "scroll 1034 400 50", "click Action Bar", "frames 3", "click Show 5 total slots", "frames 3", "screen");
                 Assert.Contains("button \"5\"", more);
@@ -253,6 +267,8 @@ namespace Quarador.Tests
                 s.Do("click " + name + "  ·  Lv 1 Mage"); s.WaitFor("button \"Enter world\"\n");
                 s.Do("click Enter world");
                 Assert.Contains("button \"5\"", s.WaitFor(" ms\n"));
+                Assert.Equal("Frost Shard", Current(s, Spots(s, "Ability slot")[0]));
+                Assert.Equal("Empty", Current(s, Spots(s, "Ability slot")[2]));
             }
         }
     }
