@@ -64,9 +64,12 @@ namespace Quarador
             var camera = new GameObject("Review camera", typeof(Camera)).GetComponent<Camera>();
             camera.orthographic = true; camera.orthographicSize = QuaradorAssetReview.NormalZoom;
             var review = new GameObject("Asset review").AddComponent<QuaradorAssetReview>();
-            review.ReviewCamera = camera; review.CandidatePrefab = Prefab("Candidate");
-            review.PlayerReference = Prefab("Player"); review.TreeReference = Prefab("Oak tree"); review.CivicReference = Prefab("Civic hall");
+            review.ReviewCamera = camera; review.CandidatePrefab = Animated(Prefab("Candidate"));
+            review.PlayerReference = Animated(Prefab("Player")); review.TreeReference = Prefab("Oak tree"); review.CivicReference = Prefab("Civic hall");
         }
+
+        /// <summary>A placeholder that walks and acts: its Animator with the controller's Speed and Attack, Hit and Shoot parameters.</summary>
+        static GameObject Animated(GameObject prefab) { prefab.AddComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("AssetReview/Character"); return prefab; }
 
         /// <summary>A spell prefab: a placeholder with its effect script (bolts travel, impacts fade out after their lifetime).</summary>
         static GameObject Spell(string name, bool projectile) { var prefab = Prefab(name); prefab.AddComponent<SpellEffect>().projectile = projectile; return prefab; }

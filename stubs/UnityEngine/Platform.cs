@@ -175,6 +175,13 @@ namespace UnityEngine
                 // A material file names its shader on its first line; a blank placeholder uses the standard shader.
                 var shader = File.ReadLines(file).FirstOrDefault()?.Trim(); asset = new Material(Shader.Find(string.IsNullOrEmpty(shader) ? "Standard" : shader));
             }
+            else if (typeof(T) == typeof(RuntimeAnimatorController) && extension == ".controller")
+            {
+                // A controller file declares a parameter a line: its name and type (Float, Int, Bool, Trigger); states are not kept.
+                var controller = new RuntimeAnimatorController(); asset = controller;
+                foreach (var line in File.ReadLines(file).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(l => l.Length == 2))
+                    controller.parameters.Add(new AnimatorControllerParameter { name = line[0], type = Enum.Parse<AnimatorControllerParameterType>(line[1]) });
+            }
             else if (typeof(ScriptableObject).IsAssignableFrom(typeof(T)) && extension is ".json" or ".asset")
             {
                 asset = (Object)Activator.CreateInstance(typeof(T), true); JsonUtility.FromJsonOverwrite(File.ReadAllText(file), asset);

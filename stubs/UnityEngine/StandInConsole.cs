@@ -295,6 +295,9 @@ namespace UnityEngine.StandIn
             return found.Select(t =>
             {
                 var p = t.position; string line = string.Format(CultureInfo.InvariantCulture, "{0} at ({1:0.##}, {2:0.##}, {3:0.##})", t.gameObject.name, p.x, p.y, p.z);
+                // An animator adds its float parameters and the triggers set on it.
+                if (t.GetComponent<Animator>() is { } animator)
+                    line += string.Concat(animator.floats.Select(f => string.Format(CultureInfo.InvariantCulture, " · {0} {1:0.##}", f.Key, f.Value))) + string.Concat(animator.triggers.Select(x => " · " + x));
                 if (camera == null) return line;
                 var s = camera.WorldToScreenPoint(p);
                 return line + (s.z > 0 ? string.Format(CultureInfo.InvariantCulture, " on screen at ({0:0}, {1:0})", s.x, s.y) : " behind the camera");

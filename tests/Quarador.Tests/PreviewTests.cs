@@ -79,11 +79,15 @@ namespace Quarador.Tests
             Assert.Contains("Forced candidate detail: LOD1", sixteen);
             Assert.Contains("Candidate 144 - ", s.Do("click 144", "world Candidate 144"));
             Assert.Contains("nothing named \"Candidate 2\"", s.Do("click 1", "world Candidate 2"));
-            var toggled = s.Do("click Show player, tree and civic references", "click Animate Walk / Speed", "click Attack", "click Hit", "click Shoot", "frames 150", "screen", "world Player reference");
-            Assert.Contains("toggle \"Show player, tree and civic references\" = off", toggled);
+            // Walking sets every copy's Speed, references included; the triggers reach the candidates alone.
+            var toggled = s.Do("click Animate Walk / Speed", "click Attack", "click Hit", "click Shoot", "frames 150", "screen", "world Candidate 1", "world Player reference");
             Assert.Contains("toggle \"Animate Walk / Speed\" = on", toggled);
-            Assert.Contains("nothing named \"Player reference\"", toggled);
+            Assert.Matches(@"Candidate 1 - [^\n]* · Speed 1 · Attack · Hit · Shoot on screen", toggled);
+            Assert.Matches(@"Player reference - [^\n]* · Speed 1 on screen", toggled);
             Assert.Matches(@"Frame mean: [1-9][\d.]* ms \| p95: [1-9][\d.]* ms / Samples: [1-9]", toggled);
+            var hidden = s.Do("click Show player, tree and civic references", "screen", "world Player reference");
+            Assert.Contains("toggle \"Show player, tree and civic references\" = off", hidden);
+            Assert.Contains("nothing named \"Player reference\"", hidden);
             Assert.Contains("button \"Show controls\"", s.Do("click Hide controls", "screen"));
             Assert.DoesNotContain("[exception]", s.Quit());
         }
