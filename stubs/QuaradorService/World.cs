@@ -312,6 +312,7 @@ public sealed partial class World
                 type = "snapshot", tick = Interlocked.Increment(ref tick), server_time_ms = (double)now, map_id = Town.Id,
                 online_players = Players.Count, online_count_available = true,
                 players = Players.Values.Select(State).ToArray(), monsters = MonsterStates(now), corpses = CorpseStates(), events = EventStates(),
+                objects = ObjectStates(), ground_items = GroundStates(),
             };
         }
     }

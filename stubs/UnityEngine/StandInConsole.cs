@@ -119,7 +119,7 @@ namespace UnityEngine.StandIn
             Devices.At(1, () =>
             {
                 Position = from; Mouse.current.position.Set(from);
-                if (!hit) { Mouse.current.leftButton.Set(true); for (int i = 1; i <= steps; i++) { var p = Vector2.Lerp(from, to, i / (float)steps); Devices.At(i, () => { Position = p; Mouse.current.position.Set(p); }); } Devices.At(steps + 1, () => Mouse.current.leftButton.Set(false)); return; }
+                if (!hit) { var held = button == PointerEventData.InputButton.Left ? Mouse.current.leftButton : Mouse.current.rightButton; held.Set(true); for (int i = 1; i <= steps; i++) { var p = Vector2.Lerp(from, to, i / (float)steps); Devices.At(i, () => { Position = p; Mouse.current.position.Set(p); }); } Devices.At(steps + 1, () => held.Set(false)); return; }
                 var data = EventAt(from, button);
                 var down = Handler<IPointerDownHandler>(hit); down?.OnPointerDown(data);
                 data.pointerPress = (down as Component)?.gameObject;
