@@ -8,7 +8,7 @@ namespace QuaradorService;
 
 public sealed partial class World
 {
-    sealed class WorldThing
+    sealed class WorldObject
     {
         public string Id, Kind, Name, Description, KeyCode;
         public int X, Z;
@@ -31,31 +31,31 @@ public sealed partial class World
     };
 
     // The objects and ground items of this world; read and written under Gate.
-    readonly List<WorldThing> Things = LoadThings();
+    readonly List<WorldObject> Things = LoadObjects();
     readonly List<GroundItem> Ground = new();
     int groundCount;
 
     /// <summary>The world file's objects as they start; a closed door blocks its tile, an open one frees it.</summary>
-    static List<WorldThing> LoadThings()
+    static List<WorldObject> LoadObjects()
     {
-        var things = new List<WorldThing>();
+        var things = new List<WorldObject>();
         if (!Town.Packet.TryGetValue("objects", out var list) || list is not JsonElement { ValueKind: JsonValueKind.Array } objects) return things;
         foreach (var o in objects.EnumerateArray())
         {
-            var t = new WorldThing
+            var t = new WorldObject
             {
                 Id = Text(o, "id"), Kind = Text(o, "kind"), Name = Text(o, "name"), Description = Text(o, "description") ?? "", KeyCode = Text(o, "key_code"),
-                X = Number(o, "x"), Z = Number(o, "z"), Locked = Flag(o, "locked"), Open = Flag(o, "open"), Activated = Flag(o, "activated"),
+                X = Number(o, "x"), Z = Number(o, "z"), Locked = ObjectFlag(o, "locked"), Open = ObjectFlag(o, "open"), Activated = ObjectFlag(o, "activated"),
             };
             things.Add(t);
-            if (t.Kind == "door") Block(t);
+            if (t.Kind == "door") BlockDoor(t);
         }
         return things;
     }
 
-    static bool Flag(JsonElement m, string key) => m.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.True;
+    static bool ObjectFlag(JsonElement m, string key) => m.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.True;
 
-    static void Block(WorldThing door)
+    static void BlockDoor(WorldObject door)
     {
         if (door.Open) Town.Blocked.Remove((door.X, door.Z));
         else Town.Blocked.Add((door.X, door.Z));
@@ -79,7 +79,7 @@ public sealed partial class World
             int quantity = Number(payload, "quantity");
             if (lying == null) return o.Refuse("invalid_target", "That item is no longer there.");
             if (Reach(p.X, p.Z, lying.X, lying.Z) > 1) return o.Refuse("out_of_range", "Step beside the item to pick it up.");
-            if (quantity < 1 || quantity > lying.Item.Quantity) return o.Refuse("item_unavailable", $"Only {lying.Item.Quantity} lie there.");
+            if (quantity < 1 || quantity > lying.Item.Quantity) return o.Refuse("invalid_quantity", $"Only {lying.Item.Quantity} lie there.");
             if (!Loadouts.Give(p.Id, lying.Item.Copy(quantity))) return o.Refuse("backpack_full", "Your backpack is full. Make room first.");
             lying.Item.Quantity -= quantity;
             if (lying.Item.Quantity == 0) Ground.Remove(lying);
@@ -100,7 +100,7 @@ public sealed partial class World
             if (key == null) return o.Refuse("item_unavailable", "That stack is empty, protected or no longer in your backpack.");
             if (thing.KeyCode == null || key.Code != thing.KeyCode) return o.Refuse("wrong_key", "The " + key.Name + " does not fit the " + thing.Name + ".");
             thing.Locked = false; thing.Open = true;
-            if (thing.Kind == "door") Block(thing);
+            if (thing.Kind == "door") BlockDoor(thing);
             return true;
         }
         if (thing.Locked) return o.Refuse("locked", "The " + thing.Name + " is locked.");
@@ -109,7 +109,7 @@ public sealed partial class World
             case "door":
                 string desired = Text(payload, "desired_state");
                 thing.Open = desired == "open" || desired != "closed" && !thing.Open;
-                Block(thing);
+                BlockDoor(thing);
                 return true;
             case "chest":
                 if (!ChestItems.TryGetValue(thing.Id, out var held) || thing.TakenBy.Contains(p.Id)) return o.Refuse("empty", "The " + thing.Name + " holds nothing more for you.");
@@ -120,7 +120,7 @@ public sealed partial class World
                 thing.Activated = !thing.Activated;
                 return true;
             default:
-                return o.Refuse("invalid_target", "The " + thing.Name + " cannot be used.");
+                return o.Refuse("not_usable", "The " + thing.Name + " cannot be used; look at it instead.");
         }
     }
 
