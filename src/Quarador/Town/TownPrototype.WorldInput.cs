@@ -17,14 +17,15 @@ namespace Quarador.Town
             if (!networkReady || ownState == null || PlayerHealth <= 0 || !stillValid()) return;
             if (BesideInteraction(tile) && !ownState.moving && !RoutePlanning) { interact(); return; }
             // The target tile itself may be a closed door or a counter, so the hero stands on the
-            // free neighbour nearest to where it is now; a diagonal one only with an open side.
+            // free neighbour nearest to where it is now; a diagonal one only with both sides open, as a
+            // service window's clear line to its keeper needs.
             Vector2 from = new Vector2(ownState.x, ownState.z);
             Vector2Int stand = tile; float best = float.PositiveInfinity;
             foreach (Vector2Int d in directions)
             {
                 Vector2Int cell = tile + d;
                 float distance = Vector2.Distance(from, cell);
-                if (distance < best && Walkable(cell) && !Occupied(cell) && (d.x == 0 || d.y == 0 || Walkable(tile + new Vector2Int(d.x, 0)) || Walkable(tile + new Vector2Int(0, d.y))))
+                if (distance < best && Walkable(cell) && !Occupied(cell) && (d.x == 0 || d.y == 0 || Walkable(tile + new Vector2Int(d.x, 0)) && Walkable(tile + new Vector2Int(0, d.y))))
                 { best = distance; stand = cell; }
             }
             if (float.IsPositiveInfinity(best)) { ShowCastNotice("There is no free tile beside that.", true); return; }
