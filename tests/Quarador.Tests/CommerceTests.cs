@@ -41,11 +41,11 @@ namespace Quarador.Tests
             // Bag and depot side by side: the depot window is dragged by its title to the left.
             a.Do("click Bag", "frames 10");
             Visit(a, "Town Vault", "Depot Clerk", "Drag items between Depot and Backpack");
-            a.Do("drag 1050 528 650 528", "frames 5");
-            var stored = a.Do("drag 1104 423 585 391", "frames 60", "screen");
+            a.Do("drag 1000 552 600 552", "frames 5");
+            var stored = a.Do("drag 1104 423 557 415", "frames 60", "screen");
             Assert.Contains("8 / 12 slots", stored);
             Assert.Contains("1 / 12 slots", stored);
-            Assert.Contains("9 / 12 slots", a.Do("drag 585 391 1104 423", "frames 60", "screen"));
+            Assert.Contains("9 / 12 slots", a.Do("drag 557 415 1104 423", "frames 60", "screen"));
             // The bank: 7 in, 3 back out.
             a.Do("click Bank", "frames 10", "type Amount 7", "click Deposit gold");
             Assert.Contains("Bank balance: 7 gold / Gold on hand: 3 gold", a.WaitFor("Bank balance: 7 gold"));
