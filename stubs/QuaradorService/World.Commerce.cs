@@ -9,7 +9,7 @@ namespace QuaradorService;
 
 public sealed partial class World
 {
-    public const int ShopQuantityMax = 20, MailDays = 30;
+    const int ShopQuantityMax = 20, MailDays = 30;
     /// <summary>How far (in tiles) a player may stand from a merchant or depot clerk, as the client's own windows allow.</summary>
     const double ServiceReach = 2.101;
 
@@ -43,7 +43,6 @@ public sealed partial class World
     // Caller holds Gate. The operations this part takes; false for others.
     bool Commerce(Player p, string type, string operation, JsonElement payload, AlphaOutcome o)
     {
-        Advance(Now());
         string npc = type == "adventure" ? Text(payload, "target_id") : null, itemId = Text(payload, "item_id");
         switch (type == "adventure" ? "adventure " + operation : operation)
         {
@@ -68,12 +67,15 @@ public sealed partial class World
     }
 
     /// <summary>A resident of the town with this role (and id, when one is named) stands within reach of the player.</summary>
-    static bool Near(Player p, string role, string npcId = null) => ((JsonElement)Town.Packet["npcs"]).EnumerateArray().Any(n =>
-        Text(n, "role") == role && (string.IsNullOrEmpty(npcId) || Text(n, "id") == npcId)
-        && Math.Sqrt(Math.Pow(Number(n, "x") - p.X, 2) + Math.Pow(Number(n, "z") - p.Z, 2)) <= ServiceReach);
+    bool Near(Player p, string role, string npcId = null)
+    {
+        Advance(Now());
+        return ((JsonElement)Town.Packet["npcs"]).EnumerateArray().Any(n => Text(n, "role") == role && (string.IsNullOrEmpty(npcId) || Text(n, "id") == npcId)
+            && Math.Sqrt(Math.Pow(Number(n, "x") - p.X, 2) + Math.Pow(Number(n, "z") - p.Z, 2)) <= ServiceReach);
+    }
 
-    // Deposits and withdrawals, storage and mail need a banker or depot clerk nearby.
-    static bool AtDepot(Player p) => Near(p, "depot") || Near(p, "banker");
+    // Storage, deposits and withdrawals of gold and mail need the depot clerk nearby.
+    bool AtDepot(Player p) => Near(p, "depot");
 
     bool Buy(Player p, string code, int quantity, string npc, AlphaOutcome o)
     {
@@ -97,18 +99,18 @@ public sealed partial class World
     }
 
     /// <summary>The older depot page: a deposit moves a whole carried stack into the depot, a withdrawal a stored one into a free backpack cell.</summary>
-    static bool Keep(Player p, string itemId, string place, AlphaOutcome o)
+    bool Keep(Player p, string itemId, string place, AlphaOutcome o)
     {
         if (!AtDepot(p)) return o.Refuse("out_of_range", "Walk closer to the depot clerk.");
         var (at, quantity) = Loadouts.Locate(p.Id, itemId);
         if (at == null || (at == Loadouts.Depot) != (place == Loadouts.Backpack)) return o.Refuse("item_unavailable", "That stack is empty, protected or no longer in your backpack.");
         var (ok, message) = Loadouts.DepotMove(p.Id, itemId, place, quantity, -1);
-        if (!ok) o.Refuse(message.Contains("full") ? "backpack_full" : "invalid_item", message);
+        if (!ok) o.Refuse("invalid_item", message);
         return true;
     }
 
     /// <summary>A positive amount moves gold from hand into the bank, a negative one back out.</summary>
-    static bool Bank(Player p, int amount, AlphaOutcome o)
+    bool Bank(Player p, int amount, AlphaOutcome o)
     {
         if (!AtDepot(p)) return o.Refuse("out_of_range", "Walk closer to the depot clerk.");
         if (amount == 0) return o.Refuse("invalid_amount", "Enter a whole number greater than zero.");
@@ -148,7 +150,7 @@ public sealed partial class World
     }
 
     /// <summary>mail_claim: the attachments go into the backpack (all or none) and the gold into hand.</summary>
-    static bool Claim(Player p, string mailId, AlphaOutcome o)
+    bool Claim(Player p, string mailId, AlphaOutcome o)
     {
         var inbox = Inbox(p.Id);
         Letter letter;
