@@ -897,14 +897,15 @@ namespace ArMmo
             stackPromptValue = InventoryWidgets.Label(stackPromptRoot, "Stack value", "1", 14,
                 Vector2.up, Vector2.one, new Vector2(12, -38), new Vector2(-12, -58));
             stackPromptValue.alignment = TextAnchor.MiddleCenter;
-            var track = InventoryWidgets.Rect(stackPromptRoot, "Stack track", Vector2.zero, Vector2.one,
-                new Vector2(16, 18), new Vector2(-16, 42));
+            var track = InventoryWidgets.Rect(stackPromptRoot, "Stack track", Vector2.zero, Vector2.right,
+                new Vector2(16, 44), new Vector2(-16, 68));
+            track.gameObject.AddComponent<Image>().color = new Color(0.11f, 0.14f, 0.18f);
             stackPromptSlider = track.gameObject.AddComponent<Slider>();
             stackPromptSlider.minValue = 1; stackPromptSlider.wholeNumbers = true;
             stackPromptSlider.onValueChanged.AddListener(v => stackPromptValue.text = ((int)v).ToString());
             InventoryWidgets.Button(stackPromptRoot, "Cancel stack", new Vector2(0, 0), new Vector2(.5f, 0),
                 new Vector2(10, 8), new Vector2(-6, 36), CloseStackPrompt);
-            InventoryWidgets.Button(stackPromptRoot, "Confirm stack", new Vector2(.5f, 0), Vector2.one,
+            InventoryWidgets.Button(stackPromptRoot, "Confirm stack", new Vector2(.5f, 0), Vector2.right,
                 new Vector2(6, 8), new Vector2(-10, 36), ConfirmStackPrompt);
             stackPromptRoot.gameObject.SetActive(false);
         }

@@ -181,5 +181,31 @@ namespace Quarador.Tests
                 Assert.Contains("8 / 12 BAG SLOTS · 3 ARMOR", saved);
             }
         }
+
+        [Fact]
+        public async Task TheTownBagMovesSplitsAndMergesStacksBetweenItsCells()
+        {
+            var (service, game, s) = await Start();
+            await using (service) using (game) using (s)
+            {
+                // Cells of the compact backpack: Bread ×3 in the second, Bread ×2 in the ninth, the tenth and eleventh empty.
+                const string Bread3 = "1045 423", Bread2 = "1163 363", Cell10 = "1223 363", Cell11 = "985 304";
+                s.Do("click Bag", "frames 30", "drag " + Bread2 + " " + Cell10);
+                Assert.Contains("button \"Leather Pouch\"\nbutton \"Empty slot\" (disabled)\nbutton \"×2\"", s.WaitFor("Updated."));
+                // Shift holds the stack for "Move how many?": the slider, dragged to its right end, moves 2 of the 3.
+                var prompt = s.Do("drag " + Bread3 + " " + Cell11 + " shift", "frames 10", "screen");
+                Assert.Contains("Move how many?\n1\nslider \"Stack track\" = 1 (1 to 2)", prompt);
+                s.Do("drag 975 312 1235 312", "click Confirm stack", "frames 60");
+                Assert.Contains("10 / 12 slots", s.WaitFor("10 / 12 slots"));
+                Assert.Contains("button \"×2\"\nbutton \"×2\"\nbutton \"Empty slot\"", s.Do("screen"));
+                s.Do("drag " + Cell11 + " " + Cell10, "frames 60");
+                Assert.Contains("9 / 12 slots", s.WaitFor("9 / 12 slots"));
+                Assert.Contains("button \"×4\"", s.Do("screen"));
+                // The menu's inventory splits a stack from its item menu into the first free cell.
+                OpenInventory(s);
+                s.Do("scroll 1000 250 10", "frames 5", "pointer 1073 264 right", "frames 10", "click Split", "frames 5", "drag 905 385 1036 385", "click Confirm stack");
+                Assert.Contains("10 / 12 BAG SLOTS", s.WaitFor("10 / 12 BAG SLOTS"));
+            }
+        }
     }
 }

@@ -72,7 +72,9 @@ namespace Quarador.Town
 			{
 				var liveContent=UIRect(window, "Live character view", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero); liveContent.anchorMax=Vector2.one; liveContent.offsetMax=new Vector2(0,-62);
 				if (page == "Skills") { var progression=new GameObject("Progression", typeof(RectTransform)).AddComponent<ProgressionView>(); progression.Initialize(liveContent); progression.GetComponent<RectTransform>().offsetMin=new Vector2(14,14); progression.Open("Skills", false); return; }
-				var inventory=new GameObject("Inventory", typeof(RectTransform)).AddComponent<InventoryView>(); inventory.EquipmentOnly=page=="Equipment"; inventory.Initialize(liveContent); if(inventory.EquipmentOnly)inventory.ConfigureEquipment(); inventory.GetComponent<RectTransform>().offsetMin=new Vector2(14,14); inventory.Open(page); return;
+				var inventory=new GameObject("Inventory", typeof(RectTransform)).AddComponent<InventoryView>(); inventory.EquipmentOnly=page=="Equipment"; inventory.Initialize(liveContent); if(inventory.EquipmentOnly)inventory.ConfigureEquipment(); inventory.GetComponent<RectTransform>().offsetMin=new Vector2(14,14);
+				inventory.ContainerAction=(operation, payload, actionId) => AlphaAction(operation, payload, (success, message) => { if (inventory) inventory.CompleteContainerAction(actionId, success, message); }, actionId) != null;
+				inventory.Open(page); return;
 			}
 			UIText(UIRect(window, "Preview status", new Vector2(0,1), new Vector2(0,1), new Vector2(16,-48), new Vector2(380,22)), networkMode ? InterfaceSubtitle(page) : "INTERFACE PREVIEW · Sample items are not owned · Town trial paused", 11).color=Muted;
 			var viewport = UIRect(window, "Scroll viewport", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero); viewport.anchorMax=Vector2.one; viewport.offsetMin=new Vector2(14,16); viewport.offsetMax=new Vector2(-14,CompactManagementPage(page)?-76:-84);
