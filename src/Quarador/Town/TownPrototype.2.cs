@@ -432,7 +432,7 @@ private bool PopulateAlphaWindows(string page)
                     bool mine=side.character_id==worldSelf||side.character_id==townProfile?.character_id;
                     var text=new System.Text.StringBuilder();
                     text.Append(mine?"Your offer":"Partner offer").Append(" · ").Append(side.gold).Append(" gold");
-                    if(side.items!=null)foreach(TownTradeItem item in side.items){ArMmo.InventoryView.Item owned=FindOwnedItem(item.item_id);text.Append("\n").Append(owned?.name??item.item_id).Append(" ×").Append(item.quantity);}
+                    if(side.items!=null)foreach(TownTradeItem item in side.items){ArMmo.InventoryView.Item owned=FindOwnedItem(item.item_id);text.Append("\n").Append(owned?.name??item.name??item.item_id).Append(" ×").Append(item.quantity);}
                     Card(mine?"YOUR OFFER":"PARTNER OFFER",text.ToString());
                 }
                 if(mineOfferEditable(trade))
