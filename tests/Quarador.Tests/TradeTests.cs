@@ -38,10 +38,16 @@ namespace Quarador.Tests
             // The partner sees the offer by name; its accept of the shown revision waits for the other side.
             OpenTrade(b, nameA);
             Assert.Contains("Partner offer · 3 gold / Health Potion ×1", ScrollTo(b, "Partner offer · 3 gold"));
-            ScrollTo(b, "button \"Accept revision 2\""); b.Do("click Accept revision 2", "frames 30");
-            Assert.Contains("You pending · " + nameB + " accepted · revision 2", ScrollTo(a, nameB + " accepted"));
-            ScrollTo(a, "button \"Accept revision 2\""); a.Do("click Accept revision 2", "frames 60");
-            // Both accepted revision 2: the potion and the gold changed hands.
+            // While the partner types, its page keeps revision 2; the offer sent again is revision 3, so that accept is refused.
+            ScrollTo(b, "Your gold"); b.Do("type Your gold 0");
+            ScrollTo(a, "button \"Update offer\""); a.Do("click Update offer", "frames 60");
+            ScrollTo(b, "button \"Accept revision 2\""); b.Do("click Accept revision 2");
+            Assert.Contains("The offers changed. Review revision 3 and accept again.", b.WaitFor("The offers changed"));
+            ScrollTo(b, "▸ " + nameA); b.Do("click ▸ " + nameA + " · open", "frames 20");
+            ScrollTo(b, "button \"Accept revision 3\""); b.Do("click Accept revision 3", "frames 30");
+            Assert.Contains("You pending · " + nameB + " accepted · revision 3", ScrollTo(a, nameB + " accepted"));
+            ScrollTo(a, "button \"Accept revision 3\""); a.Do("click Accept revision 3", "frames 60");
+            // Both accepted revision 3: the potion and the gold changed hands.
             Assert.Contains("7 GOLD", a.Do("click Bag", "frames 30", "screen"));
             var bag = b.Do("click Bag", "frames 30", "screen");
             Assert.Contains("13 GOLD", bag);
