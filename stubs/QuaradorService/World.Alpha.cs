@@ -66,6 +66,7 @@ public sealed partial class World
     {
         var state = new Dictionary<string, object>(StringComparer.Ordinal);
         QuestState(p, state); CommerceState(p, state); TradeState(p, state); ObjectState(p, state);
+        TravelState(p, state);
         return state;
     }
 

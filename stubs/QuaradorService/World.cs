@@ -1,5 +1,5 @@
 // Stand-in for the game's world server (not the real service): the town ticket and the /town world socket.
-// One region read from the client's own world file; players walk its grid a tile at a time; state in memory.
+// Regions read from the client's own world files; players walk their region's grid a tile at a time; state in memory.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -57,8 +57,8 @@ public sealed partial class World
     sealed record Ticket(string AccountId, string CharacterId, DateTime ExpiresAt);
     static readonly ConcurrentDictionary<string, Ticket> Tickets = new(StringComparer.Ordinal);
 
-    // Where each character last stood, kept across hosts like the store's characters.
-    static readonly ConcurrentDictionary<string, (int X, int Z)> LastPlace = new(StringComparer.Ordinal);
+    // Where each character last stood (region and tile), kept across hosts like the store's characters.
+    static readonly ConcurrentDictionary<string, (Region Region, int X, int Z)> LastPlace = new(StringComparer.Ordinal);
     // The players in this world; read and written under Gate.
     readonly object Gate = new();
     readonly Dictionary<string, Player> Players = new(StringComparer.Ordinal);
@@ -75,6 +75,7 @@ public sealed partial class World
         public Link Link;
         public Fighter Fight = new();
         public bool Godmode;
+        public Region Region = Town;
     }
 
     /// <summary>One accepted socket; sends are serialised because a WebSocket takes one at a time.</summary>
@@ -164,7 +165,7 @@ public sealed partial class World
         try
         {
             await link.Send(new { type = "welcome", connection_id = link.Id, self_id = player.Id, online_players = Online(), online_count_available = true });
-            await link.Send(new { type = "region", region = Town.Packet });
+            await link.Send(new { type = "region", region = player.Region.Packet });
             await link.Send(new { type = "profile", profile = Profile(player) });
             await Arrived(player);
             var ticking = Tick(player, ended.Token);
@@ -205,8 +206,9 @@ public sealed partial class World
         {
             Players.TryGetValue(player.Id, out var replaced);
             Players.Remove(player.Id);
-            var (x, z) = LastPlace.TryGetValue(player.Id, out var last) ? last : (Town.SpawnX, Town.SpawnZ);
-            (player.X, player.Z) = NearestFree(x, z);
+            var (region, x, z) = LastPlace.TryGetValue(player.Id, out var last) ? last : (Town, Town.SpawnX, Town.SpawnZ);
+            player.Region = region;
+            (player.X, player.Z) = NearestFree(x, z, region);
             player.Goal = (player.X, player.Z);
             Players[player.Id] = player;
             return replaced;
@@ -218,39 +220,47 @@ public sealed partial class World
         lock (Gate)
         {
             if (Players.TryGetValue(player.Id, out var current) && current == player) Players.Remove(player.Id);
-            LastPlace[player.Id] = (player.X, player.Z);
+            LastPlace[player.Id] = (player.Region, player.X, player.Z);
         }
     }
 
     int Online() { lock (Gate) return Players.Count; }
 
-    // Caller holds Gate.
-    bool Occupied(int x, int z, Player except) => Players.Values.Any(p => p != except && p.Hp > 0 && p.X == x && p.Z == z);
-
-    // Caller holds Gate. Breadth-first over walkable tiles, so the first free one is among the nearest.
-    (int X, int Z) NearestFree(int x, int z)
+    // Caller holds Gate. A living player on the tile of the region (by default the one `except` stands in, else the town).
+    bool Occupied(int x, int z, Player except, Region region = null)
     {
+        region ??= except?.Region ?? Town;
+        return Players.Values.Any(p => p != except && p.Hp > 0 && p.X == x && p.Z == z && p.Region == region);
+    }
+
+    // Caller holds Gate. Breadth-first over walkable tiles of the region (the town by default), so the first free one is among the nearest.
+    (int X, int Z) NearestFree(int x, int z, Region region = null)
+    {
+        region ??= Town;
         var seen = new HashSet<(int, int)> { (x, z) };
         var open = new Queue<(int X, int Z)>(); open.Enqueue((x, z));
         while (open.Count > 0)
         {
             var cell = open.Dequeue();
-            if (Town.Walkable(cell.X, cell.Z) && !Occupied(cell.X, cell.Z, null)) return cell;
+            if (region.Walkable(cell.X, cell.Z) && !Occupied(cell.X, cell.Z, null, region)) return cell;
             foreach (var (dx, dz) in Steps)
             {
                 var next = (cell.X + dx, cell.Z + dz);
-                if (next.Item1 >= Town.MinX && next.Item1 <= Town.MaxX && next.Item2 >= Town.MinZ && next.Item2 <= Town.MaxZ && seen.Add(next)) open.Enqueue(next);
+                if (next.Item1 >= region.MinX && next.Item1 <= region.MaxX && next.Item2 >= region.MinZ && next.Item2 <= region.MaxZ && seen.Add(next)) open.Enqueue(next);
             }
         }
-        return (Town.SpawnX, Town.SpawnZ);
+        return (region.SpawnX, region.SpawnZ);
     }
 
-    /// <summary>A step onto a walkable tile; a diagonal one only with an open side, so no corner is cut (the client's rule).</summary>
-    static bool CanStep((int X, int Z) from, (int X, int Z) to) =>
-        Town.Walkable(to.X, to.Z) && (from.X == to.X || from.Z == to.Z || Town.Walkable(to.X, from.Z) || Town.Walkable(from.X, to.Z));
+    /// <summary>A step onto a walkable tile of the region (the town by default); a diagonal one only with an open side, so no corner is cut (the client's rule).</summary>
+    static bool CanStep((int X, int Z) from, (int X, int Z) to, Region region = null)
+    {
+        region ??= Town;
+        return region.Walkable(to.X, to.Z) && (from.X == to.X || from.Z == to.Z || region.Walkable(to.X, from.Z) || region.Walkable(from.X, to.Z));
+    }
 
-    /// <summary>The cheapest route (straight 10, diagonal 14) without the start, or null when none exists.</summary>
-    static List<(int X, int Z)> FindRoute((int X, int Z) start, (int X, int Z) goal)
+    /// <summary>The cheapest route (straight 10, diagonal 14) on the region's grid (the town by default) without the start, or null when none exists.</summary>
+    static List<(int X, int Z)> FindRoute((int X, int Z) start, (int X, int Z) goal, Region region = null)
     {
         var cost = new Dictionary<(int, int), int> { [start] = 0 };
         var from = new Dictionary<(int X, int Z), (int X, int Z)>();
@@ -270,7 +280,7 @@ public sealed partial class World
             {
                 var next = (cell.X + dx, cell.Z + dz);
                 int price = spent + (dx != 0 && dz != 0 ? 14 : 10);
-                if (!CanStep(cell, next) || (cost.TryGetValue(next, out int known) && known <= price)) continue;
+                if (!CanStep(cell, next, region) || (cost.TryGetValue(next, out int known) && known <= price)) continue;
                 cost[next] = price; from[next] = cell; open.Enqueue(next, price);
             }
         }
@@ -296,22 +306,25 @@ public sealed partial class World
     async Task Tick(Player player, CancellationToken ended)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(TickMs));
-        try { while (await timer.WaitForNextTickAsync(ended)) { await player.Link.Send(Snapshot()); await PartyPulse(player); } }
+        try { while (await timer.WaitForNextTickAsync(ended)) { await player.Link.Send(Snapshot(player)); await PartyPulse(player); } }
         catch (OperationCanceledException) { }
     }
 
-    object Snapshot()
+    /// <summary>The viewer's region as it stands: its players, and the creatures, remains and fight events of the town, where they live.</summary>
+    object Snapshot(Player viewer)
     {
         lock (Gate)
         {
             long now = Now();
             Advance(now);
             CombatStep(now);
+            bool town = viewer.Region == Town;
             return new
             {
-                type = "snapshot", tick = Interlocked.Increment(ref tick), server_time_ms = (double)now, map_id = Town.Id,
+                type = "snapshot", tick = Interlocked.Increment(ref tick), server_time_ms = (double)now, map_id = viewer.Region.Id,
                 online_players = Players.Count, online_count_available = true,
-                players = Players.Values.Select(State).ToArray(), monsters = MonsterStates(now), corpses = CorpseStates(), events = EventStates(),
+                players = Players.Values.Where(p => p.Region == viewer.Region).Select(State).ToArray(),
+                monsters = town ? MonsterStates(now) : [], corpses = town ? CorpseStates() : [], events = town ? EventStates() : [],
             };
         }
     }
@@ -371,6 +384,9 @@ public sealed partial class World
                     if (player.Route.Count > 0) player.Goal = player.Route.Peek();
                 }
                 break;
+            case "travel":
+                await Travel(player, Text(m, "target_id"), seq);
+                break;
             case "logout":
                 lock (Gate) player.Route.Clear();
                 await player.Link.Send(new { type = "logout_result", seq, approved = true });
@@ -393,8 +409,8 @@ public sealed partial class World
             if (now - player.LastMoveAt < MoveSpacingMs) { code = "busy"; message = "Too many moves at once."; return false; }
             player.LastMoveAt = now;
             if (player.Hp <= 0) { code = "invalid_destination"; message = "Recover before walking."; return false; }
-            if (!Town.Walkable(x, z) || Occupied(x, z, player)) { code = "invalid_destination"; message = "That tile is blocked."; return false; }
-            var route = FindRoute((player.X, player.Z), (x, z));
+            if (!player.Region.Walkable(x, z) || Occupied(x, z, player)) { code = "invalid_destination"; message = "That tile is blocked."; return false; }
+            var route = FindRoute((player.X, player.Z), (x, z), player.Region);
             if (route == null) { code = "invalid_destination"; message = "There is no way to that tile."; return false; }
             // A walk already under way keeps its step timing; an idle player sets off now.
             if (player.Route.Count == 0 && route.Count > 0) player.NextStepAt = now + StepTime((player.X, player.Z), route[0]);
