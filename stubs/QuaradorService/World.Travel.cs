@@ -7,8 +7,9 @@ namespace QuaradorService;
 public sealed partial class World
 {
     /// <summary>Dunmere, where public adventures begin: the region the town's road leads to.</summary>
-    public static readonly Region Dunmere = Region.Load(Path.Combine(ResourceRoot, "World", "quarador-dunmere.json"), "town");
-    static readonly Dictionary<string, Region> Regions = new[] { Town, Dunmere }.ToDictionary(r => r.Id, StringComparer.Ordinal);
+    // Static fields of the other part files may not be set yet when this one's are, so the path is whole and the regions are looked up late.
+    public static readonly Region Dunmere = Region.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "World", "quarador-dunmere.json"), "town");
+    static Region Served(string id) => new[] { Town, Dunmere }.FirstOrDefault(r => r.Id == id);
 
     /// <summary>Warden Maelis's patrol, offered to every character (suggested levels 1–5).</summary>
     static readonly object FirstPatrol = new
@@ -33,7 +34,7 @@ public sealed partial class World
             Advance(Now());
             var portal = player.Region.Packet.TryGetValue("portals", out var portals)
                 ? ((JsonElement)portals).EnumerateArray().FirstOrDefault(p => p.GetProperty("id").GetString() == portalId) : default;
-            if (portal.ValueKind != JsonValueKind.Object || !Regions.TryGetValue(portal.GetProperty("to").GetString(), out var destination) || player.Hp <= 0)
+            if (portal.ValueKind != JsonValueKind.Object || Served(portal.GetProperty("to").GetString()) is not { } destination || player.Hp <= 0)
                 (code, message) = ("invalid_portal", "That way is not open.");
             else if (Math.Max(Math.Abs(player.X - portal.GetProperty("x").GetInt32()), Math.Abs(player.Z - portal.GetProperty("z").GetInt32())) > 1)
                 (code, message) = ("out_of_range", "Step beside the entrance first.");
