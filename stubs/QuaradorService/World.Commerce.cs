@@ -70,7 +70,7 @@ public sealed partial class World
     bool Near(Player p, string role, string npcId = null)
     {
         Advance(Now());
-        return ((JsonElement)Town.Packet["npcs"]).EnumerateArray().Any(n => Text(n, "role") == role && (string.IsNullOrEmpty(npcId) || Text(n, "id") == npcId)
+        return p.Region == Town && ((JsonElement)Town.Packet["npcs"]).EnumerateArray().Any(n => Text(n, "role") == role && (string.IsNullOrEmpty(npcId) || Text(n, "id") == npcId)
             && Math.Sqrt(Math.Pow(Number(n, "x") - p.X, 2) + Math.Pow(Number(n, "z") - p.Z, 2)) <= ServiceReach);
     }
 

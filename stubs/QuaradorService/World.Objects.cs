@@ -65,6 +65,7 @@ public sealed partial class World
     bool Objects(Player p, string type, string operation, JsonElement payload, AlphaOutcome o)
     {
         if (type != "alpha" || operation is not ("object_look" or "object_use" or "object_use_with" or "ground_pickup" or "ground_drop")) return false;
+        if (p.Region != Town) return o.Refuse("invalid_target", "Nothing like that is here.");
         Advance(Now());
         if (operation == "ground_drop")
         {
