@@ -23,6 +23,7 @@ namespace Quarador
             Engine.RegisterScene("Encounter", BuildEncounter);
             Engine.RegisterScene("PresentationDemo", BuildPresentationDemo);
             Engine.RegisterScene("AssetReview", BuildAssetReview);
+            Engine.Resource("OutfitCatalog", OutfitCatalog());
             string first = rest.Count > 0 ? rest[0] : "QuaradorOpening";
             if (!Application.CanStreamedLevelBeLoaded(first)) { Console.Error.WriteLine("No scene named " + first); return 2; }
             Engine.Boot(first);
@@ -43,6 +44,20 @@ namespace Quarador
             town.frostSpellImpact = Prefab("Frost impact"); town.healingSpell = Prefab("Healing spell");
             town.heldVisuals = new TownPrototype.HeldVisual[0];
             root.SetActive(true);
+        }
+
+        /// <summary>The town's outfit catalog asset (Resources/OutfitCatalog): each outfit's placeholder model carries its outfit visual, as the outfit prefabs do.</summary>
+        static TownOutfitCatalog OutfitCatalog()
+        {
+            TownOutfitCatalog.Entry Outfit(string code, string name, string variant)
+            {
+                var model = Prefab(name + " " + variant);
+                model.AddComponent<TownOutfitVisual>().Code = code;
+                return new TownOutfitCatalog.Entry { code = code, name = name, variant = variant, prefab = model };
+            }
+            var catalog = new TownOutfitCatalog();
+            catalog.entries = new[] { Outfit("male_adventurer", "Adventurer", "Male"), Outfit("female_adventurer", "Adventurer", "Female") };
+            return catalog;
         }
 
         /// <summary>A prefab the scene file would reference: a blank GameObject standing in for missing art.</summary>

@@ -158,9 +158,8 @@ public sealed partial class World
                 {
                     if (player.Hp > 0) { code = "invalid_target"; message = "You are not defeated."; break; }
                     player.Hp = player.MaxHp; player.Mana = player.MaxMana; player.Route.Clear();
-                    var temple = ((JsonElement)Town.Packet["temples"]).EnumerateArray().FirstOrDefault();
-                    (player.X, player.Z) = NearestFree(temple.ValueKind == JsonValueKind.Object ? temple.GetProperty("respawn_x").GetInt32() : Town.SpawnX,
-                        temple.ValueKind == JsonValueKind.Object ? temple.GetProperty("respawn_z").GetInt32() : Town.SpawnZ);
+                    var temple = TempleOf(player);
+                    (player.X, player.Z) = NearestFree(temple?.GetProperty("respawn_x").GetInt32() ?? Town.SpawnX, temple?.GetProperty("respawn_z").GetInt32() ?? Town.SpawnZ);
                     player.Goal = (player.X, player.Z);
                 }
                 break;

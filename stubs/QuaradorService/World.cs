@@ -327,16 +327,11 @@ public sealed partial class World
 
     static object Profile(Player p)
     {
-        var temple = ((JsonElement)Town.Packet["temples"]).EnumerateArray().FirstOrDefault();
         return new
         {
             character_id = p.Id, level = p.Level, xp = p.Xp, gold = p.Gold, abilities = Abilities(p), stats = Stats(p), friends = Friends(p.Id),
             loadout = Loadouts.View(p.Id), alpha = AlphaState(p),
-            respawn = temple.ValueKind != JsonValueKind.Object ? null : new
-            {
-                temple_id = temple.GetProperty("id").GetString(), town_id = temple.GetProperty("town_id").GetString(), name = temple.GetProperty("name").GetString(),
-                map_id = Town.Id, x = temple.GetProperty("respawn_x").GetInt32(), z = temple.GetProperty("respawn_z").GetInt32(), is_default = true,
-            },
+            respawn = Respawn(p), outfit_code = OutfitOf(p), outfits_available = true,
         };
     }
 

@@ -67,6 +67,8 @@ namespace UnityEngine.StandIn
         public const int AssetScene = -2;
         /// <summary>Makes an object an asset, as a prefab is: outside every scene, never updated or found, kept across loads, and a source for Instantiate.</summary>
         public static GameObject Asset(GameObject prefab) { prefab.scene = AssetScene; return prefab; }
+        /// <summary>Puts an asset built by the start under a Resources path, as the Resources folder holds one whose references (prefabs) no file here can carry.</summary>
+        public static void Resource<T>(string path, T asset) where T : Object { asset.name = System.IO.Path.GetFileName(path); Assets.Add(asset); Resources.loaded[(path, typeof(T))] = asset; }
         static readonly List<GameObject> gameObjects = new();
         internal static void Track(GameObject go) => gameObjects.Add(go);
         internal static IEnumerable<Component> AllComponents() => Roots().SelectMany(r => r.GetComponentsInChildren<Component>(true)).ToList();

@@ -146,7 +146,7 @@ namespace UnityEngine
     /// <summary>Loads from the Resources folder copied beside the program: text as TextAsset, images (their PNG size) as Texture2D or Sprite, fonts, materials, ScriptableObjects from JSON.</summary>
     public sealed class Resources
     {
-        static readonly Dictionary<(string, Type), Object> loaded = new();
+        internal static readonly Dictionary<(string, Type), Object> loaded = new();
         static readonly Dictionary<string, Font> builtin = new();
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
