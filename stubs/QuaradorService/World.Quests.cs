@@ -9,7 +9,7 @@ namespace QuaradorService;
 public sealed partial class World
 {
     /// <summary>How close (tiles) a player must stand to the quest giver or temple keeper it deals with.</summary>
-    public const int ServiceReach = 3;
+    public const int KeeperReach = 3;
 
     sealed record Objective(string Code, string Type, string Name, string Target, int Required, string Choice = null, string ChoiceLabel = null);
     sealed record Quest(string Code, string Name, string Description, string NpcId, int Band, string Prerequisite, int Xp, int Gold, Gear Item, params Objective[] Objectives);
@@ -40,20 +40,20 @@ public sealed partial class World
     static bool Unlocked(Player p, Quest q) => q.Prerequisite == null || StageOf(p, QuestCatalog.First(x => x.Code == q.Prerequisite)) == "completed";
 
     /// <summary>An objective's count: a delivery counts what the character carries, the others what it has done.</summary>
-    static int Done(Player p, Quest q, int i) => StageOf(p, q) == "completed" ? q.Objectives[i].Required : q.Objectives[i].Type == "delivery"
+    static int ObjectiveCount(Player p, Quest q, int i) => StageOf(p, q) == "completed" ? q.Objectives[i].Required : q.Objectives[i].Type == "delivery"
         ? Math.Min(q.Objectives[i].Required, Loadouts.Deliverable(p.Id, q.Objectives[i].Target)) : ProgressOf(p, q)?.Current[i] ?? 0;
 
     /// <summary>The first objective not yet done, or -1.</summary>
-    static int CurrentStep(Player p, Quest q) => Enumerable.Range(0, q.Objectives.Length).Where(i => Done(p, q, i) < q.Objectives[i].Required).DefaultIfEmpty(-1).First();
+    static int CurrentStep(Player p, Quest q) => Enumerable.Range(0, q.Objectives.Length).Where(i => ObjectiveCount(p, q, i) < q.Objectives[i].Required).DefaultIfEmpty(-1).First();
 
-    static JsonElement? Find(string list, string id) =>
+    static JsonElement? RegionItem(string list, string id) =>
         Town.Packet.TryGetValue(list, out var items) && items is JsonElement e ? e.EnumerateArray().Where(x => x.GetProperty("id").GetString() == id).Select(x => (JsonElement?)x).FirstOrDefault() : null;
 
-    static bool Near(Player p, JsonElement? npc) => npc is { } n && Reach(p.X, p.Z, n.GetProperty("x").GetInt32(), n.GetProperty("z").GetInt32()) <= ServiceReach;
+    static bool InKeeperReach(Player p, JsonElement? npc) => npc is { } n && Reach(p.X, p.Z, n.GetProperty("x").GetInt32(), n.GetProperty("z").GetInt32()) <= KeeperReach;
 
     /// <summary>The temple the character recovers at: the one it bound, else the region's first.</summary>
     static JsonElement? TempleOf(Player p) =>
-        (BoundTemples.TryGetValue(p.Id, out var id) ? Find("temples", id) : null) ?? ((JsonElement)Town.Packet["temples"]).EnumerateArray().Select(x => (JsonElement?)x).FirstOrDefault();
+        (BoundTemples.TryGetValue(p.Id, out var id) ? RegionItem("temples", id) : null) ?? ((JsonElement)Town.Packet["temples"]).EnumerateArray().Select(x => (JsonElement?)x).FirstOrDefault();
 
     /// <summary>The profile's respawn: the temple, its town, map and recovery tile, and whether it is the default one.</summary>
     static object Respawn(Player p) => TempleOf(p) is not { } temple ? null : new
@@ -77,7 +77,7 @@ public sealed partial class World
                 if (quest == null) return o.Refuse("invalid_target", "There is no such assignment here.");
                 if (StageOf(p, quest) != "available") return o.Refuse("quest_unavailable", "You have already taken this assignment.");
                 if (!Unlocked(p, quest)) return o.Refuse("quest_locked", "Complete the preceding assignment first.");
-                if (!Near(p, Find("npcs", quest.NpcId))) return o.Refuse("out_of_range", "Speak with the quest giver to accept this assignment.");
+                if (!InKeeperReach(p, RegionItem("npcs", quest.NpcId))) return o.Refuse("out_of_range", "Speak with the quest giver to accept this assignment.");
                 QuestLog[p.Id + "/" + quest.Code] = new QuestProgress { Current = new int[quest.Objectives.Length] };
                 return true;
             case ("alpha", "quest_interact"):
@@ -87,7 +87,7 @@ public sealed partial class World
                 if (progress?.State != "accepted") return o.Refuse("invalid_target", "You have no such assignment under way.");
                 int step = CurrentStep(p, quest);
                 if (step < 0 || quest.Objectives[step].Type != "dialogue" || quest.Objectives[step].Choice != Text(payload, "choice")) return o.Refuse("invalid_target", "That is not part of this conversation.");
-                if (!Near(p, Find("npcs", quest.Objectives[step].Target))) return o.Refuse("out_of_range", "Speak with the quest giver to continue this assignment.");
+                if (!InKeeperReach(p, RegionItem("npcs", quest.Objectives[step].Target))) return o.Refuse("out_of_range", "Speak with the quest giver to continue this assignment.");
                 progress.Current[step] = quest.Objectives[step].Required;
                 return true;
             }
@@ -98,7 +98,7 @@ public sealed partial class World
                     : QuestCatalog.FirstOrDefault(q => q.NpcId == Text(payload, "target_id") && StageOf(p, q) == "accepted");
                 var progress = quest == null ? null : ProgressOf(p, quest);
                 if (progress?.State != "accepted") return o.Refuse("invalid_target", "You have no such assignment under way.");
-                if (!Near(p, Find("npcs", quest.NpcId))) return o.Refuse("out_of_range", "Return to the quest giver to turn this assignment in.");
+                if (!InKeeperReach(p, RegionItem("npcs", quest.NpcId))) return o.Refuse("out_of_range", "Return to the quest giver to turn this assignment in.");
                 if (CurrentStep(p, quest) >= 0)
                     return o.Refuse("quest_incomplete", "Complete every objective first; delivered items must be carried in your bags.");
                 // The reward item must fit before anything changes; then the delivered items leave the bags.
@@ -118,9 +118,9 @@ public sealed partial class World
                 return true;
             case ("alpha", "temple_bind"):
             {
-                var temple = Find("temples", Text(payload, "temple_id") ?? "");
+                var temple = RegionItem("temples", Text(payload, "temple_id") ?? "");
                 if (temple == null) return o.Refuse("invalid_target", "There is no such temple here.");
-                if (!Near(p, Find("npcs", temple.Value.GetProperty("npc_id").GetString()))) return o.Refuse("out_of_range", "Speak with the temple keeper to set your respawn.");
+                if (!InKeeperReach(p, RegionItem("npcs", temple.Value.GetProperty("npc_id").GetString()))) return o.Refuse("out_of_range", "Speak with the temple keeper to set your respawn.");
                 BoundTemples[p.Id] = temple.Value.GetProperty("id").GetString();
                 o.Data["respawn"] = Respawn(p);
                 return true;
@@ -143,7 +143,7 @@ public sealed partial class World
                 code = q.Code, name = q.Name, state = at, description = q.Description, npc_id = q.NpcId, prerequisite = q.Prerequisite ?? "",
                 map_ids = new[] { Town.Id }, suggested_level_band = q.Band, unlocked = Unlocked(p, q),
                 rewards = new { xp = q.Xp, gold = q.Gold, items = q.Item == null ? Array.Empty<object>() : new object[] { new { item_code = q.Item.Code, name = q.Item.Name, quantity = q.Item.Quantity } } },
-                objectives = q.Objectives.Select((x, i) => new { code = x.Code, type = x.Type, name = x.Name, target = x.Target, current = Done(p, q, i), required = x.Required, complete = Done(p, q, i) >= x.Required }).ToArray(),
+                objectives = q.Objectives.Select((x, i) => new { code = x.Code, type = x.Type, name = x.Name, target = x.Target, current = ObjectiveCount(p, q, i), required = x.Required, complete = ObjectiveCount(p, q, i) >= x.Required }).ToArray(),
                 dialogue_choices = choice == null ? Array.Empty<object>() : new object[] { new { code = choice.Choice, label = choice.ChoiceLabel } },
             };
         }
