@@ -36,7 +36,7 @@ namespace Quarador
             var root = new GameObject("Town");
             root.SetActive(false);
             var town = root.AddComponent<TownPrototype>();
-            town.playerPrefab = Prefab("Player"); town.goblinPrefab = Prefab("Goblin"); town.skeletonPrefab = Prefab("Skeleton");
+            town.playerPrefab = Prefab("Player"); town.goblinPrefab = Creature("Goblin"); town.skeletonPrefab = Prefab("Skeleton");
             town.ghoulPrefab = Prefab("Ghoul"); town.spiderPrefab = Prefab("Spider"); town.trollPrefab = Prefab("Troll"); town.ironOrePrefab = Prefab("Iron ore");
             town.treePrefabs = new[] { Prefab("Oak tree"), Prefab("Pine tree") };
             town.fireSpell = Prefab("Fire spell"); town.frostSpell = Prefab("Frost spell"); town.fireSpellImpact = Prefab("Fire impact");
@@ -47,5 +47,14 @@ namespace Quarador
 
         /// <summary>A prefab the scene file would reference: a blank GameObject standing in for missing art.</summary>
         static GameObject Prefab(string name) => Engine.Asset(new GameObject(name + " (placeholder prefab)"));
+
+        /// <summary>A creature's placeholder with a body (a capsule) where its model's renderers would be, so a fallen creature can be picked and dragged.</summary>
+        static GameObject Creature(string name)
+        {
+            var prefab = Prefab(name);
+            var body = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            body.name = name + " body"; body.transform.SetParent(prefab.transform, false); body.transform.localPosition = Vector3.up;
+            return prefab;
+        }
     }
 }

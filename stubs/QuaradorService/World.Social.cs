@@ -96,6 +96,13 @@ public sealed partial class World
     IEnumerable<Player> PartyMates(Player player) => Parties.TryGetValue(player.Id, out var party)
         ? party.Members.Select(member => Players.GetValueOrDefault(member.Id)).Where(p => p != null) : new[] { player };
 
+    /// <summary>An amount shared evenly among the party members on this floor (the player alone without a party); what does not divide stays with the player. Caller holds Gate.</summary>
+    List<(Player Member, int Share)> Shares(Player player, int amount)
+    {
+        var mates = PartyMates(player).ToList();
+        return mates.Select(p => (p, amount / mates.Count + (p == player ? amount % mates.Count : 0))).ToList();
+    }
+
     /// <summary>social {operation, target_id}: invite, accept or decline an invitation (target: the inviter), cancel one (target: the invitee), leave.</summary>
     (string, string) PartyAction(Player player, string operation, string target, List<(Player, object)> outbox)
     {

@@ -163,7 +163,7 @@ public sealed partial class World
         using var ended = new CancellationTokenSource();
         try
         {
-            await link.Send(new { type = "welcome", connection_id = link.Id, self_id = player.Id, online_players = Online(), online_count_available = true });
+            await link.Send(new { type = "welcome", connection_id = link.Id, self_id = player.Id, online_players = Online(), online_count_available = true, pvp_policy = "open_pvp" });
             await link.Send(new { type = "region", region = Town.Packet });
             await link.Send(new { type = "profile", profile = Profile(player) });
             await Arrived(player);
@@ -332,6 +332,7 @@ public sealed partial class World
         {
             character_id = p.Id, level = p.Level, xp = p.Xp, gold = p.Gold, abilities = Abilities(p), stats = Stats(p), friends = Friends(p.Id),
             loadout = Loadouts.View(p.Id), alpha = AlphaState(p),
+            runes = RuneCatalog(), potions = PotionCatalog(),
             respawn = temple.ValueKind != JsonValueKind.Object ? null : new
             {
                 temple_id = temple.GetProperty("id").GetString(), town_id = temple.GetProperty("town_id").GetString(), name = temple.GetProperty("name").GetString(),
