@@ -26,7 +26,7 @@ namespace Quarador.Tests
 
         static string Tile(Game.Session s, string name)
         {
-            var m = Regex.Match(s.Do("world " + name), Regex.Escape(name) + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
+            var m = Regex.Match(s.Do("world " + name), Regex.Escape(name) + @"\S* at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
             return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
             static int R(string v) => (int)System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
         }
@@ -112,6 +112,90 @@ namespace Quarador.Tests
             s.Do("frames 30");
             Assert.Equal("(0, -5)", Tile(s, Hero));
             Assert.DoesNotContain("YOU WERE DEFEATED", s.Do("screen"));
+        }
+
+        /// <summary>Kills the Goblin Scout beside the hero; the Battle list then shows its body.</summary>
+        static void KillScout(Game.Session s)
+        {
+            s.Do("click All");
+            Row(s, "Goblin Scout [Lv 1]");
+            s.WaitFor("+30 exp", 40);
+        }
+
+        [Fact]
+        public async Task ABodyIsDraggedATileThenLootedAnItemAtATimeAndAllIntoTheBagAndGold()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Gil"));
+            KillScout(s);
+            // The scout fell beside the hero: its body is dragged onto the hero's tile.
+            string hero = Tile(s, Hero);
+            s.Do("drag " + s.PointAt("Goblin Scout · death") + " " + s.PointAt(Hero), "frames 30");
+            Assert.Equal(hero, Tile(s, "Goblin Scout · death"));
+            // One item from the body, then the rest with Loot All (the bag window covers the Battle list, so it is closed between).
+            Row(s, "☠ Goblin Scout [Lv 1]");
+            s.WaitFor("button \"Loot All\"");
+            var one = s.Do("click Loot item mending_rune", "frames 30", "key Escape", "click Bag", "frames 30", "screen");
+            Assert.Contains("10 / 12 slots", one);
+            Assert.Contains("button \"Mending Rune\"", one);
+            s.Do("click Bag", "frames 5");
+            Row(s, "☠ Goblin Scout [Lv 1]");
+            Assert.Contains("Loot collected.", s.WaitFor("button \"Loot All\"") + s.Do("click Loot All", "frames 60", "screen"));
+            // The potion joins its stack (Bread ×3 is the other); the rune, perhaps an ear, and the scout's 2–5 gold.
+            var bag = s.Do("key Escape", "click Bag", "frames 30", "screen");
+            Assert.Matches(@"1[12] / 12 slots", bag);
+            Assert.Matches(@"1[2-5] GOLD", bag);
+            Assert.Equal(2, Regex.Matches(bag, "button \"×3\"").Count);
+        }
+
+        [Fact]
+        public async Task AnAttackRuneStrikesATileTheMendingRuneHealsTheHeroAndAPotionRaisesHealth()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Hale"));
+            KillScout(s);
+            Row(s, "☠ Goblin Scout [Lv 1]");
+            s.WaitFor("button \"Loot All\"");
+            s.Do("click Loot All", "frames 60", "key Escape", "click Bag", "frames 30");
+            // The scout comes back; the attack rune is fired at its tile and, hit, it comes for the hero until health is down to 60.
+            s.WaitFor("\nGoblin Scout [Lv 1]\n", 30);
+            s.Do("click Light Magic Missile Rune", "frames 5", "pointer " + s.PointAt("Goblin Scout · goblin"), "frames 30");
+            Assert.Matches(@"Your light magic missile rune deals 1[0-6] damage\.", CombatLog(s));
+            for (int i = 0; i < 90 && int.Parse(Regex.Match(s.Do("frames 20", "screen"), @"\n(\d+) / 100\n").Groups[1].Value) > 60; i++) { }
+            // The mending rune aimed at the hero heals it and is used up.
+            var mended = s.Do("click Mending Rune", "frames 5", "pointer " + s.PointAt(Hero), "frames 30", "screen");
+            Assert.DoesNotContain("button \"Mending Rune\"", mended);
+            Assert.Matches(@"Recovered (2[5-9]|3[0-5]) health\.", CombatLog(s));
+            // A health potion from the action bar restores health too.
+            s.Do("click 2", "type Find ability Health", "frames 5", "click Assign to 2", "key Escape", "key Digit2", "frames 30");
+            Assert.Equal(2, Regex.Matches(CombatLog(s), @"Recovered \d+ health\.").Count);
+        }
+
+        [Fact]
+        public async Task OpenPvpLetsAHeroAttackAnotherOutsideTheSafeZoneAndRefusesItInside()
+        {
+            await using var service = new Service(); await service.Start();
+            using var ga = Game.For(service); using var gb = Game.For(service);
+            using var a = ga.Start(); using var b = gb.Start();
+            string nameB = Service.Unique("Kai");
+            a.EnterWorld(Service.Unique("Jory")); b.EnterWorld(nameB); a.WaitFor(nameB);
+            // The skull beside the chase button turns player targeting on; a click on the other's nameplate attacks.
+            Assert.Contains("PvP targeting ON", a.Do("pointer 684 86", "frames 3", "screen"));
+            var at = a.PointAt("Online adventurer").Split(' ');
+            string plate = null;
+            for (int dy = 0; dy < 120 && plate == null; dy += 6)
+                if (a.Do($"scroll {at[0]} {int.Parse(at[1]) + dy} 0").Contains("Online player name")) plate = $"{at[0]} {int.Parse(at[1]) + dy}";
+            a.Do("pointer " + plate, "frames 200");
+            Assert.Contains("Your attack deals", CombatLog(a));
+            Assert.Contains("You lose ", CombatLog(b));
+            // Inside the safe zone the world refuses a spell at that player.
+            for (int i = 0; i < 14; i++) b.Do("key W", "frames 20");
+            a.Do("click 1", "click Assign to 1", "key Escape", "frames 30");
+            Assert.Contains("Attacker and target must both be outside safe zones.", a.Do("key Digit1", "frames 5", "screen"));
         }
     }
 }
