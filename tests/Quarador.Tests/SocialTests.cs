@@ -120,5 +120,45 @@ namespace Quarador.Tests
             Assert.Contains("Console: The console is not available to this character.", ChatLog(refused));
             Assert.DoesNotContain("INVULNERABLE", refused);
         }
+
+        /// <summary>Clicks the creature's row in the Battle list (its label carries health and distance).</summary>
+        static void Attack(Game.Session s, string creature) =>
+            s.Do("click \"" + Regex.Match(s.WaitFor(creature), "button \"(  " + Regex.Escape(creature) + "[^\"]*)\"").Groups[1].Value + "\"");
+
+        /// <summary>The chat's Combat channel (its tab counts unread lines).</summary>
+        static string CombatLog(Game.Session s) => ChatLog(s.Do("click \"" + Regex.Match(s.Do("screen"), "button \"(Combat[^\"]*)\"").Groups[1].Value + "\"", "frames 3", "screen"));
+
+        [Fact]
+        public async Task APartySharesTheExperienceOfAKillEvenly()
+        {
+            await using var service = new Service(); await service.Start();
+            using var ga = Game.For(service); using var gb = Game.For(service);
+            using var a = ga.Start(); using var b = gb.Start();
+            string nameB = Service.Unique("Toma");
+            a.EnterWorld(Service.Unique("Ilsa")); b.EnterWorld(nameB); a.WaitFor(nameB);
+            a.Do("click Social", "frames 5", "click Invite");
+            b.WaitFor("invited you to a party"); b.Do("click Accept", "frames 5");
+            a.WaitFor(nameB + "   100 / 100"); a.Do("key Escape", "frames 3");
+            // The scout's 30 experience goes half to each member.
+            Attack(a, "Goblin Scout [Lv 1]");
+            Assert.Contains("+15 exp", a.WaitFor("+15 exp", 40));
+            Assert.Contains("+15 exp", b.WaitFor("+15 exp"));
+            Assert.Contains("You gained 15 experience.", CombatLog(b));
+        }
+
+        [Fact]
+        public async Task GodmodeKeepsTheHeroFromHarmInAFight()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Ilsa"));
+            Say(s, "/godmode on");
+            s.WaitFor("INVULNERABLE");
+            Attack(s, "Goblin Scout [Lv 1]");
+            var won = s.WaitFor("+30 exp", 40);
+            Assert.Contains("\n100 / 100\n", won);
+            Assert.DoesNotContain("You lose", CombatLog(s));
+        }
     }
 }
