@@ -53,7 +53,7 @@ public sealed partial class World
             long now = Now();
             if (LastChatAt.TryGetValue(player.Id, out long last) && now - last < ChatSpacingMs) return ("chat_rate_limited", "You are sending messages too quickly.");
             IEnumerable<Player> hearers;
-            if (channel == "local") hearers = Players.Values.Where(p => Math.Max(Math.Abs(p.X - player.X), Math.Abs(p.Z - player.Z)) <= LocalChatTiles);
+            if (channel == "local") hearers = Players.Values.Where(p => p.Region == player.Region && Math.Max(Math.Abs(p.X - player.X), Math.Abs(p.Z - player.Z)) <= LocalChatTiles);
             else if (channel == "party")
             {
                 if (!Parties.TryGetValue(player.Id, out var party)) return ("not_in_party", "You are not in a party.");
@@ -80,7 +80,7 @@ public sealed partial class World
         {
             id = party.Id, leader = party.Leader, reward_rule = RewardRule,
             members = party.Members.Select(member => Players.TryGetValue(member.Id, out var p)
-                ? (object)new { id = p.Id, name = p.Name, map_id = Town.Id, hp = p.Hp, max_hp = p.MaxHp, mana = p.Mana, max_mana = p.MaxMana, x = (float)p.X, z = (float)p.Z, online = true, dead = p.Hp <= 0, out_of_floor = false, has_position = true }
+                ? (object)new { id = p.Id, name = p.Name, map_id = p.Region.Id, hp = p.Hp, max_hp = p.MaxHp, mana = p.Mana, max_mana = p.MaxMana, x = (float)p.X, z = (float)p.Z, online = true, dead = p.Hp <= 0, out_of_floor = false, has_position = true }
                 : new { id = member.Id, name = member.Name, online = false }).ToArray(),
         },
     };
@@ -94,7 +94,14 @@ public sealed partial class World
 
     /// <summary>The party the player's world id is in, for sharing rewards; null alone. Caller holds Gate.</summary>
     IEnumerable<Player> PartyMates(Player player) => Parties.TryGetValue(player.Id, out var party)
-        ? party.Members.Select(member => Players.GetValueOrDefault(member.Id)).Where(p => p != null) : new[] { player };
+        ? party.Members.Select(member => Players.GetValueOrDefault(member.Id)).Where(p => p != null && p.Region == player.Region) : new[] { player };
+
+    /// <summary>An amount shared evenly among the party members on this floor (the player alone without a party); what does not divide stays with the player. Caller holds Gate.</summary>
+    List<(Player Member, int Share)> Shares(Player player, int amount)
+    {
+        var mates = PartyMates(player).ToList();
+        return mates.Select(p => (p, amount / mates.Count + (p == player ? amount % mates.Count : 0))).ToList();
+    }
 
     /// <summary>social {operation, target_id}: invite, accept or decline an invitation (target: the inviter), cancel one (target: the invitee), leave.</summary>
     (string, string) PartyAction(Player player, string operation, string target, List<(Player, object)> outbox)

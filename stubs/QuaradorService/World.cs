@@ -164,7 +164,7 @@ public sealed partial class World
         using var ended = new CancellationTokenSource();
         try
         {
-            await link.Send(new { type = "welcome", connection_id = link.Id, self_id = player.Id, online_players = Online(), online_count_available = true });
+            await link.Send(new { type = "welcome", connection_id = link.Id, self_id = player.Id, online_players = Online(), online_count_available = true, pvp_policy = "open_pvp" });
             await link.Send(new { type = "region", region = player.Region.Packet });
             await link.Send(new { type = "profile", profile = Profile(player) });
             await Arrived(player);
@@ -345,6 +345,7 @@ public sealed partial class World
         {
             character_id = p.Id, level = p.Level, xp = p.Xp, gold = p.Gold, abilities = Abilities(p), stats = Stats(p), friends = Friends(p.Id),
             loadout = Loadouts.View(p.Id), alpha = AlphaState(p),
+            runes = RuneCatalog(), potions = PotionCatalog(),
             respawn = Respawn(p), outfit_code = OutfitOf(p), outfits_available = true,
         };
     }
