@@ -50,14 +50,15 @@ public sealed partial class World
             }
         }
         if (code != null) await Error(player, code, message, seq);
-        else await player.Link.Send(new { type = "region", region = player.Region.Packet });
+        else { await player.Link.Send(new { type = "region", region = player.Region.Packet }); await SendTownState(player); }
     }
 
-    /// <summary>Adds Dunmere's first assignment to the quest catalog the other parts put in the state.</summary>
+    /// <summary>Away from the main town, puts Dunmere's first assignment ahead of the quest catalog the other parts put in the state: the starting guide takes the first of equal bands.</summary>
     static void TravelState(Player p, Dictionary<string, object> state)
     {
+        if (p.Region == Town) return;
         var catalog = state.TryGetValue("quest_catalog", out var known) && known is IEnumerable<object> list ? list.ToList() : new List<object>();
-        catalog.Add(FirstPatrol);
+        catalog.Insert(0, FirstPatrol);
         state["quest_catalog"] = catalog;
     }
 }
