@@ -69,7 +69,8 @@ namespace Quarador.Tests
             Assert.Contains("NEXT · Begin: First Patrol", guide);
             Assert.Contains("button \"Walk to Warden Maelis\"", guide);
             s.Do("click Walk to Warden Maelis");
-            Assert.Contains("button \"Accept · First Patrol\"", s.WaitFor("Accept · First Patrol"));
+            var page = s.WaitFor("Accept · First Patrol", 40);
+            Assert.True(page.Contains("button \"Accept · First Patrol\""), page);
             s.Do("key Escape");
             Assert.Contains(Banner, s.WaitFor(Banner));
             Assert.DoesNotContain(Banner, s.Do("pointer 805 659", "frames 40", "screen"));
