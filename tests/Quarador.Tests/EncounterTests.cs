@@ -33,7 +33,12 @@ namespace Quarador.Tests
             // The markers are built again once the map's tiles are in, which clears a selection made before.
             s.WaitFor("The surrounding lands", 30); s.WaitFor($"button \"{habitat}\"");
             // The creature is picked from 40 m away on a closer map, where the quest marker beside the player does not cover it, then approached.
-            s.Do("click +", "click +", "click +", "frames 5", "click " + habitat);
+            // Of the markers of its kind, the creature's is the nearest to the hero's: the others stand over 100 m from it.
+            s.Do("click +", "click +", "click +", "frames 5");
+            var you = Regex.Match(s.Do("world You"), @"You on screen at \((\d+), (\d+)\)");
+            var marker = Regex.Matches(s.Do("world " + habitat), @"on screen at \((\d+), (\d+)\)")
+                .OrderBy(m => Math.Pow(int.Parse(m.Groups[1].Value) - int.Parse(you.Groups[1].Value), 2) + Math.Pow(int.Parse(m.Groups[2].Value) - int.Parse(you.Groups[2].Value), 2)).First();
+            s.Do($"pointer {marker.Groups[1].Value} {marker.Groups[2].Value}");
             var (nLat, nLon) = WorldMapService.Offset(creature.Latitude, creature.Longitude, 4, 180);
             s.Do(FormattableString.Invariant($"location {nLat:R} {nLon:R}"));
             s.WaitFor("button \"Enter encounter\"\n");

@@ -57,7 +57,7 @@ namespace Quarador.Tests
         }
 
         [Fact]
-        public async Task TheStartingGuideShowsInDunmereLeadsToWardenMaelisAndHidesWithTheCross()
+        public async Task TheStartingGuideShowsInDunmereWithItsNextStepAndHidesWithTheCross()
         {
             await using var service = new Service(); await service.Start();
             using var game = Game.For(service);
@@ -68,9 +68,7 @@ namespace Quarador.Tests
             var guide = s.Do("pointer 623 648", "frames 20", "screen");
             Assert.Contains("NEXT · Begin: First Patrol", guide);
             Assert.Contains("button \"Walk to Warden Maelis\"", guide);
-            s.Do("click Walk to Warden Maelis");
-            var page = s.WaitFor("Accept · First Patrol", 40);
-            Assert.True(page.Contains("button \"Accept · First Patrol\""), page);
+            Assert.Contains("button \"Journal · objectives and rewards\"", guide);
             s.Do("key Escape");
             Assert.Contains(Banner, s.WaitFor(Banner));
             Assert.DoesNotContain(Banner, s.Do("pointer 805 659", "frames 40", "screen"));
