@@ -38,7 +38,10 @@ namespace Quarador.Tests
             var you = Regex.Match(s.Do("world You"), @"You on screen at \((\d+), (\d+)\)");
             var marker = Regex.Matches(s.Do("world " + habitat), @"on screen at \((\d+), (\d+)\)")
                 .OrderBy(m => Math.Pow(int.Parse(m.Groups[1].Value) - int.Parse(you.Groups[1].Value), 2) + Math.Pow(int.Parse(m.Groups[2].Value) - int.Parse(you.Groups[2].Value), 2)).First();
-            s.Do($"pointer {marker.Groups[1].Value} {marker.Groups[2].Value}");
+            // A quest waypoint may lie over part of it: the marker is pressed where it shows.
+            int x = int.Parse(marker.Groups[1].Value), y = int.Parse(marker.Groups[2].Value);
+            foreach (var (dx, dy) in new[] { (0, 0), (0, 14), (0, -14), (14, 0), (-14, 0), (10, 10), (-10, -10), (10, -10), (-10, 10) })
+                if (Regex.IsMatch(s.Do($"pointer {x + dx} {y + dy}"), "pointer on (" + habitat + "|Creature portrait)")) break;
             var (nLat, nLon) = WorldMapService.Offset(creature.Latitude, creature.Longitude, 4, 180);
             s.Do(FormattableString.Invariant($"location {nLat:R} {nLon:R}"));
             s.WaitFor("button \"Enter encounter\"\n");
