@@ -136,9 +136,6 @@ public static partial class Loadouts
         return item.Copy(quantity);
     });
 
-    /// <summary>How many of an item code the character carries in its bags.</summary>
-    public static int Count(string characterId, string code) => Store.WithCharacter(characterId, ch => (object)For(ch).Items.Where(g => g.Code == code && Carried(For(ch), g.Place)).Sum(g => g.Quantity)) as int? ?? 0;
-
     static (bool, string) Run(string characterId, string actionId, Func<State, Refusal> change)
     {
         var result = Store.WithCharacter(characterId, ch =>
