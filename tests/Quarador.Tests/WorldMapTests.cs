@@ -137,14 +137,14 @@ namespace Quarador.Tests
             using var s = Phone(game, service, lat + .0135, lon);
             Assert.Contains("Compass sensor unavailable", SignInToMap(game, s));
             WalkUpAndSelect(game, s, lat, lon, creature);
-            var facing = s.Do("heading 90", "frames 90", "screen");
-            Assert.Contains("E 102°", facing);
-            Assert.Contains(creature.Name + " · 40 m · Left 102°", facing);
+            s.Do("heading 90");
+            var facing = s.WaitFor(creature.Name + " · 40 m · Left 102°");
+            Assert.True(facing.Contains("E 102°") && facing.Contains(creature.Name + " · 40 m · Left 102°"), facing);
             // Walking 30 m east of the creature puts it behind-left of a phone now facing true north.
             var (eLat, eLon) = WorldMapService.Offset(creature.Latitude, creature.Longitude, 30, 90);
-            var moved = s.Do("heading 348", Locate(eLat, eLon), "frames 60", "screen");
-            Assert.Contains("N 0°", moved);
-            Assert.Contains(creature.Name + " · 30 m · Left 90°", moved);
+            s.Do("heading 348", Locate(eLat, eLon));
+            var moved = s.WaitFor(creature.Name + " · 30 m · Left 90°");
+            Assert.True(moved.Contains("N 0°") && moved.Contains(creature.Name + " · 30 m · Left 90°"), moved);
         }
 
         /// <summary>Reads the tracked objective's distance and bearing off the compass strip and walks there.</summary>
