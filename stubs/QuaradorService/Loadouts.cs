@@ -287,18 +287,22 @@ public static partial class Loadouts
         return null;
     }
 
-    static Refusal Movable(State s, Gear item)
+    /// <summary>A place the item may be moved from or to: the carried bags, and the depot while one is open.</summary>
+    static bool Held(State s, string place, bool depot) => Carried(s, place) || depot && place == Depot;
+
+    static Refusal Movable(State s, Gear item, bool depot = false)
     {
-        if (item == null || !Carried(s, item.Place)) return Missing();
+        if (item == null || !Held(s, item.Place, depot)) return Missing();
         return item.Locked ? new(409, "item_locked", "Unlock this item before moving it.") : null;
     }
 
-    static Refusal Move(State s, string itemId, string containerId, int quantity, int slot)
+    static Refusal Move(State s, string itemId, string containerId, int quantity, int slot, bool depot = false)
     {
         var item = Find(s, itemId);
-        if (Movable(s, item) is { } refused) return refused;
-        if (!Carried(s, containerId)) return new(404, "container_not_found", "That container is not available.");
-        if (item.Capacity > 0 && containerId != Backpack) return new(422, "bag_in_bag", "Bags can only be carried in your backpack.");
+        if (Movable(s, item, depot) is { } refused) return refused;
+        if (!Held(s, containerId, depot)) return new(404, "container_not_found", "That container is not available.");
+        if (item.Capacity > 0 && containerId != Backpack && containerId != Depot) return new(422, "bag_in_bag", "Bags can only be carried in your backpack.");
+        if (item.Capacity > 0 && containerId == Depot && s.Items.Any(g => g.Place == item.Id)) return new(422, "bag_in_bag", "Empty this bag before storing it.");
         if (quantity < 1 || quantity > item.Quantity) return new(422, "invalid_quantity", $"Choose between 1 and {item.Quantity}.");
         if (slot < 0 || slot >= CapacityOf(s, containerId)) slot = FreeSlot(s, containerId, item);
         if (slot < 0) return new(409, "container_full", "That container is full.");
@@ -309,7 +313,7 @@ public static partial class Loadouts
             // A whole stack trades places with the occupant; part of a stack needs an empty cell.
             if (quantity < item.Quantity) return new(409, "slot_taken", "Drop part of a stack onto an empty cell.");
             if (occupant.Locked) return new(409, "item_locked", "Unlock the item in that cell first.");
-            if (occupant.Capacity > 0 && item.Place != Backpack) return new(422, "bag_in_bag", "Bags can only be carried in your backpack.");
+            if (occupant.Capacity > 0 && item.Place != Backpack && item.Place != Depot) return new(422, "bag_in_bag", "Bags can only be carried in your backpack.");
             occupant.Place = item.Place; occupant.Slot = item.Slot;
         }
         if (quantity < item.Quantity) { item.Quantity -= quantity; item = Add(s, item.Copy(quantity), containerId, slot); }
@@ -329,12 +333,12 @@ public static partial class Loadouts
         return null;
     }
 
-    static Refusal Merge(State s, string itemId, string targetId)
+    static Refusal Merge(State s, string itemId, string targetId, bool depot = false)
     {
         var item = Find(s, itemId);
         var target = Find(s, targetId);
-        if (Movable(s, item) is { } refused) return refused;
-        if (Movable(s, target) is { } refusedTarget) return refusedTarget;
+        if (Movable(s, item, depot) is { } refused) return refused;
+        if (Movable(s, target, depot) is { } refusedTarget) return refusedTarget;
         if (item == target || item.Code != target.Code || item.MaxStack < 2) return new(422, "not_stackable", "Those items do not stack.");
         int moved = Math.Min(target.MaxStack - target.Quantity, item.Quantity);
         if (moved <= 0) return new(409, "stack_full", "That stack is already full.");

@@ -428,7 +428,7 @@ public sealed partial class World
     (string, string) UseRune(Player p, JsonElement m, long now)
     {
         string itemId = Text(m, "item_id");
-        if (Loadouts.CarriedCode(p.Id, itemId) is not string code || code != Text(m, "item_code") || !Runes.TryGetValue(code, out var rune)) return ("item_unavailable", "That rune is not in your bags.");
+        if (Loadouts.CarriedItem(p.Id, itemId, unlocked: true)?.Code is not string code || code != Text(m, "item_code") || !Runes.TryGetValue(code, out var rune)) return ("item_unavailable", "That rune is not in your bags.");
         if (p.Hp <= 0) return ("invalid_target", "Recover before using a rune.");
         if (p.Fight.Cooldowns.TryGetValue(code, out long ready) && ready > now) return ("cooldown", rune.Name + " is recharging.");
         int x = Number(m, "x"), z = Number(m, "z");
@@ -465,7 +465,7 @@ public sealed partial class World
     // Caller holds Gate. adventure consume {item_id}: one potion of a carried stack restores health or mana; potions of a group share their recovery.
     (string, string) Drink(Player p, string itemId, long now)
     {
-        if (!Potions.TryGetValue(Loadouts.CarriedCode(p.Id, itemId) ?? "", out var potion)) return ("item_unavailable", "That potion is not in your bags.");
+        if (!Potions.TryGetValue(Loadouts.CarriedItem(p.Id, itemId, unlocked: true)?.Code ?? "", out var potion)) return ("item_unavailable", "That potion is not in your bags.");
         if (p.Hp <= 0) return ("invalid_target", "Recover before using supplies.");
         if (p.Fight.Cooldowns.TryGetValue(potion.Group, out long ready) && ready > now) return ("cooldown", "That potion is recovering.");
         bool health = potion.Resource == "health";

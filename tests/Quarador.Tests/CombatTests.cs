@@ -6,9 +6,7 @@ namespace Quarador.Tests
 {
     public class CombatTests
     {
-        const string Hero = "Player — town adventurer";
-
-
+        const string Hero = Game.Session.Hero;
 
         /// <summary>Clicks the creature's row in the Battle list (its label carries health and distance).</summary>
         static string Row(Game.Session s, string creature)
@@ -22,13 +20,6 @@ namespace Quarador.Tests
         {
             s.Do("click \"" + Regex.Match(s.Do("screen"), "button \"(Combat[^\"]*)\"").Groups[1].Value + "\"");
             return Regex.Match(s.Do("screen"), "field \"Chat log\" = \"([^\"]*)\"").Groups[1].Value;
-        }
-
-        static string Tile(Game.Session s, string name)
-        {
-            var m = Regex.Match(s.Do("world " + name), Regex.Escape(name) + @"\S* at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
-            static int R(string v) => (int)System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         [Fact]
@@ -102,7 +93,7 @@ namespace Quarador.Tests
             using var s = game.Start();
             s.EnterWorld(Service.Unique("Bram"));
             s.Do("pointer 500 300");
-            for (int i = 0; i < 30 && Tile(s, Hero) != "(-3, -5)"; i++) s.Do("frames 20");
+            s.WalkTo("(-3, -5)");
             Row(s, "Goblin Brute [Lv 4]");
             var seen = s.WaitFor("YOU WERE DEFEATED", 60);
             Assert.Contains("RETURN TO TOWN", seen);
@@ -110,7 +101,7 @@ namespace Quarador.Tests
             s.Do("click Recover at temple");
             Assert.Contains("100 / 100", s.WaitFor("100 / 100"));
             s.Do("frames 30");
-            Assert.Equal("(0, -5)", Tile(s, Hero));
+            Assert.Equal("(0, -5)", s.Tile());
             Assert.DoesNotContain("YOU WERE DEFEATED", s.Do("screen"));
         }
 
@@ -131,9 +122,9 @@ namespace Quarador.Tests
             s.EnterWorld(Service.Unique("Gil"));
             KillScout(s);
             // The scout fell beside the hero: its body is dragged onto the hero's tile.
-            string hero = Tile(s, Hero);
+            string hero = s.Tile();
             s.Do("drag " + s.PointAt("Goblin Scout · death") + " " + s.PointAt(Hero), "frames 30");
-            Assert.Equal(hero, Tile(s, "Goblin Scout · death"));
+            Assert.Equal(hero, s.Tile("Goblin Scout · death"));
             // One item from the body, then the rest with Loot All (the bag window covers the Battle list, so it is closed between).
             Row(s, "☠ Goblin Scout [Lv 1]");
             s.WaitFor("button \"Loot All\"");

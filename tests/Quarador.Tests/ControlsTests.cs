@@ -8,16 +8,7 @@ namespace Quarador.Tests
     /// <summary>The town's controls and settings: offline (the town started by name), and online where a job needs the world.</summary>
     public class ControlsTests
     {
-        const string Hero = "Player — town adventurer";
-
-        static string Tile(string world)
-        {
-            var m = Regex.Match(world, Hero + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            return m.Success ? $"({System.Math.Round(double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture))}, {System.Math.Round(double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture))})" : "none";
-        }
-
-        /// <summary>Runs frames until the hero stands on the tile (about 10 seconds at most).</summary>
-        static string WalkTo(Game.Session s, string tile) { string where = ""; for (int i = 0; i < 30 && where != tile; i++) where = Tile(s.Do("frames 20", "world " + Hero)); return where; }
+        const string Hero = Game.Session.Hero;
 
         /// <summary>Opens a page of the Game Menu's Client section; the menu window stands at the right, its list scrolls under (1034, 400).</summary>
         static string Client(Game.Session s, string page) => s.Do("click Menu", "scroll 1034 400 50", "click " + page, "scroll 1034 400 -50", "frames 3", "screen");
@@ -26,8 +17,6 @@ namespace Quarador.Tests
 
         /// <summary>What the pointer meets at a screen point, without acting on it.</summary>
         static string Probe(Game.Session s, int x, int y) => s.Do($"scroll {x} {y} 0").Trim();
-
-
 
         [Fact]
         public void DefaultKeysActAndTheKeyBindingsPageRebindsRefusesCancelsAndResets()
@@ -38,7 +27,7 @@ namespace Quarador.Tests
             s.Do("frames 10");
             Assert.Contains("BACKPACK · EXAMPLE", s.Do("key I", "frames 3", "screen"));
             s.Do("key Escape", "frames 3");
-            Assert.Equal("(0, -4)", Tile(s.Do("key W", "frames 40", "world " + Hero)));
+            Assert.Equal("(0, -4)", s.Step("W"));
             var page = Client(s, "Settings");
             page = s.Do("click Keyboard", "frames 3", "screen");
             Assert.Contains("Move forward\nbutton \"W / ↑\"", page);
@@ -161,13 +150,13 @@ namespace Quarador.Tests
             using var s = game.Start("Town");
             // The minimap's tiles centre on the hero at (1168, 608), 35 tiles to their 70-pixel edge.
             Assert.Contains("pointer on Circular map viewport", s.Do("frames 10", "pointer 1174 608"));
-            Assert.Equal("(3, -5)", WalkTo(s, "(3, -5)"));
+            Assert.Equal("(3, -5)", s.WalkTo("(3, -5)"));
             // Zoomed out to 55 tiles, the same 10 pixels north reach 8 tiles instead of 5.
             s.Do("scroll 1168 608 1", "pointer 1168 618");
-            Assert.Equal("(3, 3)", WalkTo(s, "(3, 3)"));
+            Assert.Equal("(3, 3)", s.WalkTo("(3, 3)"));
             // Zoomed back in, a right drag 10 pixels down browses 5 tiles north; the centre then walks there.
             s.Do("scroll 1168 608 -1", "drag 1168 608 1168 598 right", "pointer 1168 608");
-            Assert.Equal("(3, 8)", WalkTo(s, "(3, 8)"));
+            Assert.Equal("(3, 8)", s.WalkTo("(3, 8)"));
         }
 
         [Fact]
@@ -211,7 +200,7 @@ namespace Quarador.Tests
             Assert.DoesNotContain("LOCAL · 65 tiles across", zoomed);
             Assert.Contains("LOCAL · 65 tiles across", s.Do("pointer 590 520", "pointer 666 520", "frames 3", "screen"));
             s.Do("pointer 786 325");
-            Assert.Equal("(-3, -5)", WalkTo(s, "(-3, -5)"));
+            Assert.Equal("(-3, -5)", s.WalkTo("(-3, -5)"));
         }
 
         [Fact]
@@ -221,13 +210,14 @@ namespace Quarador.Tests
             using var game = Game.For(service);
             using var s = game.Start();
             s.EnterWorld(Service.Unique("Ulric"));
-            var report = s.Do("drag 700 360 700 360 shift", "frames 30", "screen", "world " + Hero);
+            var report = s.Do("drag 700 360 700 360 shift", "frames 30", "screen");
             Assert.Contains("Tile X=1, Z=-5, Floor=0, Map=quarador-main-v1", report);
-            Assert.Equal("(0, -5)", Tile(report));
+            Assert.Equal("(0, -5)", s.Tile());
             s.Do("hold 900 360 250", "frames 60");
-            string stopped = Tile(s.Do("world " + Hero));
+            string stopped = s.Tile();
             Assert.NotEqual("(0, -5)", stopped);
-            Assert.Equal(stopped, Tile(s.Do("frames 60", "world " + Hero)));
+            s.Do("frames 60");
+            Assert.Equal(stopped, s.Tile());
         }
 
         /// <summary>Where the console places the interface parts of that name ("x y"), in their order.</summary>

@@ -38,10 +38,13 @@ namespace Quarador.Tests
             var you = Regex.Match(s.Do("world You"), @"You on screen at \((\d+), (\d+)\)");
             var marker = Regex.Matches(s.Do("world " + habitat), @"on screen at \((\d+), (\d+)\)")
                 .OrderBy(m => Math.Pow(int.Parse(m.Groups[1].Value) - int.Parse(you.Groups[1].Value), 2) + Math.Pow(int.Parse(m.Groups[2].Value) - int.Parse(you.Groups[2].Value), 2)).First();
-            // A quest waypoint may lie over part of it: the marker is pressed where it shows.
+            // A quest waypoint (50 px, the marker 46 px) may lie over part of it: the marker is pressed at its nearest point to its middle that no waypoint covers.
             int x = int.Parse(marker.Groups[1].Value), y = int.Parse(marker.Groups[2].Value);
-            foreach (var (dx, dy) in new[] { (0, 0), (0, 14), (0, -14), (14, 0), (-14, 0), (10, 10), (-10, -10), (10, -10), (-10, 10) })
-                if (Regex.IsMatch(s.Do($"pointer {x + dx} {y + dy}"), "pointer on (" + habitat + "|Creature portrait)")) break;
+            var waypoints = Regex.Matches(s.Do("world Quest waypoint"), @"on screen at \((\d+), (\d+)\)").Select(m => (x: int.Parse(m.Groups[1].Value), y: int.Parse(m.Groups[2].Value))).ToList();
+            var spot = (from dx in Enumerable.Range(-20, 41) from dy in Enumerable.Range(-20, 41)
+                        where waypoints.All(w => Math.Abs(x + dx - w.x) > 27 || Math.Abs(y + dy - w.y) > 27)
+                        orderby dx * dx + dy * dy select (dx, dy)).First();
+            Assert.Matches("pointer on (" + habitat + "|Creature portrait)", s.Do($"pointer {x + spot.dx} {y + spot.dy}"));
             var (nLat, nLon) = WorldMapService.Offset(creature.Latitude, creature.Longitude, 4, 180);
             s.Do(FormattableString.Invariant($"location {nLat:R} {nLon:R}"));
             s.WaitFor("button \"Enter encounter\"\n");
@@ -70,7 +73,7 @@ namespace Quarador.Tests
             using var game = new Game();
             var (s, creature, fight) = Fight(game, service, Service.Unique("Caster"));
             using var _ = s;
-            Assert.Contains(creature.Name, fight);
+            Assert.True(fight.Contains(creature.Name), fight);
             Assert.Contains($"LV {creature.Level}  ·  ENEMY HEALTH  {creature.Health} / {creature.Health}", fight);
             Assert.Contains("HEALTH  100 / 100     MANA  60 / 60", fight);
             // The creature stands on the floor in front of the camera.

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 
@@ -59,6 +61,23 @@ namespace Quarador.Tests
                 for (int i = 0; i < seconds * 6 && !screen.Contains(text); i++) screen = Do("frames 10", "screen");
                 return screen;
             }
+            public const string Hero = "Player — town adventurer";
+            /// <summary>The tile the `world` command shows the named object on (its name may go on, as "Goblin Scout · death"), rounded as the town rounds cells; "none" when it isn't there.</summary>
+            public string Tile(string name = Hero)
+            {
+                var m = Regex.Match(Do("world " + name), Regex.Escape(name) + @"[^\n]*? at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
+                return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
+                static int R(string v) => (int)Math.Round(double.Parse(v, CultureInfo.InvariantCulture));
+            }
+            /// <summary>Runs frames until the named object stands on the tile (about 10 seconds at most); returns where it stands.</summary>
+            public string WalkTo(string tile, string name = Hero)
+            {
+                string at = Tile(name);
+                for (int i = 0; i < 30 && at != tile; i++) { Do("frames 20"); at = Tile(name); }
+                return at;
+            }
+            /// <summary>Presses the key and returns the hero's tile once a step's time has passed.</summary>
+            public string Step(string key) { Do("key " + key, "frames 40"); return Tile(); }
             /// <summary>Where the `world` command shows the named object on the screen.</summary>
             public string PointAt(string name)
             {

@@ -6,14 +6,7 @@ namespace Quarador.Tests
 {
     public class ObjectTests
     {
-        const string Hero = "Player — town adventurer";
-
-        static string Tile(Game.Session s, string name)
-        {
-            var m = Regex.Match(s.Do("world " + name), Regex.Escape(name) + @"[^\n]* at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
-            static double R(string v) => System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
-        }
+        const string Hero = Game.Session.Hero;
 
         /// <summary>Where the screen shows the named part that stands at the given place, e.g. ("Door panel", "(-2, ").</summary>
         static string Spot(Game.Session s, string name, string at)
@@ -21,8 +14,6 @@ namespace Quarador.Tests
             var m = Regex.Match(s.Do("world " + name), Regex.Escape(name + " at " + at) + @"[^\n]* on screen at \((\d+), (\d+)\)");
             return m.Groups[1].Value + " " + m.Groups[2].Value;
         }
-
-        static string Step(Game.Session s, string key) { s.Do("key " + key, "frames 40"); return Tile(s, Hero); }
 
         /// <summary>Runs frames until the named part stands at the place (about 10 seconds at most).</summary>
         static bool WaitAt(Game.Session s, string name, string at)
@@ -39,12 +30,12 @@ namespace Quarador.Tests
             using var s = game.Start();
             s.EnterWorld(Service.Unique("Ada"));
             // South of the spawn the closed South Road Gate stands on (0, -9): the hero stops before it until it is opened.
-            Step(s, "S"); Step(s, "S");
-            Assert.Equal("(0, -8)", Step(s, "S"));
-            Assert.Equal("(0, -8)", Step(s, "S"));
+            s.Step("S"); s.Step("S");
+            Assert.Equal("(0, -8)", s.Step("S"));
+            Assert.Equal("(0, -8)", s.Step("S"));
             s.Do("pointer " + Spot(s, "Door right jamb", "(0.5, ") + " right");
             Assert.True(WaitAt(s, "Door panel", "(-0.36, "));
-            Assert.Equal("(0, -9)", Step(s, "S"));
+            Assert.Equal("(0, -9)", s.Step("S"));
             // The Storehouse Door is locked: a plain use is refused; Look tells what it is.
             Assert.Contains("The Storehouse Door is locked.", s.Do("pointer " + Spot(s, "Door left jamb", "(-2.5, ") + " right", "frames 10") + s.WaitFor("is locked."));
             string door = Spot(s, "Door left jamb", "(-2.5, ");
@@ -58,15 +49,15 @@ namespace Quarador.Tests
             s.Do("click Use Storehouse Key");
             Assert.True(WaitAt(s, "Door panel", "(-2.36, "));
             // Away from the doors, bread dragged from the bag lies on the hero's tile; a tap picks it up again.
-            Step(s, "W");
-            string here = Step(s, "W");
+            s.Step("W");
+            string here = s.Step("W");
             var dropped = s.Do("click Bag", "frames 10", "drag 1040 420 " + s.PointAt(Hero), "frames 60", "screen");
             Assert.DoesNotContain("button \"×3\"", dropped);
-            Assert.Equal(here, Tile(s, "Ground item · Bread"));
+            Assert.Equal(here, s.Tile("Ground item · Bread"));
             s.Do("pointer " + s.PointAt("Ground item · Bread"));
             // It joins the other bread: 3 + 2.
             Assert.Contains("button \"×5\"", s.WaitFor("button \"×5\""));
-            Assert.Equal("none", Tile(s, "Ground item · Bread"));
+            Assert.Equal("none", s.Tile("Ground item · Bread"));
         }
     }
 }

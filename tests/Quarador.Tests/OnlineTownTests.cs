@@ -6,26 +6,8 @@ namespace Quarador.Tests
 {
     public class OnlineTownTests
     {
-        const string Hero = "Player — town adventurer", Other = "Online adventurer";
+        const string Hero = Game.Session.Hero, Other = "Online adventurer";
         static readonly Regex Online = new(@"ONLINE · (\d+) players? · \d+ ms");
-
-
-
-        /// <summary>Where the `world` command shows the named object, as a tile.</summary>
-        static string Tile(Game.Session s, string name)
-        {
-            var m = Regex.Match(s.Do("world " + name), Regex.Escape(name) + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
-            static double R(string v) => System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
-        }
-
-        /// <summary>Runs frames until the object stands on the tile (about 10 seconds at most); returns where it stands.</summary>
-        static string WalkTo(Game.Session s, string name, string tile)
-        {
-            string at = Tile(s, name);
-            for (int i = 0; i < 30 && at != tile; i++) { s.Do("frames 20"); at = Tile(s, name); }
-            return at;
-        }
 
         [Fact]
         public async Task EnterWorldLoadsThenShowsOnlineAtTheServiceSpawn()
@@ -37,7 +19,7 @@ namespace Quarador.Tests
             Assert.Contains("THE WORLD AWAITS", seen);
             Assert.Equal("1", Online.Match(seen).Groups[1].Value);
             Assert.DoesNotContain("THE WORLD AWAITS", s.Do("screen"));
-            Assert.Equal("(0, -5)", Tile(s, Hero));
+            Assert.Equal("(0, -5)", s.Tile());
             var log = s.Quit();
             Assert.Contains("WORLD CONNECTED", log);
             Assert.DoesNotContain("[exception]", log);
@@ -51,13 +33,12 @@ namespace Quarador.Tests
             using var s = game.Start();
             s.EnterWorld(Service.Unique("Bram"));
             s.Do("pointer 500 300");
-            Assert.Equal("(-3, -5)", WalkTo(s, Hero, "(-3, -5)"));
-            string Step(string key) { s.Do("key " + key, "frames 40"); return Tile(s, Hero); }
-            Assert.Equal("(-3, -4)", Step("W"));
-            Assert.Equal("(-3, -5)", Step("Down"));
+            Assert.Equal("(-3, -5)", s.WalkTo("(-3, -5)"));
+            Assert.Equal("(-3, -4)", s.Step("W"));
+            Assert.Equal("(-3, -5)", s.Step("Down"));
             // (-2, -5) is a street lantern in the town's world file: the step is refused and the hero stays.
-            Assert.Equal("(-3, -5)", Step("D"));
-            Assert.Equal("(-4, -5)", Step("A"));
+            Assert.Equal("(-3, -5)", s.Step("D"));
+            Assert.Equal("(-4, -5)", s.Step("A"));
         }
 
         [Fact]
@@ -73,12 +54,12 @@ namespace Quarador.Tests
             var seen = b.EnterWorld(nameB);
             Assert.Contains(nameA, seen);
             Assert.Equal("2", Online.Match(seen).Groups[1].Value);
-            Assert.Equal("(0, -5)", Tile(b, Other));
-            Assert.Equal("(1, -5)", Tile(b, Hero));
+            Assert.Equal("(0, -5)", b.Tile(Other));
+            Assert.Equal("(1, -5)", b.Tile());
             Assert.Contains(nameB, a.WaitFor(nameB));
             a.Do("pointer 500 300", "frames 10");
-            Assert.Equal("(-3, -5)", WalkTo(b, Other, "(-3, -5)"));
-            Assert.Equal("(-3, -5)", WalkTo(a, Hero, "(-3, -5)"));
+            Assert.Equal("(-3, -5)", b.WalkTo("(-3, -5)", Other));
+            Assert.Equal("(-3, -5)", a.WalkTo("(-3, -5)"));
         }
 
         [Fact]
@@ -102,7 +83,7 @@ namespace Quarador.Tests
             using var s = game.Start();
             s.EnterWorld(Service.Unique("Dunn"));
             s.Do("pointer 500 300");
-            Assert.Equal("(-3, -5)", WalkTo(s, Hero, "(-3, -5)"));
+            Assert.Equal("(-3, -5)", s.WalkTo("(-3, -5)"));
             await service.Stop();
             Assert.Contains("World server restarting. Reconnecting…", s.WaitFor("World server restarting. Reconnecting…"));
             Assert.Contains("World unavailable. Tap Retry.", s.WaitFor("World unavailable. Tap Retry."));
@@ -114,7 +95,7 @@ namespace Quarador.Tests
             s.Do("pointer 530 62");
             Assert.Matches(Online, s.WaitFor(" ms\n", 40));
             // The service put the hero back where it stood.
-            Assert.Equal("(-3, -5)", Tile(s, Hero));
+            Assert.Equal("(-3, -5)", s.Tile());
             var log = s.Quit();
             Assert.Equal(4, Regex.Matches(log, "WORLD DISCONNECTED").Count);
         }

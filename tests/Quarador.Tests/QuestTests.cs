@@ -6,14 +6,7 @@ namespace Quarador.Tests
 {
     public class QuestTests
     {
-        const string Hero = "Player — town adventurer";
-
-        static string Tile(Game.Session s, string name)
-        {
-            var m = Regex.Match(s.Do("world " + name), Regex.Escape(name) + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
-            static int R(string v) => (int)System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
-        }
+        const string Hero = Game.Session.Hero;
 
         [Fact]
         public async Task TheWardenGivesAQuestWhoseTurnInRewardsTheProfile()
@@ -31,7 +24,7 @@ namespace Quarador.Tests
             Assert.Contains("Target is out of range or blocked.", s.WaitFor("Target is out of range or blocked."));
             // Walk up to her and click her: the conversation page.
             s.Do("click Walk to Warden Elara");
-            for (int i = 0; i < 40 && Tile(s, Hero) != "(1, 4)"; i++) s.Do("frames 20");
+            s.WalkTo("(1, 4)");
             var talk = s.Do("pointer " + s.PointAt("Warden Elara"), "frames 30", "screen");
             Assert.Contains("QUEST · Lantern Town", talk);
             Assert.Contains("Hear Warden Elara's account / 0 / 1", talk);
@@ -79,7 +72,7 @@ namespace Quarador.Tests
             s.EnterWorld(Service.Unique("Cai"));
             // Down the road from (0, -5) to (-2, -8), beside Brother Aldric, and talk.
             foreach (var key in new[] { "S", "S", "S", "A", "A" }) s.Do("key " + key, "frames 40");
-            Assert.Equal("(-2, -8)", Tile(s, Hero));
+            Assert.Equal("(-2, -8)", s.Tile());
             var keeper = s.Do("key E", "frames 10", "screen");
             Assert.Contains("Current home: Lantern Shrine (default)", keeper);
             s.Do("click Set respawn · Southgate Chapel");
@@ -92,7 +85,7 @@ namespace Quarador.Tests
             s.Do("click Recover at temple");
             s.WaitFor("100 / 100");
             s.Do("frames 30");
-            Assert.Equal("(0, -11)", Tile(s, Hero));
+            Assert.Equal("(0, -11)", s.Tile());
         }
     }
 }

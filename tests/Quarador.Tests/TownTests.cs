@@ -4,14 +4,7 @@ namespace Quarador.Tests
 {
     public class TownTests
     {
-        const string Hero = "Player — town adventurer";
-
-        /// <summary>The tile the `world` command shows the hero on, rounded as the town rounds cells.</summary>
-        static string Tile(string world)
-        {
-            var m = System.Text.RegularExpressions.Regex.Match(world, Hero + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-            return m.Success ? $"({System.Math.Round(double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture))}, {System.Math.Round(double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture))})" : "none";
-        }
+        const string Hero = Game.Session.Hero;
 
         [Fact]
         public void OfflineTownStartsWithItsHudAndToolbar()
@@ -33,19 +26,17 @@ namespace Quarador.Tests
             s.Do("frames 10", "pointer 500 300");
             var marker = System.Text.RegularExpressions.Regex.Match(s.Do("world Walk destination"), @"at \((-?\d+), [\d.]+, (-?\d+)\)");
             Assert.True(marker.Success);
-            string goal = $"({marker.Groups[1].Value}, {marker.Groups[2].Value})", where = "";
-            for (int i = 0; i < 30 && where != goal; i++) where = Tile(s.Do("frames 20", "world " + Hero));
+            string goal = $"({marker.Groups[1].Value}, {marker.Groups[2].Value})", where = s.WalkTo(goal);
             Assert.Equal("(-3, -5)", where);
             Assert.Equal(goal, where);
             // The rounded tile is reached a little before the step ends; a key pressed while walking waits for none.
             s.Do("frames 30");
-            string Step(string key) => Tile(s.Do("key " + key, "frames 40", "world " + Hero));
-            Assert.Equal("(-3, -4)", Step("W"));
-            Assert.Equal("(-3, -5)", Step("Down"));
+            Assert.Equal("(-3, -4)", s.Step("W"));
+            Assert.Equal("(-3, -5)", s.Step("Down"));
             // (-2, -5) is a house wall in the town's world file: the hero stays where it is.
-            Assert.Equal("(-3, -5)", Step("D"));
-            Assert.Equal("(-3, -5)", Step("Right"));
-            Assert.Equal("(-4, -5)", Step("A"));
+            Assert.Equal("(-3, -5)", s.Step("D"));
+            Assert.Equal("(-3, -5)", s.Step("Right"));
+            Assert.Equal("(-4, -5)", s.Step("A"));
         }
 
         [Fact]

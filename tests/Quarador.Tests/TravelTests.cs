@@ -9,19 +9,6 @@ namespace Quarador.Tests
     {
         const string Banner = "button \"Begin: First Patrol / Open guide · hide with × · replay from Help\"";
 
-        /// <summary>The hero's tile once it stands on it (about 10 seconds at most).</summary>
-        static string WalkTo(Game.Session s, string tile)
-        {
-            string at = "";
-            for (int i = 0; i < 30 && at != tile; i++)
-            {
-                var m = Regex.Match(s.Do("frames 20", "world Player"), @"Player — town adventurer at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
-                at = m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
-            }
-            return at;
-            static int R(string v) => (int)System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
-        }
-
         /// <summary>The interaction key beside a portal, then a screen after each of the next frames.</summary>
         static string UsePortal(Game.Session s) => s.Do(new[] { "key E" }.Concat(Enumerable.Repeat(new[] { "frames 1", "screen" }, 60).SelectMany(c => c)).ToArray());
 
@@ -29,10 +16,10 @@ namespace Quarador.Tests
         static string ToDunmere(Game.Session s)
         {
             s.Do("pointer 490 122");
-            Assert.Equal("(-5, -9)", WalkTo(s, "(-5, -9)"));
+            Assert.Equal("(-5, -9)", s.WalkTo("(-5, -9)"));
             // The camera settles on the hero before the next click.
             s.Do("frames 60", "pointer 400 275");
-            Assert.Equal("(-10, -9)", WalkTo(s, "(-10, -9)"));
+            Assert.Equal("(-10, -9)", s.WalkTo("(-10, -9)"));
             return UsePortal(s);
         }
 
@@ -45,14 +32,14 @@ namespace Quarador.Tests
             s.EnterWorld(Service.Unique("Wren"));
             // The floor-change screen, the frozen view drawn first, names the region being entered.
             Assert.Matches(@"\[screen [^\n]*\n(Entering · )?Dunmere\n", ToDunmere(s));
-            Assert.Equal("(-9, 0)", WalkTo(s, "(-9, 0)"));
+            Assert.Equal("(-9, 0)", s.WalkTo("(-9, 0)"));
             var dunmere = s.Do("frames 30", "screen");
             Assert.Contains("Warden Maelis", dunmere);
             Assert.DoesNotContain("Goblin Scout", dunmere);
             s.Do("key A", "frames 40");
-            Assert.Equal("(-10, 0)", WalkTo(s, "(-10, 0)"));
+            Assert.Equal("(-10, 0)", s.WalkTo("(-10, 0)"));
             Assert.Matches(@"\[screen [^\n]*\n(Entering · )?Lantern Town\n", UsePortal(s));
-            Assert.Equal("(-9, -9)", WalkTo(s, "(-9, -9)"));
+            Assert.Equal("(-9, -9)", s.WalkTo("(-9, -9)"));
             Assert.Contains("Goblin Scout", s.WaitFor("Goblin Scout"));
         }
 
