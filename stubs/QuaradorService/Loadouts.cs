@@ -190,7 +190,7 @@ public static partial class Loadouts
         Add(s, new Gear { Code = "steel_greatsword", Name = "Steel Greatsword", Kind = "gear", Rarity = "rare", Slots = new[] { "main_hand" }, TwoHanded = true, Attack = 9, Classes = new[] { "Warrior" } }, Backpack, cell++);
         Add(s, new Gear { Code = "ember_wand", Name = "Ember Wand", Kind = "gear", Rarity = "rare", Slots = new[] { "main_hand" }, Attack = 3, Mana = 10, Classes = new[] { "Mage" } }, Backpack, cell++);
         var pouch = Add(s, new Gear { Code = "leather_pouch", Name = "Leather Pouch", Kind = "container", Capacity = 4 }, Backpack, cell++);
-        Add(s, new Gear { Code = "bread", Name = "Bread", Kind = "consumable", Quantity = 2, MaxStack = 10 }, Backpack, cell++);
+        Add(s, new Gear { Code = "bread", Name = "Bread", Kind = "food", Quantity = 2, MaxStack = 10 }, Backpack, cell++);
         Add(s, new Gear { Code = "iron_ore", Name = "Iron Ore", Kind = "material", Quantity = 6, MaxStack = 20 }, pouch.Id, 0);
         Add(s, new Gear { Code = "silver_amulet", Name = "Silver Amulet", Kind = "gear", Rarity = "rare", Slots = new[] { "neck" }, Health = 5, Mana = 5 }, Overflow, 0);
         Add(s, new Gear { Code = "wolf_pelt", Name = "Wolf Pelt", Kind = "material", Quantity = 2, MaxStack = 20 }, Overflow, 1);

@@ -135,7 +135,7 @@ public static class Store
                 {
                     new Item { Code = "health_potion", Name = "Health Potion", Kind = "consumable", Quantity = 2 },
                     new Item { Code = cls.WeaponCode, Name = cls.WeaponName, Kind = "weapon", Quantity = 1 },
-                    new Item { Code = "bread", Name = "Bread", Kind = "consumable", Quantity = 3 },
+                    new Item { Code = "bread", Name = "Bread", Kind = "food", Quantity = 3 },
                 },
             };
             Characters.Add(character);

@@ -1,5 +1,5 @@
 // Stand-in for the game's online service (not the real service): the town's `alpha` service requests and the older `adventure` ones.
-// Each part (quests, commerce, trades, objects, containers) takes the operations it knows; a change is answered by alpha_result,
+// Each part (quests, commerce, trades, objects, containers, food) takes the operations it knows; a change is answered by alpha_result,
 // then the fresh state and profile go to the player and to every other player it changed.
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -33,7 +33,8 @@ public sealed partial class World
         lock (Gate)
         {
             bool handled = type == "alpha" && operation == "state" || Quests(player, type, operation, payload, outcome) || Commerce(player, type, operation, payload, outcome)
-                || Trades(player, type, operation, payload, outcome) || Objects(player, type, operation, payload, outcome) || Containers(player, type, operation, payload, outcome);
+                || Trades(player, type, operation, payload, outcome) || Objects(player, type, operation, payload, outcome) || Containers(player, type, operation, payload, outcome)
+                || Food(player, type, operation, payload, outcome);
             if (!handled) outcome.Refuse("unsupported", "The town does not offer that yet.");
         }
         object reply;

@@ -9,7 +9,7 @@ namespace QuaradorService;
 
 public sealed partial class World
 {
-    public const int CorpseMs = 120_000, RespawnMs = 20_000, SpellRoundMs = 1000, MonsterStepMs = 500, EventKeepMs = 3000, ManaRegenMs = 1000;
+    public const int CorpseMs = 120_000, RespawnMs = 20_000, SpellRoundMs = 1000, MonsterStepMs = 500, EventKeepMs = 3000, ManaRegenMs = 1000, FedMs = 30_000, FedRegenMs = 500;
 
     /// <summary>A player's fight: the target, chase or hold, the weapon and spell deadlines.</summary>
     sealed class Fighter
@@ -17,7 +17,7 @@ public sealed partial class World
         public string TargetId, TargetKind;
         public bool Chase;
         public int AttackRevision;
-        public long BasicReadyAt, OffensiveReadyAt, NextManaAt;
+        public long BasicReadyAt, OffensiveReadyAt, NextManaAt, FedUntil, NextMealAt;
         public readonly Dictionary<string, long> Cooldowns = new(StringComparer.Ordinal);
     }
 
@@ -316,6 +316,8 @@ public sealed partial class World
             // Mana returns only out of combat: no target and no creature after the player.
             bool fighting = p.Fight.TargetId != null || Monsters.Any(x => x.TargetId == p.Id);
             if (p.Hp > 0 && p.Mana < p.MaxMana && !fighting && p.Fight.NextManaAt <= now) { p.Mana++; p.Fight.NextManaAt = now + ManaRegenMs; }
+            // After a meal health returns too, while the hero rests out of combat.
+            if (p.Hp > 0 && p.Hp < p.MaxHp && !fighting && p.Fight.FedUntil > now && p.Fight.NextMealAt <= now) { p.Hp++; p.Fight.NextMealAt = now + FedRegenMs; }
             var target = p.Fight.TargetId == null || p.Fight.TargetKind == "player" ? null : Monsters.FirstOrDefault(x => x.Id == p.Fight.TargetId && !x.Dead);
             var rival = p.Fight.TargetKind == "player" ? Rival(p, p.Fight.TargetId) : null;
             if (p.Hp <= 0 || target == null && rival == null) { p.Fight.TargetId = p.Fight.TargetKind = null; continue; }
@@ -477,6 +479,19 @@ public sealed partial class World
         p.Hp += amount;
         Record(now, "player_heal", p.Id, p.Id, potion.Code, amount, (p.X, p.Z), (p.X, p.Z));
         return (null, null);
+    }
+
+    // Caller holds Gate. alpha food_eat {item_id}: one food of a carried stack is eaten, and health returns for a while out of combat.
+    bool Food(Player p, string type, string operation, JsonElement payload, AlphaOutcome o)
+    {
+        if (type != "alpha" || operation != "food_eat") return false;
+        string itemId = Text(payload, "item_id");
+        if (Loadouts.CarriedItem(p.Id, itemId, unlocked: true) is not { Kind: "food" }) return o.Refuse("item_unavailable", "That food is not in your bags.");
+        if (p.Hp <= 0) return o.Refuse("invalid_target", "Recover before using supplies.");
+        if (p.Hp >= p.MaxHp) return o.Refuse("health_full", "You are already at full health.");
+        Loadouts.Take(p.Id, itemId, 1);
+        p.Fight.FedUntil = Now() + FedMs;
+        return true;
     }
 
     // Caller holds Gate. loot_take {event_id, item_code, quantity} ("gold" takes it all) or loot_all {event_id}: from the hero's own kill within a tile,

@@ -288,7 +288,7 @@ namespace UnityEngine.StandIn
             var camera = Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).LastOrDefault(c => c.isActiveAndEnabled && c.targetTexture == null);
             var found = Engine.Roots().Where(r => r.activeInHierarchy).SelectMany(r => r.GetComponentsInChildren<Transform>())
                 .Where(t => t is not RectTransform && t.gameObject.name.StartsWith(name, StringComparison.OrdinalIgnoreCase)).Take(20).ToList();
-            // Interface parts of that name follow, with the centre of what shows of them.
+            // Interface parts of that name follow, with the centre and size of what shows of them.
             var parts = UI.RootCanvases().SelectMany(c => c.GetComponentsInChildren<RectTransform>())
                 .Where(r => r.gameObject.activeInHierarchy && r.gameObject.name.StartsWith(name, StringComparison.OrdinalIgnoreCase)).Take(20).ToList();
             if (found.Count + parts.Count == 0) return new[] { $"nothing named \"{name}\" in the world" };
@@ -301,7 +301,7 @@ namespace UnityEngine.StandIn
                 if (camera == null) return line;
                 var s = camera.WorldToScreenPoint(p);
                 return line + (s.z > 0 ? string.Format(CultureInfo.InvariantCulture, " on screen at ({0:0}, {1:0})", s.x, s.y) : " behind the camera");
-            }).Concat(parts.Select(r => { var c = UI.Visible(r).center; return string.Format(CultureInfo.InvariantCulture, "{0} on screen at ({1:0}, {2:0})", r.gameObject.name, c.x, c.y); })).ToList();
+            }).Concat(parts.Select(r => { var v = UI.Visible(r); return string.Format(CultureInfo.InvariantCulture, "{0} on screen at ({1:0}, {2:0}) size {3:0}×{4:0}", r.gameObject.name, v.center.x, v.center.y, v.width, v.height); })).ToList();
         }
 
         static List<Selectable> Controls() => UI.RootCanvases().SelectMany(c => c.GetComponentsInChildren<Selectable>()).Where(s => s is not Scrollbar && s.enabled).ToList();

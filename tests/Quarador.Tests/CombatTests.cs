@@ -167,6 +167,25 @@ namespace Quarador.Tests
         }
 
         [Fact]
+        public async Task BreadEatenAfterAFightBringsHealthBackOutOfCombat()
+        {
+            await using var service = new Service(); await service.Start();
+            using var game = Game.For(service);
+            using var s = game.Start();
+            s.EnterWorld(Service.Unique("Bree"));
+            KillScout(s);
+            int Health() => int.Parse(Regex.Match(s.Do("frames 30", "screen"), @"\n(\d+) / 100\n").Groups[1].Value);
+            int hurt = Health();
+            Assert.True(hurt < 100);
+            // A right click on Bread ×3 in the compact backpack eats one; health then returns a point at a time.
+            var eaten = s.Do("click Bag", "frames 30", "pointer 1045 423 right", "frames 10", "screen");
+            Assert.Contains("Updated.", eaten);
+            Assert.DoesNotContain("button \"×3\"", eaten);
+            for (int i = 0; i < 20 && Health() <= hurt + 2; i++) { }
+            Assert.True(Health() > hurt + 2);
+        }
+
+        [Fact]
         public async Task OpenPvpLetsAHeroAttackAnotherOutsideTheSafeZoneAndRefusesItInside()
         {
             await using var service = new Service(); await service.Start();

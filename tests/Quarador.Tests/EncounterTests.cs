@@ -29,22 +29,9 @@ namespace Quarador.Tests
             s.WaitFor("button \"Enter world\"\n");
             s.Do("click Enter world");
             Assert.True(s.WaitForScene("Encounter"));
-            string habitat = creature.Code == "skeleton" ? "Skeleton habitat" : "Goblin habitat";
             // The markers are built again once the map's tiles are in, which clears a selection made before.
-            s.WaitFor("The surrounding lands", 30); s.WaitFor($"button \"{habitat}\"");
-            // The creature is picked from 40 m away on a closer map, where the quest marker beside the player does not cover it, then approached.
-            // Of the markers of its kind, the creature's is the nearest to the hero's: the others stand over 100 m from it.
-            s.Do("click +", "click +", "click +", "frames 5");
-            var you = Regex.Match(s.Do("world You"), @"You on screen at \((\d+), (\d+)\)");
-            var marker = Regex.Matches(s.Do("world " + habitat), @"on screen at \((\d+), (\d+)\)")
-                .OrderBy(m => Math.Pow(int.Parse(m.Groups[1].Value) - int.Parse(you.Groups[1].Value), 2) + Math.Pow(int.Parse(m.Groups[2].Value) - int.Parse(you.Groups[2].Value), 2)).First();
-            // A quest waypoint (50 px, the marker 46 px) may lie over part of it: the marker is pressed at its nearest point to its middle that no waypoint covers.
-            int x = int.Parse(marker.Groups[1].Value), y = int.Parse(marker.Groups[2].Value);
-            var waypoints = Regex.Matches(s.Do("world Quest waypoint"), @"on screen at \((\d+), (\d+)\)").Select(m => (x: int.Parse(m.Groups[1].Value), y: int.Parse(m.Groups[2].Value))).ToList();
-            var spot = (from dx in Enumerable.Range(-20, 41) from dy in Enumerable.Range(-20, 41)
-                        where waypoints.All(w => Math.Abs(x + dx - w.x) > 27 || Math.Abs(y + dy - w.y) > 27)
-                        orderby dx * dx + dy * dy select (dx, dy)).First();
-            Assert.Matches("pointer on (" + habitat + "|Creature portrait)", s.Do($"pointer {x + spot.dx} {y + spot.dy}"));
+            s.WaitFor("The surrounding lands", 30); s.WaitFor("habitat\"");
+            WorldMapTests.PressCreature(s, creature);
             var (nLat, nLon) = WorldMapService.Offset(creature.Latitude, creature.Longitude, 4, 180);
             s.Do(FormattableString.Invariant($"location {nLat:R} {nLon:R}"));
             s.WaitFor("button \"Enter encounter\"\n");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -62,7 +63,27 @@ namespace Quarador.Tests
         {
             s.Do(Locate(lat, lon), "frames 30", "click Recenter");
             Settle(game, s, lat, lon);
-            return s.Do("click " + (creature.Code == "skeleton" ? "Skeleton habitat" : "Goblin habitat"), "frames 5", "screen");
+            PressCreature(s, creature);
+            return s.Do("frames 5", "screen");
+        }
+
+        /// <summary>
+        /// Picks the creature on a closer map. Of the markers of its kind, its is the nearest to the hero's: the others stand over 100 m from it.
+        /// A quest waypoint may lie over part of it: the marker is pressed at its nearest point to its middle that no waypoint covers.
+        /// </summary>
+        internal static void PressCreature(Game.Session s, WildSpawn creature)
+        {
+            string habitat = creature.Code == "skeleton" ? "Skeleton habitat" : "Goblin habitat";
+            s.Do("click +", "click +", "click +", "frames 5");
+            List<(int x, int y, int w, int h)> Parts(string name) => Regex.Matches(s.Do("world " + name), "(?m)^" + name + @" on screen at \((\d+), (\d+)\) size (\d+)×(\d+)")
+                .Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), int.Parse(m.Groups[4].Value))).ToList();
+            var you = Parts("You").First();
+            var (x, y, w, h) = Parts(habitat).OrderBy(m => Math.Pow(m.x - you.x, 2) + Math.Pow(m.y - you.y, 2)).First();
+            var waypoints = Parts("Quest waypoint");
+            var spot = (from dx in Enumerable.Range(-w / 2 + 2, w - 3) from dy in Enumerable.Range(-h / 2 + 2, h - 3)
+                        where waypoints.All(q => Math.Abs(x + dx - q.x) > q.w / 2 + 1 || Math.Abs(y + dy - q.y) > q.h / 2 + 1)
+                        orderby dx * dx + dy * dy select (dx, dy)).First();
+            Assert.Matches("pointer on (" + habitat + "|Creature portrait)", s.Do($"pointer {x + spot.dx} {y + spot.dy}"));
         }
 
         static int Count(string screen, string line) => screen.Split('\n').Count(l => l.StartsWith(line));
