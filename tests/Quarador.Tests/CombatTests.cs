@@ -9,17 +9,17 @@ namespace Quarador.Tests
         const string Hero = Game.Session.Hero;
 
         /// <summary>Clicks the creature's row in the Battle list (its label carries health and distance).</summary>
-        static string Row(Game.Session s, string creature)
+        internal static string Row(Game.Session s, string creature)
         {
             var m = Regex.Match(s.WaitFor(creature), "button \"(  " + Regex.Escape(creature) + "[^\"]*)\"");
             return s.Do("click \"" + m.Groups[1].Value + "\"");
         }
 
         /// <summary>The chat's Combat channel (its tab counts unread lines).</summary>
-        static string CombatLog(Game.Session s)
+        internal static string CombatLog(Game.Session s)
         {
             s.Do("click \"" + Regex.Match(s.Do("screen"), "button \"(Combat[^\"]*)\"").Groups[1].Value + "\"");
-            return Regex.Match(s.Do("screen"), "field \"Chat log\" = \"([^\"]*)\"").Groups[1].Value;
+            return Regex.Match(s.Do("frames 3", "screen"), "field \"Chat log\" = \"([^\"]*)\"").Groups[1].Value;
         }
 
         [Fact]
@@ -124,7 +124,7 @@ namespace Quarador.Tests
             // The scout fell beside the hero: its body is dragged onto the hero's tile.
             string hero = s.Tile();
             s.Do("drag " + s.PointAt("Goblin Scout · death") + " " + s.PointAt(Hero), "frames 30");
-            Assert.Equal(hero, s.Tile("Goblin Scout · death"));
+            Assert.Equal(hero, s.Tile("Goblin Scout · death", @"\S*"));
             // One item from the body, then the rest with Loot All (the bag window covers the Battle list, so it is closed between).
             Row(s, "☠ Goblin Scout [Lv 1]");
             s.WaitFor("button \"Loot All\"");

@@ -30,7 +30,7 @@ namespace Quarador.Tests
             s.Do("click Enter world");
             Assert.True(s.WaitForScene("Encounter"));
             // The markers are built again once the map's tiles are in, which clears a selection made before.
-            s.WaitFor("The surrounding lands", 30); s.WaitFor("habitat\"");
+            s.WaitFor("The surrounding lands", 30);
             WorldMapTests.PressCreature(s, creature);
             var (nLat, nLon) = WorldMapService.Offset(creature.Latitude, creature.Longitude, 4, 180);
             s.Do(FormattableString.Invariant($"location {nLat:R} {nLon:R}"));

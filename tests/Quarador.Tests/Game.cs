@@ -62,10 +62,10 @@ namespace Quarador.Tests
                 return screen;
             }
             public const string Hero = "Player — town adventurer";
-            /// <summary>The tile the `world` command shows the named object on (its name may go on, as "Goblin Scout · death"), rounded as the town rounds cells; "none" when it isn't there.</summary>
-            public string Tile(string name = Hero)
+            /// <summary>The tile the `world` command shows the named object on (tail: a pattern for what follows its name, as a creature's life), rounded as the town rounds cells; "none" when it isn't there.</summary>
+            public string Tile(string name = Hero, string tail = "")
             {
-                var m = Regex.Match(Do("world " + name), Regex.Escape(name) + @"[^\n]*? at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
+                var m = Regex.Match(Do("world " + name), Regex.Escape(name) + tail + @" at \((-?[\d.]+), [-\d.]+, (-?[\d.]+)\)");
                 return m.Success ? $"({R(m.Groups[1].Value)}, {R(m.Groups[2].Value)})" : "none";
                 static int R(string v) => (int)Math.Round(double.Parse(v, CultureInfo.InvariantCulture));
             }

@@ -53,11 +53,11 @@ namespace Quarador.Tests
             string here = s.Step("W");
             var dropped = s.Do("click Bag", "frames 10", "drag 1040 420 " + s.PointAt(Hero), "frames 60", "screen");
             Assert.DoesNotContain("button \"×3\"", dropped);
-            Assert.Equal(here, s.Tile("Ground item · Bread"));
+            Assert.Equal(here, s.Tile("Ground item · Bread", @"[^\n]*"));
             s.Do("pointer " + s.PointAt("Ground item · Bread"));
             // It joins the other bread: 3 + 2.
             Assert.Contains("button \"×5\"", s.WaitFor("button \"×5\""));
-            Assert.Equal("none", s.Tile("Ground item · Bread"));
+            Assert.Equal("none", s.Tile("Ground item · Bread", @"[^\n]*"));
         }
     }
 }

@@ -121,13 +121,6 @@ namespace Quarador.Tests
             Assert.DoesNotContain("INVULNERABLE", refused);
         }
 
-        /// <summary>Clicks the creature's row in the Battle list (its label carries health and distance).</summary>
-        static void Attack(Game.Session s, string creature) =>
-            s.Do("click \"" + Regex.Match(s.WaitFor(creature), "button \"(  " + Regex.Escape(creature) + "[^\"]*)\"").Groups[1].Value + "\"");
-
-        /// <summary>The chat's Combat channel (its tab counts unread lines).</summary>
-        static string CombatLog(Game.Session s) => ChatLog(s.Do("click \"" + Regex.Match(s.Do("screen"), "button \"(Combat[^\"]*)\"").Groups[1].Value + "\"", "frames 3", "screen"));
-
         [Fact]
         public async Task APartySharesTheExperienceOfAKillEvenly()
         {
@@ -140,10 +133,10 @@ namespace Quarador.Tests
             b.WaitFor("invited you to a party"); b.Do("click Accept", "frames 5");
             a.WaitFor(nameB + "   100 / 100"); a.Do("key Escape", "frames 3");
             // The scout's 30 experience goes half to each member.
-            Attack(a, "Goblin Scout [Lv 1]");
+            CombatTests.Row(a, "Goblin Scout [Lv 1]");
             Assert.Contains("+15 exp", a.WaitFor("+15 exp", 40));
             Assert.Contains("+15 exp", b.WaitFor("+15 exp"));
-            Assert.Contains("You gained 15 experience.", CombatLog(b));
+            Assert.Contains("You gained 15 experience.", CombatTests.CombatLog(b));
         }
 
         [Fact]
@@ -155,10 +148,10 @@ namespace Quarador.Tests
             s.EnterWorld(Service.Unique("Ilsa"));
             Say(s, "/godmode on");
             s.WaitFor("INVULNERABLE");
-            Attack(s, "Goblin Scout [Lv 1]");
+            CombatTests.Row(s, "Goblin Scout [Lv 1]");
             var won = s.WaitFor("+30 exp", 40);
             Assert.Contains("\n100 / 100\n", won);
-            Assert.DoesNotContain("You lose", CombatLog(s));
+            Assert.DoesNotContain("You lose", CombatTests.CombatLog(s));
         }
     }
 }

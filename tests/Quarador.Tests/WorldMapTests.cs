@@ -74,8 +74,9 @@ namespace Quarador.Tests
         internal static void PressCreature(Game.Session s, WildSpawn creature)
         {
             string habitat = creature.Code == "skeleton" ? "Skeleton habitat" : "Goblin habitat";
+            s.WaitFor($"button \"{habitat}\"");
             s.Do("click +", "click +", "click +", "frames 5");
-            List<(int x, int y, int w, int h)> Parts(string name) => Regex.Matches(s.Do("world " + name), "(?m)^" + name + @" on screen at \((\d+), (\d+)\) size (\d+)×(\d+)")
+            List<(int x, int y, int w, int h)> Parts(string name) => Regex.Matches(s.Do("world " + name), "(?m)^" + Regex.Escape(name) + @" on screen at \((\d+), (\d+)\) size (\d+)×(\d+)")
                 .Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), int.Parse(m.Groups[4].Value))).ToList();
             var you = Parts("You").First();
             var (x, y, w, h) = Parts(habitat).OrderBy(m => Math.Pow(m.x - you.x, 2) + Math.Pow(m.y - you.y, 2)).First();
