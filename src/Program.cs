@@ -46,12 +46,12 @@ namespace Quarador
             root.SetActive(true);
         }
 
-        /// <summary>The town's outfit catalog asset (Resources/OutfitCatalog): each outfit's placeholder model carries its outfit visual, as the outfit prefabs do.</summary>
+        /// <summary>The town's outfit catalog asset (Resources/OutfitCatalog): each outfit's placeholder model carries its outfit visual, as the outfit prefabs do, and a body, so a townsperson wearing it can be clicked.</summary>
         static TownOutfitCatalog OutfitCatalog()
         {
             TownOutfitCatalog.Entry Outfit(string code, string name, string variant)
             {
-                var model = Prefab(name + " " + variant);
+                var model = Creature(name + " " + variant);
                 model.AddComponent<TownOutfitVisual>().Code = code;
                 return new TownOutfitCatalog.Entry { code = code, name = name, variant = variant, prefab = model };
             }
@@ -63,7 +63,7 @@ namespace Quarador
         /// <summary>A prefab the scene file would reference: a blank GameObject standing in for missing art.</summary>
         static GameObject Prefab(string name) => Engine.Asset(new GameObject(name + " (placeholder prefab)"));
 
-        /// <summary>A creature's placeholder with a body (a capsule) where its model's renderers would be, so a fallen creature can be picked and dragged.</summary>
+        /// <summary>A creature's or person's placeholder with a body (a capsule) where its model's renderers would be, so it can be clicked, and a fallen creature picked and dragged.</summary>
         static GameObject Creature(string name)
         {
             var prefab = Prefab(name);

@@ -22,10 +22,12 @@ namespace Quarador.Tests
             Assert.Contains("200 XP · 75 gold · Health Potion ×3", offer);
             s.Do("click Accept · The Missing Caravan");
             Assert.Contains("Target is out of range or blocked.", s.WaitFor("Target is out of range or blocked."));
-            // Walk up to her and click her: the conversation page.
-            s.Do("click Walk to Warden Elara");
-            s.WalkTo("(1, 4)");
-            var talk = s.Do("pointer " + s.PointAt("Warden Elara"), "frames 30", "screen");
+            // A few tiles north, a click on her walks the hero up to her and opens the conversation page.
+            s.Do("key Escape");
+            for (int i = 0; i < 5; i++) s.Step("W");
+            s.Do("pointer " + s.PointAt("Warden Elara"));
+            Assert.Equal("(1, 4)", s.WalkTo("(1, 4)"));
+            var talk = s.WaitFor("QUEST · Lantern Town");
             Assert.Contains("QUEST · Lantern Town", talk);
             Assert.Contains("Hear Warden Elara's account / 0 / 1", talk);
             s.Do("click Accept · The Missing Caravan");
