@@ -17,6 +17,7 @@ namespace UnityEngine
         internal override Bounds? LocalBounds() => new Bounds(Vector3.zero, Vector3.zero);
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         /// <summary>Every module's settings, with the engine's defaults for a new system.</summary>

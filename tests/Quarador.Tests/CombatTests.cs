@@ -62,6 +62,8 @@ namespace Quarador.Tests
                 for (int i = 0; i < 30 && !s.Do("key " + key, "frames 10", "screen").Contains($"\n{mana} / 50\n"); i++) { }
             }
             Assert.Contains("\n6 / 50\n", s.Do("screen"));
+            // The last Firebolt's effect stands, its materials found.
+            Assert.Contains("Elemental corona at", s.Do("world Elemental corona"));
             var log = CombatLog(s);
             Assert.Matches(@"Your firebolt deals (1[4-9]|20) damage\.", log);
             Assert.Matches(@"Your frost shard deals (1[2-8]) damage\.", log);
