@@ -162,7 +162,7 @@ namespace Quarador.Tests
         }
 
         [Fact]
-        public async Task AnUnansweredChangeIsRetriedWithTheSameKeyOnce()
+        public async Task AnUnansweredChangeIsAppliedByRetryWhenTheServiceIsBack()
         {
             var (service, game, s) = await Start();
             await using (service) using (game) using (s)

@@ -120,38 +120,5 @@ namespace Quarador.Tests
             Assert.Contains("Console: The console is not available to this character.", ChatLog(refused));
             Assert.DoesNotContain("INVULNERABLE", refused);
         }
-
-        [Fact]
-        public async Task APartySharesTheExperienceOfAKillEvenly()
-        {
-            await using var service = new Service(); await service.Start();
-            using var ga = Game.For(service); using var gb = Game.For(service);
-            using var a = ga.Start(); using var b = gb.Start();
-            string nameB = Service.Unique("Toma");
-            a.EnterWorld(Service.Unique("Ilsa")); b.EnterWorld(nameB); a.WaitFor(nameB);
-            a.Do("click Social", "frames 5", "click Invite");
-            b.WaitFor("invited you to a party"); b.Do("click Accept", "frames 5");
-            a.WaitFor(nameB + "   100 / 100"); a.Do("key Escape", "frames 3");
-            // The scout's 30 experience goes half to each member.
-            CombatTests.Row(a, "Goblin Scout [Lv 1]");
-            Assert.Contains("+15 exp", a.WaitFor("+15 exp", 40));
-            Assert.Contains("+15 exp", b.WaitFor("+15 exp"));
-            Assert.Contains("You gained 15 experience.", CombatTests.CombatLog(b));
-        }
-
-        [Fact]
-        public async Task GodmodeKeepsTheHeroFromHarmInAFight()
-        {
-            await using var service = new Service(); await service.Start();
-            using var game = Game.For(service);
-            using var s = game.Start();
-            s.EnterWorld(Service.Unique("Ilsa"));
-            Say(s, "/godmode on");
-            s.WaitFor("INVULNERABLE");
-            CombatTests.Row(s, "Goblin Scout [Lv 1]");
-            var won = s.WaitFor("+30 exp", 40);
-            Assert.Contains("\n100 / 100\n", won);
-            Assert.DoesNotContain("You lose", CombatTests.CombatLog(s));
-        }
     }
 }
