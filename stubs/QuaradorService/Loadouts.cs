@@ -78,6 +78,9 @@ public static partial class Loadouts
     /// <summary>The loadout as GET /characters/{id}/loadout gives it in data (the town profile's loadout).</summary>
     public static object View(string characterId) => Store.WithCharacter(characterId, ch => View(ch, For(ch)));
 
+    /// <summary>A new revision for a change the loadout shows outside its items (the character's gold); the caller is in a Store.WithCharacter callback.</summary>
+    public static void Revise(Character ch) => For(ch).Revision++;
+
     /// <summary>container_move {item_id, container_id, quantity, slot}: moves (or, with a part of a stack, splits off) into that cell, swapping with a whole-stack occupant.</summary>
     public static (bool Ok, string Message) ContainerMove(string characterId, string itemId, string containerId, int quantity, int slot, string actionId = null) =>
         Run(characterId, actionId, s => Move(s, itemId, containerId, quantity, slot));

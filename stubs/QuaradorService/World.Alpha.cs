@@ -71,11 +71,11 @@ public sealed partial class World
         return state;
     }
 
-    /// <summary>Gold changes go to the player and to the stored character together.</summary>
+    /// <summary>Gold changes go to the player and to the stored character together, with a new loadout revision as an item change has.</summary>
     static void AddGold(Player p, int amount)
     {
         p.Gold += amount;
-        Store.WithCharacter(p.AccountId, p.Id, ch => { ch.Gold = p.Gold; return ch; });
+        Store.WithCharacter(p.AccountId, p.Id, ch => { ch.Gold = p.Gold; Loadouts.Revise(ch); return ch; });
     }
 
     // Caller holds Gate. container_move / container_split / container_merge change the loadout the profile carries.

@@ -51,6 +51,8 @@ namespace Quarador.Tests
             Assert.Contains("Bank balance: 7 gold / Gold on hand: 3 gold", a.WaitFor("Bank balance: 7 gold"));
             a.Do("type Amount 3", "click Withdraw gold");
             Assert.Contains("Bank balance: 4 gold / Gold on hand: 6 gold", a.WaitFor("Bank balance: 4 gold"));
+            // The open Backpack shows the gold on hand as well.
+            Assert.Contains("\n6 GOLD\n", a.WaitFor("\n6 GOLD\n"));
             // Mail: three iron ore to B, who claims them at the depot.
             a.Do("click Mail", "frames 10", "click " + nameB, "frames 5", "type Subject Ore for you", "scroll 1034 480 300", "frames 5", "type Iron Ore · max 6 3", "click Send mail");
             Assert.Contains("Iron Ore · max 3", a.WaitFor("Iron Ore · max 3"));
