@@ -207,7 +207,7 @@ public sealed partial class World
         {
             object Result(bool approved, string code, string message, params string[] lines) =>
                 new { type = "admin_result", action_id = actionId, approved, code, message, lines, godmode = player.Godmode };
-            if (Operator != player.Id) return Result(false, "admin_unavailable", "The console is not available to this character.");
+            if (Operator != player.Id) return Result(false, "forbidden", "The console is not available to this character.");
             switch (words.Length > 0 ? words[0].ToLowerInvariant() : "")
             {
                 case "/help": return Result(true, null, "Console commands:", "/who — players in this world", "/godmode [on|off] — invulnerability for testing");

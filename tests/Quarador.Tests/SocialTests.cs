@@ -119,6 +119,8 @@ namespace Quarador.Tests
             var refused = b.WaitFor("not available");
             Assert.Contains("Console: The console is not available to this character.", ChatLog(refused));
             Assert.DoesNotContain("INVULNERABLE", refused);
+            // The refusal settled the command: the next one is sent, not held for /retryadmin.
+            Assert.DoesNotContain("awaiting confirmation", ChatLog(Say(b, "/who")));
         }
 
         [Fact]
