@@ -57,8 +57,8 @@ public sealed partial class World
     sealed record Ticket(string AccountId, string CharacterId, DateTime ExpiresAt);
     static readonly ConcurrentDictionary<string, Ticket> Tickets = new(StringComparer.Ordinal);
 
-    // Where each character last stood (region and tile), kept across hosts like the store's characters.
-    static readonly ConcurrentDictionary<string, (Region Region, int X, int Z)> LastPlace = new(StringComparer.Ordinal);
+    // Where each character last stood (region and tile) and its health and mana then, kept across hosts like the store's characters.
+    static readonly ConcurrentDictionary<string, (Region Region, int X, int Z, int Hp, int Mana)> LastPlace = new(StringComparer.Ordinal);
     // The players in this world; read and written under Gate.
     readonly object Gate = new();
     readonly Dictionary<string, Player> Players = new(StringComparer.Ordinal);
@@ -195,19 +195,19 @@ public sealed partial class World
         return Store.WithCharacter(ticket.AccountId, ticket.CharacterId, ch => new Player
         {
             Id = ch.Id, AccountId = ch.AccountId, Name = ch.Name, ClassName = Store.FindClass(ch.ClassId)?.Name ?? ch.ClassId,
-            Level = ch.Level, Xp = ch.Xp, Gold = ch.Gold,
+            Level = ch.Level, Xp = ch.Xp, Gold = ch.Gold, MaxHp = 90 + 10 * ch.Level, MaxMana = 45 + 5 * ch.Level,
         });
     }
 
-    /// <summary>Places the player where the character last stood (or the spawn) on the nearest free tile; returns a connection it replaces.</summary>
+    /// <summary>Places the player where the character last stood (or the spawn) on the nearest free tile, with the health and mana it left with; returns a connection it replaces.</summary>
     Player Enter(Player player)
     {
         lock (Gate)
         {
             Players.TryGetValue(player.Id, out var replaced);
             Players.Remove(player.Id);
-            var (region, x, z) = LastPlace.TryGetValue(player.Id, out var last) ? last : (Town, Town.SpawnX, Town.SpawnZ);
-            player.Region = region;
+            var (region, x, z, hp, mana) = LastPlace.TryGetValue(player.Id, out var last) ? last : (Town, Town.SpawnX, Town.SpawnZ, player.MaxHp, player.MaxMana);
+            player.Region = region; player.Hp = hp; player.Mana = mana;
             (player.X, player.Z) = NearestFree(x, z, region);
             player.Goal = (player.X, player.Z);
             Players[player.Id] = player;
@@ -220,7 +220,7 @@ public sealed partial class World
         lock (Gate)
         {
             if (Players.TryGetValue(player.Id, out var current) && current == player) Players.Remove(player.Id);
-            LastPlace[player.Id] = (player.Region, player.X, player.Z);
+            LastPlace[player.Id] = (player.Region, player.X, player.Z, player.Hp, player.Mana);
         }
     }
 

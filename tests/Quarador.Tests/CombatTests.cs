@@ -22,6 +22,15 @@ namespace Quarador.Tests
             return Regex.Match(s.Do("frames 3", "screen"), "field \"Chat log\" = \"([^\"]*)\"").Groups[1].Value;
         }
 
+        /// <summary>Back to the character selection and into the world again with that character; returns the screen once online.</summary>
+        static string EnterAgain(Game.Session s, string character)
+        {
+            s.Do("click Menu", "frames 5", "scroll 900 360 600", "click Account", "frames 5", "click Return to character selection");
+            s.WaitFor("button \"" + character + "\"\n"); s.Do("click " + character);
+            s.WaitFor("button \"Enter world\"\n"); s.Do("click Enter world");
+            return s.WaitFor(" ms\n", 40);
+        }
+
         [Fact]
         public async Task AttackingACreatureFightsItToDeathForExperienceAndAttackAgainStops()
         {
@@ -76,13 +85,16 @@ namespace Quarador.Tests
             await using var service = new Service(); await service.Start();
             using var game = Game.For(service);
             using var s = game.Start();
-            s.EnterWorld(Service.Unique("Dara"));
+            string name = Service.Unique("Dara");
+            s.EnterWorld(name);
             // The lookout gives 60 experience; level 2 starts at 50.
             Row(s, "Goblin Lookout [Lv 2]");
             var seen = s.WaitFor("TO LEVEL 2!", 40);
             Assert.Contains("YOU HAVE ADVANCED / TO LEVEL 2!", seen);
             Assert.Contains("Lv 2 Mage", s.Do("screen"));
             Assert.Contains("Congratulations! You have advanced to level 2.", CombatLog(s));
+            // Entering again, the hero has the maximums of its level.
+            Assert.Contains("\n110 / 110\n55 / 55\n", EnterAgain(s, name + "  ·  Lv 2 Mage"));
         }
 
         [Fact]
@@ -91,13 +103,16 @@ namespace Quarador.Tests
             await using var service = new Service(); await service.Start();
             using var game = Game.For(service);
             using var s = game.Start();
-            s.EnterWorld(Service.Unique("Bram"));
+            string name = Service.Unique("Bram");
+            s.EnterWorld(name);
             s.Do("pointer 500 300");
             s.WalkTo("(-3, -5)");
             Row(s, "Goblin Brute [Lv 4]");
             var seen = s.WaitFor("YOU WERE DEFEATED", 60);
             Assert.Contains("RETURN TO TOWN", seen);
             Assert.Contains("0 / 100", seen);
+            // Entering again, the hero is still down where it fell.
+            Assert.Contains("\n0 / 100\n", EnterAgain(s, name + "  ·  Lv 1 Mage"));
             s.Do("click Recover at temple");
             Assert.Contains("100 / 100", s.WaitFor("100 / 100"));
             s.Do("frames 30");
