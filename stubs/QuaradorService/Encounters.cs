@@ -164,7 +164,7 @@ public static class Encounters
     static void Win(Character ch, Fight f, DateTime now)
     {
         f.State = "victory";
-        ch.Gold += f.RewardGold;
+        ch.Gold += f.RewardGold; Loadouts.Revise(ch);
         ch.Xp += f.RewardXp;
         ch.Level = Math.Max(ch.Level, 1 + ch.Xp / 100);
         if (f.Trophy != null)

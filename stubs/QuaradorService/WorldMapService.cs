@@ -80,7 +80,7 @@ public static class WorldMapService
                     if (quest.State == "completed") return Reply(ch, list);
                     if (quest.State != "ready_to_turn_in") return Fail(409, "not_ready", "Finish the objectives before turning in.");
                     if (Distance(lat, lon, quest.BoardLat, quest.BoardLon) > quest.BoardRadius) return Fail(422, "out_of_range", string.Format("Walk {0:0} m closer to the notice board.", Math.Ceiling(Distance(lat, lon, quest.BoardLat, quest.BoardLon) - quest.BoardRadius)));
-                    quest.State = "completed"; ch.Gold += quest.RewardGold; ch.Xp += quest.RewardXp;
+                    quest.State = "completed"; ch.Gold += quest.RewardGold; Loadouts.Revise(ch); ch.Xp += quest.RewardXp;
                     return Reply(ch, list);
                 }
                 var objective = quest.Objectives.FirstOrDefault(o => o.Id == objectiveId);
