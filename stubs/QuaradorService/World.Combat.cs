@@ -88,6 +88,11 @@ public sealed partial class World
     static (int Min, int Max) WeaponDamage(Player p) => (5 + p.Level, 9 + 2 * p.Level);
     /// <summary>The experience a level starts at: 0, 50, 150, 300, …</summary>
     static int XpForLevel(int level) => 25 * level * (level - 1);
+    /// <summary>A level's maximums: 100 health and 50 mana at level 1, 10 and 5 more a level.</summary>
+    static int MaxHpAt(int level) => 90 + 10 * level;
+    static int MaxManaAt(int level) => 45 + 5 * level;
+    /// <summary>Each level the experience reaches raises the maximums and fills health and mana.</summary>
+    static void GainLevels(Player p) { while (p.Xp >= XpForLevel(p.Level + 1)) { p.Level++; p.Hp = p.MaxHp = MaxHpAt(p.Level); p.Mana = p.MaxMana = MaxManaAt(p.Level); } }
     static int Reach(int x1, int z1, int x2, int z2) => Math.Max(Math.Abs(x1 - x2), Math.Abs(z1 - z2));
 
     static bool InSafeZone(int x, int z) =>
@@ -295,7 +300,7 @@ public sealed partial class World
         foreach (var (p, share) in Shares(killer, killed.Xp))
         {
             p.Xp += share;
-            while (p.Xp >= XpForLevel(p.Level + 1)) { p.Level++; p.MaxHp += 10; p.MaxMana += 5; p.Hp = p.MaxHp; p.Mana = p.MaxMana; }
+            GainLevels(p);
             Store.WithCharacter(p.AccountId, p.Id, ch => { ch.Level = p.Level; ch.Xp = p.Xp; ch.Gold = p.Gold; return ch; });
             _ = p.Link?.Send(new
             {

@@ -107,7 +107,7 @@ public sealed partial class World
                 progress.State = "completed";
                 // Experience raises levels as a kill's does; the store keeps the character's progress.
                 p.Xp += quest.Xp;
-                while (p.Xp >= XpForLevel(p.Level + 1)) { p.Level++; p.MaxHp += 10; p.MaxMana += 5; p.Hp = p.MaxHp; p.Mana = p.MaxMana; }
+                GainLevels(p);
                 Store.WithCharacter(p.AccountId, p.Id, ch => { ch.Level = p.Level; ch.Xp = p.Xp; return ch; });
                 AddGold(p, quest.Gold);
                 return true;

@@ -195,7 +195,7 @@ public sealed partial class World
         return Store.WithCharacter(ticket.AccountId, ticket.CharacterId, ch => new Player
         {
             Id = ch.Id, AccountId = ch.AccountId, Name = ch.Name, ClassName = Store.FindClass(ch.ClassId)?.Name ?? ch.ClassId,
-            Level = ch.Level, Xp = ch.Xp, Gold = ch.Gold, MaxHp = 90 + 10 * ch.Level, MaxMana = 45 + 5 * ch.Level,
+            Level = ch.Level, Xp = ch.Xp, Gold = ch.Gold, MaxHp = MaxHpAt(ch.Level), MaxMana = MaxManaAt(ch.Level),
         });
     }
 
