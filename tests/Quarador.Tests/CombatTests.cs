@@ -26,9 +26,7 @@ namespace Quarador.Tests
         static string EnterAgain(Game.Session s, string character)
         {
             s.Do("click Menu", "frames 5", "scroll 900 360 600", "click Account", "frames 5", "click Return to character selection");
-            s.WaitFor("button \"" + character + "\"\n"); s.Do("click " + character);
-            s.WaitFor("button \"Enter world\"\n"); s.Do("click Enter world");
-            return s.WaitFor(" ms\n", 40);
+            return s.EnterAs(character);
         }
 
         [Fact]

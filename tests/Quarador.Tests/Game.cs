@@ -97,6 +97,13 @@ namespace Quarador.Tests
                 Do("click Enter world");
                 return WaitFor("THE WORLD AWAITS") + WaitFor(" ms\n", 40);
             }
+            /// <summary>From the character list: that character, then Enter world; returns the screen once online.</summary>
+            public string EnterAs(string character)
+            {
+                WaitFor("button \"" + character + "\"\n"); Do("click " + character);
+                WaitFor("button \"Enter world\"\n"); Do("click Enter world");
+                return WaitFor(" ms\n", 40);
+            }
             /// <summary>Runs frames until the scene is active (about 20 seconds at most).</summary>
             public bool WaitForScene(string scene) { for (int i = 0; i < 120 && Scene != scene; i++) Do("frames 10"); return Scene == scene; }
             public string Quit()

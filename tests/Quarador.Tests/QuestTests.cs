@@ -59,9 +59,7 @@ namespace Quarador.Tests
             // The saved session resumes; the outfit comes back from the service.
             using var again = game.Start();
             again.WaitFor("button \"Enter Quarador\"\n"); again.Do("click Enter Quarador");
-            again.WaitFor(name + "  ·  Lv 1 Mage"); again.Do("click " + name + "  ·  Lv 1 Mage");
-            again.WaitFor("button \"Enter world\"\n"); again.Do("click Enter world");
-            again.WaitFor(" ms\n", 40);
+            again.EnterAs(name + "  ·  Lv 1 Mage");
             Assert.Contains("\nAdventurer · Female\n", again.Do("frames 30", "pointer " + again.PointAt(Hero) + " right", "frames 5", "screen"));
         }
 
