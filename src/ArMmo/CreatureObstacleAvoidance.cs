@@ -128,6 +128,11 @@ namespace ArMmo
                             new Vector3(boundary[i].x, 0, boundary[i].y)));
                     remembered[plane.trackableId] = bounds; // plane boundaries mutate
                 }
+                // Planes that Unity has removed no longer appear in the manager's collection.
+                var removed = new List<TrackableId>();
+                foreach (var id in remembered.Keys)
+                    if (!planes.trackables.TryGetTrackable(id, out _)) removed.Add(id);
+                foreach (var id in removed) remembered.Remove(id);
             }
             obstacles.Clear();
             foreach (var bounds in remembered.Values)

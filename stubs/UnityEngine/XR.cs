@@ -131,6 +131,11 @@ namespace UnityEngine.XR.ARFoundation
         readonly List<TTrackable> items;
         internal TrackableCollection(List<TTrackable> items) { this.items = items; }
         public Enumerator GetEnumerator() => new(items);
+        public bool TryGetTrackable(TrackableId trackableId, out TTrackable trackable)
+        {
+            trackable = (items ?? new List<TTrackable>()).Find(t => t is ARTrackable a && a.trackableId.Equals(trackableId));
+            return trackable != null;
+        }
         public struct Enumerator
         {
             List<TTrackable>.Enumerator inner;
