@@ -373,8 +373,9 @@ namespace ArMmo
             Render();
             // Every other open inventory view receives the same snapshot, so the equipment, bag
             // and container windows never show different revisions.
-            foreach (var view in FindObjectsByType<InventoryView>(FindObjectsSortMode.None))
-                if (view != this) view.ReceiveLoadout(snapshot);
+            if (!relaying)
+                foreach (var view in FindObjectsByType<InventoryView>(FindObjectsSortMode.None))
+                    if (view != this) view.ReceiveLoadout(snapshot);
             return true;
         }
         IEnumerator Fetch(string after = null)
@@ -1048,20 +1049,24 @@ namespace ArMmo
         }
         public void ReceiveLoadout(Loadout value)
         {
-            // Only strictly newer revisions pass, which also stops the broadcast from an Accept in
-            // another view from bouncing back to this one.
+            // Older revisions are ignored; the same revision still passes because container storage
+            // does not advance it. A relayed loadout is not broadcast again, so it cannot bounce back.
             if (!SameSession || value == null || value.character_id != ownerId
-                    || (snapshot != null && value.revision <= snapshot.revision)) return;
+                    || (snapshot != null && value.revision < snapshot.revision)) return;
             // Keep press/drag handlers stable while the mouse is down. The newest
             // authoritative loadout is rendered as soon as the gesture completes.
             if (busy || Pending || draggedId != null)
             {
-                if (queuedLoadout == null || value.revision > queuedLoadout.revision) queuedLoadout = value;
+                if (queuedLoadout == null || value.revision >= queuedLoadout.revision) queuedLoadout = value;
                 return;
             }
-            Accept(JsonUtility.ToJson(new Reply { data = value }));
+            var wasRelaying = relaying;
+            relaying = true;
+            try { Accept(JsonUtility.ToJson(new Reply { data = value })); }
+            finally { relaying = wasRelaying; }
         }
         Loadout queuedLoadout;
+        static bool relaying;
         void ClearSlots()
         {
             CancelItemDrag();
