@@ -354,8 +354,8 @@ public sealed class WorldMap : MonoBehaviour
             yield break;
         }
         ReadFix();
-        if (first) Recenter();
-        yield return LoadTiles();
+        if (first && hasFix) Recenter();
+        if (hasFix) yield return LoadTiles();
         loading = false;
     }
     void ReadFix()
@@ -416,7 +416,12 @@ public sealed class WorldMap : MonoBehaviour
         root.anchorMin = new Vector2(safe.xMin / Screen.width, safe.yMin / Screen.height);
         root.anchorMax = new Vector2(safe.xMax / Screen.width, safe.yMax / Screen.height);
         root.offsetMin = root.offsetMax = Vector2.zero;
-        if (!preview && Input.location.status == LocationServiceStatus.Running) ReadFix();
+        if (!preview && Input.location.status == LocationServiceStatus.Running)
+        {
+            bool wasFixed = hasFix;
+            ReadFix();
+            if (!wasFixed && hasFix) Recenter();
+        }
         if (hasFix)
         {
             Vector2 t = MapTile.TilePosition(latitude, longitude, Zoom);
@@ -568,7 +573,7 @@ public sealed class WorldMap : MonoBehaviour
         if (OnlineSession.Active)
         {
             // observed_at is the GPS fix time truncated to whole seconds, in UTC ISO-8601.
-            string body = JsonUtility.ToJson(new OnlineCombat.Entry { spawn_id = selected.id, latitude = latitude, longitude = longitude, accuracy_m = accuracy, observed_at = DateTimeOffset.FromUnixTimeSeconds((long)fixTime).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ") });
+            string body = JsonUtility.ToJson(new OnlineCombat.Entry { spawn_id = selected.id, latitude = latitude, longitude = longitude, accuracy_m = accuracy, observed_at = DateTimeOffset.FromUnixTimeSeconds((long)fixTime).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) });
             Hide();
             onlineFight?.Invoke(body);
             return;
@@ -919,7 +924,7 @@ public sealed class WorldMap : MonoBehaviour
         if (!hasFix || !(accuracy >= 0) || !(accuracy <= 25) || !(Age >= 0) || !(Age <= 20)) return null;
         return new QuestData.Location {
             latitude=latitude, longitude=longitude, accuracy_m=accuracy,
-            observed_at=DateTimeOffset.FromUnixTimeSeconds((long)fixTime).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ")
+            observed_at=DateTimeOffset.FromUnixTimeSeconds((long)fixTime).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
         };
     }
     bool QuestInRange(QuestData.Target target) {
