@@ -42,9 +42,9 @@ namespace Quarador.Town
                 }
                 if (body is SkinnedMeshRenderer skinned)
                 {
-                    // Baking with world scale applied gives the posed vertices; TransformPoint
-                    // then maps them to world space.
-                    skinned.BakeMesh(scratch, true);
+                    // Baking without scale gives the posed local vertices; TransformPoint
+                    // then applies scale and maps them to world space.
+                    skinned.BakeMesh(scratch, false);
                     scratch.GetVertices(vertices);
                     foreach (Vector3 vertex in vertices)
                     {
