@@ -631,7 +631,7 @@ namespace Quarador.Town
             // so it can never be bound.
             foreach (Key key in Enum.GetValues(typeof(Key)))
             {
-                if (key == Key.None || !kb[key].wasPressedThisFrame) continue;
+                if (key == Key.None || (int)key > kb.allKeys.Count || !kb[key].wasPressedThisFrame) continue;
                 if (key == Key.Escape) { bindingCaptureAction = null; RefreshBindingRows(); return; }
                 // Bare modifiers are skipped so capture waits for the real key while they are
                 // held.
