@@ -193,7 +193,7 @@ namespace Quarador.Town
 			// because its renderer bounds can be loose. Other renderers use their world bounds.
 			// The first visible renderer seeds the box, so the origin is never counted. Each baked
 			// mesh is destroyed after use so a copy does not pile up on every fit.
-			foreach (var renderer in root.GetComponentsInChildren<Renderer>()) if (renderer.enabled) { if (renderer is SkinnedMeshRenderer skinned) { var baked=new Mesh(); skinned.BakeMesh(baked,true); foreach (var vertex in baked.vertices) { var point=skinned.transform.TransformPoint(vertex); if(first){bounds=new Bounds(point,Vector3.zero);first=false;} else bounds.Encapsulate(point); } Destroy(baked); } else if (first){bounds=renderer.bounds;first=false;} else bounds.Encapsulate(renderer.bounds); }
+			foreach (var renderer in root.GetComponentsInChildren<Renderer>()) if (renderer.enabled) { if (renderer is SkinnedMeshRenderer skinned) { var baked=new Mesh(); skinned.BakeMesh(baked,false); foreach (var vertex in baked.vertices) { var point=skinned.transform.TransformPoint(vertex); if(first){bounds=new Bounds(point,Vector3.zero);first=false;} else bounds.Encapsulate(point); } Destroy(baked); } else if (first){bounds=renderer.bounds;first=false;} else bounds.Encapsulate(renderer.bounds); }
 			// Returns the upward shift that puts the lowest rendered point back at the root's
 			// height after scaling. The result is 0 when nothing visible was measured or the model
 			// is under 0.01 units tall, which also avoids dividing by a near-zero height. For
