@@ -29,7 +29,7 @@ namespace Quarador.Town
                 return renderer.bounds;
             }
             var baked = new Mesh();
-            skinned.BakeMesh(baked, true);
+            skinned.BakeMesh(baked, false);
             baked.RecalculateBounds();
             var localBounds = baked.bounds;
             Object.Destroy(baked);
