@@ -58,6 +58,8 @@ namespace Quarador.Tests
         {
             await using var service = new Service(); await service.Start();
             using var game = new Game();
+            // A phone set to a locale with another calendar (Thai counts Buddhist-era years) still sends the fix time the service reads.
+            game.Environment["LC_ALL"] = "th_TH.UTF-8";
             var (s, creature, fight) = Fight(game, service, Service.Unique("Caster"));
             using var _ = s;
             Assert.True(fight.Contains(creature.Name), fight);
