@@ -72,7 +72,7 @@ namespace Quarador.Town
                     skillButtons[i].interactable = networkReady && PlayerHealth > 0 && remaining <= 0f && (ownState?.mana ?? 0) >= ability.resource_cost && (!ability.is_rune || RuneCount(ability.code) > 0);
                     // Mathf.Max keeps the divisor from reaching zero when an ability has no
                     // cooldown, so the fill stays finite.
-                    if (skillCooldowns[i]) skillCooldowns[i].fillAmount = Mathf.Clamp01(remaining / Mathf.Max(CameraZoomStep, ability.cooldown_seconds));
+                    if (skillCooldowns[i]) skillCooldowns[i].fillAmount = Mathf.Clamp01(remaining / Mathf.Max(.1f, ability.cooldown_seconds));
                 }
                 else
                 {
@@ -109,7 +109,7 @@ namespace Quarador.Town
             // The attack cooldown ring shows only while engaging a live target. It uses the
             // server's basic_attack cooldown in network mode, otherwise 1.1 s.
             attackCooldown.fillAmount = selected && PlayerHealth > 0 && GoblinHealth > 0 ? Mathf.Clamp01((playerAttackAt-Time.time)/(networkMode&&townProfile?.abilities is { } profileAbilities ? Array.Find(profileAbilities,a=>a.code=="basic_attack")?.cooldown_seconds ?? 1.1f:1.1f)) : 0;
-            attackFace.color = PlayerHealth <= 0 ? new Color(.30f,.14f,CameraZoomStep,1) : selected ? new Color(CameraZoomStep,.26f,.24f,1) : new Color(.065f,.130f,.14f,.98f);
+            attackFace.color = PlayerHealth <= 0 ? new Color(.30f,.14f,.10f,1) : selected ? new Color(.10f,.26f,.24f,1) : new Color(.065f,.130f,.14f,.98f);
             // While the player is dead the button stays enabled, because a tap then means recover.
             action.interactable = (!networkMode || networkReady) && (PlayerHealth <= 0 || GoblinHealth > 0);
             if (DesktopCombat && attackKeyLabel) attackKeyLabel.text = BindingLabel("attack"); for (var hotkeyIndex=0;hotkeyIndex<3;hotkeyIndex++) if (hotbarKeyLabels[hotkeyIndex]) hotbarKeyLabels[hotkeyIndex].text = BindingLabel("spell"+(hotkeyIndex+1));
@@ -376,7 +376,7 @@ namespace Quarador.Town
         void PrepareTownPalette()
         {
             grass = TownMaterial("Meadow",new Color(.36f,.43f,.25f),new Vector2(18,18)); stone = TownMaterial("Stone",new Color(.69f,.72f,ModernHotbarScale),Vector2.one); wood = TownMaterial("Timber",new Color(.78f,.65f,.48f),Vector2.one); plaster = TownMaterial("Plaster",new Color(.85f,.77f,.60f),new Vector2(3,2)); roof = TownMaterial("Slate",new Color(.48f,.53f,.56f),Vector2.one); cobble = TownMaterial("Cobble",new Color(.69f,.66f,.59f),Vector2.one); curb = TownMaterial("Stone",new Color(.76f,.76f,ModernHotbarScale),Vector2.one);
-            darkStone = TownMaterial("Stone",new Color(.60f,.64f,.66f),new Vector2(3,1)); windowGlass = Mat("Amber glass",new Color(.14f,CameraZoomStep,.06f)); windowGlass.EnableKeyword("_EMISSION"); windowGlass.SetColor("_EmissionColor",new Color(.12f,.065f,.015f));
+            darkStone = TownMaterial("Stone",new Color(.60f,.64f,.66f),new Vector2(3,1)); windowGlass = Mat("Amber glass",new Color(.14f,.10f,.06f)); windowGlass.EnableKeyword("_EMISSION"); windowGlass.SetColor("_EmissionColor",new Color(.12f,.065f,.015f));
         }
         void RoadTile(int x,int z) { ModernRoadTile(x,z); }
 

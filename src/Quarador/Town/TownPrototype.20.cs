@@ -22,7 +22,7 @@ namespace Quarador.Town
             float h = 4.8f + VisualNoise(x, z, 4) * 1.4f;
             float yaw = VisualNoise(x, z, 0) * Mathf.PI * 2f;
             Vector3 bottom = new Vector3(x, 0, z);
-            Vector3 fork = new Vector3(x + 0.24f, h * 0.43f, z - CameraZoomStep);
+            Vector3 fork = new Vector3(x + 0.24f, h * 0.43f, z - 0.1f);
             OrganicBranch("Gnarled oak trunk", bottom, fork, 0.24f, 0.16f, t);
             for (int r = 0; r < 3; r++)
             {
@@ -68,7 +68,7 @@ namespace Quarador.Town
             LODGroup group = t.gameObject.AddComponent<LODGroup>();
             // Screen-height thresholds must go down across levels; below 0.01 the foliage is
             // culled.
-            group.SetLODs(new[] { new LOD(CameraZoomStep, high.ToArray()), new LOD(0.045f, medium.ToArray()), new LOD(0.01f, low.ToArray()) });
+            group.SetLODs(new[] { new LOD(0.1f, high.ToArray()), new LOD(0.045f, medium.ToArray()), new LOD(0.01f, low.ToArray()) });
             group.RecalculateBounds();
         }
 

@@ -178,7 +178,7 @@ namespace Quarador.Town
             if (!abilityTooltip)
             {
                 abilityTooltip = UIRect(mmoRoot, "Ability tooltip", Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(232,100));
-                TownHotbarFrame surface = abilityTooltip.gameObject.AddComponent<TownHotbarFrame>(); surface.raycastTarget = false; surface.Surface = new Color(.055f,.075f,CameraZoomStep,.97f);
+                TownHotbarFrame surface = abilityTooltip.gameObject.AddComponent<TownHotbarFrame>(); surface.raycastTarget = false; surface.Surface = new Color(.055f,.075f,.10f,.97f);
                 CanvasGroup group = abilityTooltip.gameObject.AddComponent<CanvasGroup>(); group.blocksRaycasts = false; group.interactable = false;
                 tooltipHeading = UIText(UIRect(abilityTooltip, "Heading", new Vector2(0,1), new Vector2(0,1), new Vector2(10,-7), new Vector2(212,22)), "", 13);
                 tooltipHeading.fontStyle = FontStyle.Bold; tooltipHeading.raycastTarget = false; tooltipHeading.horizontalOverflow = HorizontalWrapMode.Overflow;

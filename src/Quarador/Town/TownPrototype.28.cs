@@ -571,7 +571,7 @@ namespace Quarador.Town
             // instead of silently doing nothing.
             button.interactable = plan.enabled && networkReady && PlayerHealth > 0 && !HasPendingAlphaChanges;
             button.GetComponent<Image>().color = button.interactable
-                ? new Color(CameraZoomStep, .23f, .23f) : new Color(.065f, .075f, .085f);
+                ? new Color(.10f, .23f, .23f) : new Color(.065f, .075f, .085f);
             return button;
         }
 

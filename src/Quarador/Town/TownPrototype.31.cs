@@ -147,9 +147,9 @@ public sealed partial class TownPrototype : MonoBehaviour
         for(int i=0;i<5;i++){float ox=x+(i-2)*.38f;Shape("Merchant ceramic jar",PrimitiveType.Capsule,new Vector3(ox,1.86f,backZ),new Vector3(.16f,.25f,.16f),glaze);Shape("Jar rim",PrimitiveType.Cylinder,new Vector3(ox,1.99f,backZ),new Vector3(.11f,.018f,.11f),darkStone);}
         var rug=Mat("Worn woven rug",name.Contains("Apothecary")?new Color(.2f,.28f,.2f):new Color(.31f,.17f,.12f));rug.SetFloat("_Glossiness",.03f);
         Shape("Interior woven runner",PrimitiveType.Cube,new Vector3(x,.135f,z),new Vector3(w*.38f,.012f,d*.52f),rug);
-        foreach(int sx in new[]{-1,1})foreach(int sz in new[]{-1,1})Shape("Trestle table leg",PrimitiveType.Cube,new Vector3(x-.4f+sx*.48f,.3f,z+CameraZoomStep+sz*.25f),new Vector3(CameraZoomStep,.5f,CameraZoomStep),wood);
+        foreach(int sx in new[]{-1,1})foreach(int sz in new[]{-1,1})Shape("Trestle table leg",PrimitiveType.Cube,new Vector3(x-.4f+sx*.48f,.3f,z+.1f+sz*.25f),new Vector3(.1f,.5f,.1f),wood);
         var pewter=Mat("Tavern pewter",new Color(.35f,.38f,.39f));pewter.SetFloat("_Metallic",.48f);pewter.SetFloat("_Glossiness",.24f);
-        for(int i=0;i<2;i++){Shape("Table dish",PrimitiveType.Cylinder,new Vector3(x-ModernHotbarScale+i*.62f,.655f,z+.05f),new Vector3(.26f,.012f,.26f),pewter);Shape("Ceramic cup",PrimitiveType.Cylinder,new Vector3(x-ModernHotbarScale+i*.62f,.72f,z+.33f),new Vector3(CameraZoomStep,.055f,CameraZoomStep),glaze);}
+        for(int i=0;i<2;i++){Shape("Table dish",PrimitiveType.Cylinder,new Vector3(x-ModernHotbarScale+i*.62f,.655f,z+.05f),new Vector3(.26f,.012f,.26f),pewter);Shape("Ceramic cup",PrimitiveType.Cylinder,new Vector3(x-ModernHotbarScale+i*.62f,.72f,z+.33f),new Vector3(.1f,.055f,.1f),glaze);}
         WorldFlame(new Vector3(x+1.1f,.73f,z+.52f),null,.75f);
         // Shadows are off on this small hearth light, which only adds local warm fill.
         var hearthLight=new GameObject("Hearth ember glow").AddComponent<Light>();hearthLight.transform.SetParent(environmentParent,false);hearthLight.transform.position=new Vector3(x+1.1f,1.1f,z+.4f);hearthLight.type=LightType.Point;hearthLight.color=new Color(1f,.43f,.16f);hearthLight.range=3.5f;hearthLight.intensity=1.3f;hearthLight.shadows=LightShadows.None;
@@ -169,7 +169,7 @@ public sealed partial class TownPrototype : MonoBehaviour
         // These settings make the material a cutout: fragments below the alpha cutoff are
         // discarded, and queue 2450 is the alpha-test range.
         paintedWorldMaterial.SetFloat("_Mode",1f);
-        paintedWorldMaterial.SetFloat("_Cutoff",CameraZoomStep);paintedWorldMaterial.SetFloat("_Glossiness",.08f);
+        paintedWorldMaterial.SetFloat("_Cutoff",.1f);paintedWorldMaterial.SetFloat("_Glossiness",.08f);
         paintedWorldMaterial.EnableKeyword("_ALPHATEST_ON");paintedWorldMaterial.SetOverrideTag("RenderType","TransparentCutout");paintedWorldMaterial.renderQueue=2450;
         materials.Add(paintedWorldMaterial);
         foreach(var layer in paintedWorld.layers)foreach(var run in layer.runs)

@@ -110,7 +110,7 @@ namespace Quarador.Town
                     // Parenting with worldPositionStays true and then writing world positions from
                     // root.position places the fissure points in world space around the wall.
                     var stroke = SpellStroke("Magic Wall fissure", 5, new Color(.080f, .600f, .900f), .022f); stroke.transform.SetParent(root, true);
-                    for (var point = 0; point < 5; point++) stroke.SetPosition(point, root.position + new Vector3(x + (point % 2 == 0 ? -.035f : .035f), CameraZoomStep + point * height / 4, -.405f));
+                    for (var point = 0; point < 5; point++) stroke.SetPosition(point, root.position + new Vector3(x + (point % 2 == 0 ? -.035f : .035f), .1f + point * height / 4, -.405f));
                 }
                 var seal = SpellStroke("Magic Wall tile seal", 5, new Color(.150f, ModernHotbarScale, 1f), .055f);
                 seal.transform.SetParent(root, true); seal.loop = false;

@@ -82,7 +82,7 @@ namespace Quarador.Town
 			for (int z = -11; z <= 11; z++) Shape("Worn trail", PrimitiveType.Cube, new Vector3(0, -.015f, z), new Vector3(2.6f, .03f, 1.02f), region.kind == "cave" ? stone : wood);
 			// Steps of 4 from -18 give rows at -18, -14, ..., 18, ten trees per side.
 			if (region.kind == "forest") for (int i = -18; i <= 18; i += 4) { Tree(-16, i); Tree(16, i); Tree(i, -16); Tree(i, 16); }
-			if (region.kind == "cave") { Shape("Chieftain dais", PrimitiveType.Cylinder, new Vector3(0, .08f, -7), new Vector3(4, CameraZoomStep, 4), stone); for (int i = -2; i <= 2; i += 4) { Shape("Brazier", PrimitiveType.Cylinder, new Vector3(i, .55f, -8), new Vector3(.5f, .55f, .5f), wood); Shape("Embers", PrimitiveType.Sphere, new Vector3(i, 1.1f, -8), new Vector3(.45f, .6f, .45f), gold); } }
+			if (region.kind == "cave") { Shape("Chieftain dais", PrimitiveType.Cylinder, new Vector3(0, .08f, -7), new Vector3(4, .1f, 4), stone); for (int i = -2; i <= 2; i += 4) { Shape("Brazier", PrimitiveType.Cylinder, new Vector3(i, .55f, -8), new Vector3(.5f, .55f, .5f), wood); Shape("Embers", PrimitiveType.Sphere, new Vector3(i, 1.1f, -8), new Vector3(.45f, .6f, .45f), gold); } }
 		}
 		BuildCrownwatchFloor(region.id, regionEnvironment);
 		// Objects sent with the region replace the map file's objects when present.
