@@ -32,7 +32,7 @@ namespace Quarador.Town
             var anchors = new[]{new Vector2(-208f,76f), new Vector2(-199f,162f), new Vector2(-108f,217f)}; var tags = new[]{"ABILITY I","ABILITY II","ABILITY III"};
             // The copy into slot keeps each listener bound to its own index instead of the loop's
             // final value.
-            for (var i=0;i<3;i++) { var slot = i; var r = UIRect(mmoRoot,"Action shortcut "+(i+1),new Vector2(1f,0),new Vector2(.5f,.5f),anchors[i],new Vector2(72,72)); var img = r.gameObject.AddComponent<Image>(); img.sprite = ActionDisc(); img.color = Trim; Disc(r, "Shortcut face", 66, new Color(.045f,.085f,.095f,.96f)); var glyph = UIText(UIRect(r,"Ability sigil",new Vector2(.5f,.5f),new Vector2(.5f,.5f),new Vector2(0,9),new Vector2(60,44)),(i+1).ToString(),28); glyph.alignment=TextAnchor.MiddleCenter; glyph.color=new Color(ModernHotbarScale,.83f,.80f);skillGlyphs[i]=glyph;
+            for (var i=0;i<3;i++) { var slot = i; var r = UIRect(mmoRoot,"Action shortcut "+(i+1),new Vector2(1f,0),new Vector2(.5f,.5f),anchors[i],new Vector2(72,72)); var img = r.gameObject.AddComponent<Image>(); img.sprite = ActionDisc(); img.color = Trim; Disc(r, "Shortcut face", 66, new Color(.045f,.085f,.095f,.96f)); var glyph = UIText(UIRect(r,"Ability sigil",new Vector2(.5f,.5f),new Vector2(.5f,.5f),new Vector2(0,9),new Vector2(60,44)),(i+1).ToString(),28); glyph.alignment=TextAnchor.MiddleCenter; glyph.color=new Color(.70f,.83f,.80f);skillGlyphs[i]=glyph;
                 var tag = UIText(r,tags[i],MaxSpellSlots); tag.alignment=TextAnchor.LowerCenter; tag.rectTransform.offsetMin=new Vector2(0,13); tag.rectTransform.offsetMax=new Vector2(0,-2);
                 var badge = UIText(UIRect(r,"Availability",new Vector2(.5f,1),new Vector2(.5f,1),new Vector2(0,8),new Vector2(86,20)),"READY",10); badge.alignment=TextAnchor.MiddleCenter; badge.color=Muted;
                 var b = r.gameObject.AddComponent<Button>(); skillButtons[i]=b; skillLabels[i]=tag; skillBadges[i]=badge; b.onClick.AddListener(() => ClickHotbar(slot));
@@ -375,7 +375,7 @@ namespace Quarador.Town
         }
         void PrepareTownPalette()
         {
-            grass = TownMaterial("Meadow",new Color(.36f,.43f,.25f),new Vector2(18,18)); stone = TownMaterial("Stone",new Color(.69f,.72f,ModernHotbarScale),Vector2.one); wood = TownMaterial("Timber",new Color(.78f,.65f,.48f),Vector2.one); plaster = TownMaterial("Plaster",new Color(.85f,.77f,.60f),new Vector2(3,2)); roof = TownMaterial("Slate",new Color(.48f,.53f,.56f),Vector2.one); cobble = TownMaterial("Cobble",new Color(.69f,.66f,.59f),Vector2.one); curb = TownMaterial("Stone",new Color(.76f,.76f,ModernHotbarScale),Vector2.one);
+            grass = TownMaterial("Meadow",new Color(.36f,.43f,.25f),new Vector2(18,18)); stone = TownMaterial("Stone",new Color(.69f,.72f,.70f),Vector2.one); wood = TownMaterial("Timber",new Color(.78f,.65f,.48f),Vector2.one); plaster = TownMaterial("Plaster",new Color(.85f,.77f,.60f),new Vector2(3,2)); roof = TownMaterial("Slate",new Color(.48f,.53f,.56f),Vector2.one); cobble = TownMaterial("Cobble",new Color(.69f,.66f,.59f),Vector2.one); curb = TownMaterial("Stone",new Color(.76f,.76f,.70f),Vector2.one);
             darkStone = TownMaterial("Stone",new Color(.60f,.64f,.66f),new Vector2(3,1)); windowGlass = Mat("Amber glass",new Color(.14f,.10f,.06f)); windowGlass.EnableKeyword("_EMISSION"); windowGlass.SetColor("_EmissionColor",new Color(.12f,.065f,.015f));
         }
         void RoadTile(int x,int z) { ModernRoadTile(x,z); }

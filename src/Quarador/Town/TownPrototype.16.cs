@@ -479,8 +479,8 @@ public sealed partial class TownPrototype : MonoBehaviour {
         // point to the first.
         for (var i=0;i<32;i++) {
             var angle = i * Mathf.PI / 16;
-            targetRing.SetPosition(i, new Vector3(goblin.position.x + Mathf.Cos(angle) * ModernHotbarScale,
-                .06f, goblin.position.z + Mathf.Sin(angle) * ModernHotbarScale));
+            targetRing.SetPosition(i, new Vector3(goblin.position.x + Mathf.Cos(angle) * .7f,
+                .06f, goblin.position.z + Mathf.Sin(angle) * .7f));
         }
 
         action.GetComponentInChildren<Text>().text = PlayerHealth <= 0 ? "RECOVER"

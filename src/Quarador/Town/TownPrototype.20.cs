@@ -246,7 +246,7 @@ namespace Quarador.Town
             hoverTile.SetPosition(1, p + new Vector3(-.47f, 0, .47f));
             hoverTile.SetPosition(2, p + new Vector3(.47f, 0, .47f));
             hoverTile.SetPosition(3, p + new Vector3(.47f, 0, -.47f));
-            Color color = new Color(0.4f, 0.78f, 0.73f, ModernHotbarScale);
+            Color color = new Color(0.4f, 0.78f, 0.73f, 0.7f);
             hoverTile.startColor = hoverTile.endColor = color;
             MaterialPropertyBlock block = new MaterialPropertyBlock();
             block.SetColor("_Color", color); block.SetColor("_EmissionColor", color * 0.3f);
@@ -290,7 +290,7 @@ namespace Quarador.Town
             {
                 image.color = new Color(0.02f, 0.026f, 0.034f, 0.86f);
                 Outline outline = panel.GetComponent<Outline>();
-                if (outline) { outline.effectColor = new Color(0.44f, 0.38f, 0.26f, ModernHotbarScale); outline.effectDistance = new Vector2(0, -1); }
+                if (outline) { outline.effectColor = new Color(0.44f, 0.38f, 0.26f, 0.7f); outline.effectDistance = new Vector2(0, -1); }
             }
             Stone(panel, true);
         }

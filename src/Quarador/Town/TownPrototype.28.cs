@@ -25,7 +25,7 @@ namespace Quarador.Town
                 "vault" => new Color(.40f, .43f, .46f),
                 "ossuary" => new Color(.57f, .55f, .46f),
                 "causeway" => new Color(.42f, .49f, .43f),
-                _ => new Color(.72f, ModernHotbarScale, .59f)
+                _ => new Color(.72f, .70f, .59f)
             };
             material.SetFloat("_Glossiness", .04f);
             // Registered in materials, presumably so it is cleaned up with the others.

@@ -21,7 +21,7 @@ public sealed partial class TownPrototype : MonoBehaviour
         // Dressed stone rim: a ring of twenty blocks instead of a featureless cylinder.
         for(int i=0;i<20;i++){float a=i*Mathf.PI/10f;var stone=Shape("Fountain dressed rim",PrimitiveType.Cube,new Vector3(x+Mathf.Cos(a)*1.15f,.38f,z+Mathf.Sin(a)*1.15f),new Vector3(.4f,.39f,.28f),curb);stone.transform.rotation=Quaternion.Euler(0f,-a*57.2957795f,0f);}
         // Column: square foot, round shaft, and capital block.
-        Shape("Fountain column foot",PrimitiveType.Cube,new Vector3(x,.52f,z),new Vector3(ModernHotbarScale,.3f,ModernHotbarScale),stone);Shape("Fountain column",PrimitiveType.Cylinder,new Vector3(x,.9f,z),new Vector3(.42f,.32f,.42f),stone);Shape("Fountain capital",PrimitiveType.Cube,new Vector3(x,1.26f,z),new Vector3(.6f,.17f,.6f),curb);
+        Shape("Fountain column foot",PrimitiveType.Cube,new Vector3(x,.52f,z),new Vector3(.7f,.3f,.7f),stone);Shape("Fountain column",PrimitiveType.Cylinder,new Vector3(x,.9f,z),new Vector3(.42f,.32f,.42f),stone);Shape("Fountain capital",PrimitiveType.Cube,new Vector3(x,1.26f,z),new Vector3(.6f,.17f,.6f),curb);
         Shape("Fountain upper bowl",PrimitiveType.Cylinder,new Vector3(x,1.38f,z),new Vector3(.9f,.08f,.9f),stone);Shape("Fountain upper water",PrimitiveType.Cylinder,new Vector3(x,1.48f,z),new Vector3(.74f,.01f,.74f),water);
         // Four glossy streams falling from the upper bowl into the basin.
         var silver=Mat("Fountain silver streams",new Color(.36f,.58f,.58f));silver.SetFloat("_Glossiness",.9f);
@@ -149,7 +149,7 @@ public sealed partial class TownPrototype : MonoBehaviour
         Shape("Interior woven runner",PrimitiveType.Cube,new Vector3(x,.135f,z),new Vector3(w*.38f,.012f,d*.52f),rug);
         foreach(int sx in new[]{-1,1})foreach(int sz in new[]{-1,1})Shape("Trestle table leg",PrimitiveType.Cube,new Vector3(x-.4f+sx*.48f,.3f,z+.1f+sz*.25f),new Vector3(.1f,.5f,.1f),wood);
         var pewter=Mat("Tavern pewter",new Color(.35f,.38f,.39f));pewter.SetFloat("_Metallic",.48f);pewter.SetFloat("_Glossiness",.24f);
-        for(int i=0;i<2;i++){Shape("Table dish",PrimitiveType.Cylinder,new Vector3(x-ModernHotbarScale+i*.62f,.655f,z+.05f),new Vector3(.26f,.012f,.26f),pewter);Shape("Ceramic cup",PrimitiveType.Cylinder,new Vector3(x-ModernHotbarScale+i*.62f,.72f,z+.33f),new Vector3(.1f,.055f,.1f),glaze);}
+        for(int i=0;i<2;i++){Shape("Table dish",PrimitiveType.Cylinder,new Vector3(x-.7f+i*.62f,.655f,z+.05f),new Vector3(.26f,.012f,.26f),pewter);Shape("Ceramic cup",PrimitiveType.Cylinder,new Vector3(x-.7f+i*.62f,.72f,z+.33f),new Vector3(.1f,.055f,.1f),glaze);}
         WorldFlame(new Vector3(x+1.1f,.73f,z+.52f),null,.75f);
         // Shadows are off on this small hearth light, which only adds local warm fill.
         var hearthLight=new GameObject("Hearth ember glow").AddComponent<Light>();hearthLight.transform.SetParent(environmentParent,false);hearthLight.transform.position=new Vector3(x+1.1f,1.1f,z+.4f);hearthLight.type=LightType.Point;hearthLight.color=new Color(1f,.43f,.16f);hearthLight.range=3.5f;hearthLight.intensity=1.3f;hearthLight.shadows=LightShadows.None;

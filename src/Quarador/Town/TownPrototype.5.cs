@@ -112,7 +112,7 @@ namespace Quarador.Town
                     var stroke = SpellStroke("Magic Wall fissure", 5, new Color(.080f, .600f, .900f), .022f); stroke.transform.SetParent(root, true);
                     for (var point = 0; point < 5; point++) stroke.SetPosition(point, root.position + new Vector3(x + (point % 2 == 0 ? -.035f : .035f), .1f + point * height / 4, -.405f));
                 }
-                var seal = SpellStroke("Magic Wall tile seal", 5, new Color(.150f, ModernHotbarScale, 1f), .055f);
+                var seal = SpellStroke("Magic Wall tile seal", 5, new Color(.150f, .700f, 1f), .055f);
                 seal.transform.SetParent(root, true); seal.loop = false;
                 // Point 4 repeats point 0 to close the square by hand, since loop is turned off.
                 seal.SetPosition(0, root.position + new Vector3(-.470f, .060f, -.470f)); seal.SetPosition(1, root.position + new Vector3(.470f, .060f, -.470f)); seal.SetPosition(2, root.position + new Vector3(.470f, .060f, .470f)); seal.SetPosition(3, root.position + new Vector3(-.470f, .060f, .470f)); seal.SetPosition(4, seal.GetPosition(0));
