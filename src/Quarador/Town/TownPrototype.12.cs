@@ -33,7 +33,7 @@ namespace Quarador.Town
             // The copy into slot keeps each listener bound to its own index instead of the loop's
             // final value.
             for (var i=0;i<3;i++) { var slot = i; var r = UIRect(mmoRoot,"Action shortcut "+(i+1),new Vector2(1f,0),new Vector2(.5f,.5f),anchors[i],new Vector2(72,72)); var img = r.gameObject.AddComponent<Image>(); img.sprite = ActionDisc(); img.color = Trim; Disc(r, "Shortcut face", 66, new Color(.045f,.085f,.095f,.96f)); var glyph = UIText(UIRect(r,"Ability sigil",new Vector2(.5f,.5f),new Vector2(.5f,.5f),new Vector2(0,9),new Vector2(60,44)),(i+1).ToString(),28); glyph.alignment=TextAnchor.MiddleCenter; glyph.color=new Color(.70f,.83f,.80f);skillGlyphs[i]=glyph;
-                var tag = UIText(r,tags[i],MaxSpellSlots); tag.alignment=TextAnchor.LowerCenter; tag.rectTransform.offsetMin=new Vector2(0,13); tag.rectTransform.offsetMax=new Vector2(0,-2);
+                var tag = UIText(r,tags[i],11); tag.alignment=TextAnchor.LowerCenter; tag.rectTransform.offsetMin=new Vector2(0,13); tag.rectTransform.offsetMax=new Vector2(0,-2);
                 var badge = UIText(UIRect(r,"Availability",new Vector2(.5f,1),new Vector2(.5f,1),new Vector2(0,8),new Vector2(86,20)),"READY",10); badge.alignment=TextAnchor.MiddleCenter; badge.color=Muted;
                 var b = r.gameObject.AddComponent<Button>(); skillButtons[i]=b; skillLabels[i]=tag; skillBadges[i]=badge; b.onClick.AddListener(() => ClickHotbar(slot));
             }

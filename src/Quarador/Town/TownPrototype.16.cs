@@ -308,7 +308,7 @@ public sealed partial class TownPrototype : MonoBehaviour {
         chatOpacitySlider.maxValue = 1f;
         chatOpacitySlider.onValueChanged.AddListener(SetChatOpacity);
         UIText(UIRect(chatOptions, "Opacity hint", Vector2.zero, Vector2.zero,
-            new Vector2(14f, 12f), new Vector2(260f, 26f)), "Text stays readable over the world.", MaxSpellSlots).color = Muted;
+            new Vector2(14f, 12f), new Vector2(260f, 26f)), "Text stays readable over the world.", 11).color = Muted;
         ApplyChatOpacity();
     }
 

@@ -38,7 +38,7 @@ namespace Quarador.Town
             {
             float a = yaw + i * Mathf.PI * 2f / 5f; float reach = 0.95f + VisualNoise(i, seed, 8) * 0.55f;
             Vector3 nodeTop = new Vector3(x + Mathf.Cos(a) * reach, h - 0.75f + VisualNoise(i, seed, 0) * 0.9f, z + Mathf.Sin(a) * reach);
-                Vector3 scale = new Vector3(0.82f + VisualNoise(i, seed, 9) * 0.4f, 0.75f + VisualNoise(i, seed, 10) * 0.48f, 0.86f + VisualNoise(i, seed, MaxSpellSlots) * 0.36f);
+                Vector3 scale = new Vector3(0.82f + VisualNoise(i, seed, 9) * 0.4f, 0.75f + VisualNoise(i, seed, 10) * 0.48f, 0.86f + VisualNoise(i, seed, 11) * 0.36f);
                 // Each bough starts 0.12 lower on the trunk than the last, so five boughs cover
                 // 0.48 below the fork.
                 OrganicBranch("Oak bough", fork - Vector3.up * i * 0.12f, nodeTop, 0.14f, 0.045f, t);

@@ -65,7 +65,7 @@ namespace Quarador.Town
                 battleChoices[i] = button;
                 battleRowFaces[i] = button.GetComponent<Image>();
                 battleRows[i] = button.GetComponentInChildren<Text>();
-                battleRows[i].fontSize = MaxSpellSlots;
+                battleRows[i].fontSize = 11;
                 battleRows[i].alignment = TextAnchor.MiddleLeft;
                 // Keep the body text inside the intentionally compressed 24-pixel
                 // data rows.
@@ -275,7 +275,7 @@ namespace Quarador.Town
         }
         private void InterfaceSection(string name)
         {
-            RectTransform row = SpellRow("Section " + name, 26); row.GetComponent<Image>().color = Color.clear; Text label = UIText(row, name, MaxSpellSlots); label.fontStyle = FontStyle.Bold; label.color = Trim; label.rectTransform.offsetMin = new Vector2(4f, 0f); label.rectTransform.offsetMax = new Vector2(-4f, 0f);
+            RectTransform row = SpellRow("Section " + name, 26); row.GetComponent<Image>().color = Color.clear; Text label = UIText(row, name, 11); label.fontStyle = FontStyle.Bold; label.color = Trim; label.rectTransform.offsetMin = new Vector2(4f, 0f); label.rectTransform.offsetMax = new Vector2(-4f, 0f);
         }
         private void MenuPair((string title, string subtitle, string page) first, (string title, string subtitle, string page) second)
         {
@@ -285,7 +285,7 @@ namespace Quarador.Town
             {
                 (string title, string subtitle, string page) item = pair[i]; RectTransform button = ArMmo.InventoryWidgets.Rect(row, "Open " + item.page, new Vector2(i * 0.5f, 0f), new Vector2((i + 1) * 0.5f, 1f), new Vector2(i == 0 ? 0f : 5f, 0f), new Vector2(i == 0 ? -5f : 0f, 0f));
                 Image face = button.gameObject.AddComponent<Image>(); face.color = new Color(.065f, .076f, .093f); Outline depth = button.gameObject.AddComponent<Outline>(); depth.effectColor = new Color(.22f, .24f, .27f, .6f); depth.effectDistance = new Vector2(1, -1); Button clicker = button.gameObject.AddComponent<Button>(); clicker.targetGraphic = face; HudButtonPalette(clicker, face.color); clicker.onClick.AddListener(() => OpenMmo(item.page));
-                Text title = MerchantText(button, "Title", item.title, 15, Vector2.zero, Vector2.one, new Vector2(12f, 28f), new Vector2(-8f, -6f)); title.fontStyle = FontStyle.Bold; MerchantText(button, "Description", item.subtitle, MaxSpellSlots, Vector2.zero, Vector2.one, new Vector2(12f, 4f), new Vector2(-8f, -32f)).color = Muted;
+                Text title = MerchantText(button, "Title", item.title, 15, Vector2.zero, Vector2.one, new Vector2(12f, 28f), new Vector2(-8f, -6f)); title.fontStyle = FontStyle.Bold; MerchantText(button, "Description", item.subtitle, 11, Vector2.zero, Vector2.one, new Vector2(12f, 4f), new Vector2(-8f, -32f)).color = Muted;
             }
         }
         /// <summary>

@@ -62,7 +62,7 @@ namespace Quarador.Town
             RectTransform gear = UIRect(modernHotbar, "Hotbar settings", new Vector2(1,1), new Vector2(1,0), new Vector2(-72,4), new Vector2(24,24)); var gearFrame = gear.gameObject.AddComponent<TownHotbarFrame>(); var gearButton = gear.gameObject.AddComponent<Button>(); gearButton.targetGraphic = gearFrame; gearButton.onClick.AddListener(() => OpenMmo("Hotbar settings"));
             Text gearIcon = UIText(gear, "⋯", 14); gearIcon.alignment = TextAnchor.MiddleCenter; gearIcon.rectTransform.offsetMin = gearIcon.rectTransform.offsetMax = Vector2.zero;
             LayoutChaseControl();
-            if (!attackHint) attackHint = UIText(UIRect(mmoRoot, "Weapon mode", new Vector2(.5f,0), new Vector2(.5f,0), new Vector2(0,12), new Vector2(320,18)), "", MaxSpellSlots);
+            if (!attackHint) attackHint = UIText(UIRect(mmoRoot, "Weapon mode", new Vector2(.5f,0), new Vector2(.5f,0), new Vector2(0,12), new Vector2(320,18)), "", 11);
             RectTransform hintFrame = (RectTransform)attackHint.rectTransform.parent; hintFrame.anchorMin = hintFrame.anchorMax = new Vector2(.5f,0); hintFrame.pivot = new Vector2(.5f,0); hintFrame.anchoredPosition = new Vector2(0,10); hintFrame.sizeDelta = new Vector2(200,18); attackHint.fontSize = 9; attackHint.alignment = TextAnchor.MiddleCenter;
         }
 
@@ -182,7 +182,7 @@ namespace Quarador.Town
                 CanvasGroup group = abilityTooltip.gameObject.AddComponent<CanvasGroup>(); group.blocksRaycasts = false; group.interactable = false;
                 tooltipHeading = UIText(UIRect(abilityTooltip, "Heading", new Vector2(0,1), new Vector2(0,1), new Vector2(10,-7), new Vector2(212,22)), "", 13);
                 tooltipHeading.fontStyle = FontStyle.Bold; tooltipHeading.raycastTarget = false; tooltipHeading.horizontalOverflow = HorizontalWrapMode.Overflow;
-                tooltipBody = UIText(UIRect(abilityTooltip, "Details", new Vector2(0,1), new Vector2(0,1), new Vector2(10,-32), new Vector2(212,58)), "", MaxSpellSlots);
+                tooltipBody = UIText(UIRect(abilityTooltip, "Details", new Vector2(0,1), new Vector2(0,1), new Vector2(10,-32), new Vector2(212,58)), "", 11);
                 tooltipBody.alignment = TextAnchor.UpperLeft; tooltipBody.supportRichText = false; tooltipBody.raycastTarget = false;
             }
             abilityTooltip.gameObject.SetActive(true); abilityTooltip.SetAsLastSibling(); RefreshAbilityTooltip();

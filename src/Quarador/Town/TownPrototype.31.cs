@@ -234,7 +234,7 @@ public sealed partial class TownPrototype : MonoBehaviour
             var button=HudNavButton(utilityToolbar,"",Vector2.zero,Vector2.zero,new Vector2(4+i*60,2),new Vector2(60,44),()=>{suppressWorldUntil=Time.frameCount+2;if(page=="Battle")ToggleBattleDock();else if(page=="Chat"&&chatDock!=null&&chatDock.gameObject.activeSelf)MinimizeChatDock();else ToggleInterface(page);});
             button.name=page;
             var text=button.GetComponentInChildren<Text>();
-            text.text=page=="Inventory"?"Bag":page=="More"?"Menu":page;text.fontSize=12;text.alignment=TextAnchor.MiddleCenter;text.resizeTextForBestFit=true;text.resizeTextMinSize=MaxSpellSlots;text.resizeTextMaxSize=12;
+            text.text=page=="Inventory"?"Bag":page=="More"?"Menu":page;text.fontSize=12;text.alignment=TextAnchor.MiddleCenter;text.resizeTextForBestFit=true;text.resizeTextMinSize=11;text.resizeTextMaxSize=12;
             var label=text.GetComponent<RectTransform>();label.anchorMin=Vector2.zero;label.anchorMax=Vector2.right;label.offsetMin=new Vector2(1,1);label.offsetMax=new Vector2(-1,19);
             var iconRect=UIRect(button.transform,page+" icon",new Vector2(.5f,1),new Vector2(.5f,1),new Vector2(0,-3),new Vector2(20,20));
             var icon=iconRect.gameObject.AddComponent<TownUtilityIcon>();icon.Page=page;icon.color=Paper;icon.raycastTarget=false;

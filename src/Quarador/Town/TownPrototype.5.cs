@@ -254,7 +254,7 @@ namespace Quarador.Town
             merchantMax = MerchantButton(detail, "Max", Vector2.zero, Vector2.right, new Vector2(156,46), new Vector2(-12,80), () => { merchantQuantity.SetTextWithoutNotify(Mathf.Max(1, MerchantLimit()).ToString()); UpdateMerchantDetail(false); });
             merchantTotal = MerchantText(detail, "Total", "", 17, Vector2.zero, Vector2.right, new Vector2(12,8), new Vector2(-12,36)); merchantTotal.color = Paper;
 
-            merchantAfter = MerchantText(merchantWindow, "Balance after", "", MaxSpellSlots, new Vector2(.58f,0), Vector2.right, new Vector2(8,62), new Vector2(-20,84)); merchantAfter.color = Muted;
+            merchantAfter = MerchantText(merchantWindow, "Balance after", "", 11, new Vector2(.58f,0), Vector2.right, new Vector2(8,62), new Vector2(-20,84)); merchantAfter.color = Muted;
             merchantCommit = MerchantButton(merchantWindow, "Buy item", new Vector2(.58f,0), Vector2.right, new Vector2(8,20), new Vector2(-20,58), SubmitMerchant);
             merchantStatus = MerchantText(merchantWindow, "Trade status", "", 12, Vector2.zero, new Vector2(.58f,0), new Vector2(20,20), new Vector2(-8,78)); merchantStatus.verticalOverflow = VerticalWrapMode.Overflow; merchantStatus.color = Muted;
             merchantRetry = MerchantButton(merchantWindow, "Retry safely", Vector2.zero, Vector2.zero, new Vector2(20,22), new Vector2(132,54), RetryMerchant); merchantRetry.gameObject.SetActive(false);
