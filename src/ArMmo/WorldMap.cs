@@ -847,7 +847,7 @@ public sealed class WorldMap : MonoBehaviour
         var label = TextAt(panel, text, 16, Vector2.zero, Vector2.zero, Color.white);
         label.rectTransform.anchorMin = Vector2.zero; label.rectTransform.anchorMax = Vector2.one;
         label.alignment = TextAnchor.MiddleCenter;
-        Title(label); label.fontSize = Zoom;
+        Title(label); label.fontSize = 14;
         label.rectTransform.offsetMin = new Vector2(8,4);
         label.rectTransform.offsetMax = new Vector2(-8,-4);
         return button;
