@@ -823,8 +823,8 @@ public sealed class TownSpellcraftEffect : MonoBehaviour
             var system = authoredSystems[i]; system.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = system.main;
             if (i >= 4) { system.gameObject.SetActive(false); continue; }
-            // maxParticles reuses the MaximumEffects value as a per-system cap.
-            main.loop = false; main.maxParticles = MaximumEffects; main.startLifetime = new ParticleSystem.MinMaxCurve(.18f, .42f); main.useUnscaledTime = true; main.scalingMode = ParticleSystemScalingMode.Hierarchy;
+            // maxParticles caps each system at 24 particles.
+            main.loop = false; main.maxParticles = 24; main.startLifetime = new ParticleSystem.MinMaxCurve(.18f, .42f); main.useUnscaledTime = true; main.scalingMode = ParticleSystemScalingMode.Hierarchy;
             // Prefab bursts are dropped, and the rate is limited to 35 per second.
             var emission = system.emission; emission.rateOverTime = Mathf.Min(35, emission.rateOverTime.constantMax); emission.burstCount = 0;
             system.Play(false); system.Emit(Mathf.Min(18, main.maxParticles));
