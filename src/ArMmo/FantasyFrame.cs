@@ -45,13 +45,13 @@ public sealed class FantasyFrame : MaskableGraphic {
         Vector2[] q={new(r.xMin+e,r.yMin),new(r.xMax-e,r.yMin),new(r.xMax,r.yMin+e),new(r.xMax,r.yMax-e),new(r.xMax-e,r.yMax),new(r.xMin+e,r.yMax),new(r.xMin,r.yMax-e),new(r.xMin,r.yMin+e)};int b=v.currentVertCount;
         // Every vertex is tinted by the graphic's own color, so that colour and its alpha scale
         // the whole frame.
-        v.AddVert(r.center,(Color)Color.Lerp(bottom,top,.5f)*color,Vector2.zero);
+        v.AddVert(r.center,Color.Lerp(bottom,top,.5f)*color,Vector2.zero);
         // Fan from the centre vertex over the eight rim points; (i+1)%8 closes the last triangle
         // back to the first rim point. Rim colour follows height, so the gradient runs bottom to
         // top.
-        foreach(Vector2 p in q)v.AddVert(p,(Color)Color.Lerp(bottom,top,(p.y-r.yMin)/r.height)*color,Vector2.zero);for(int i=0;i<8;i++)v.AddTriangle(b,b+1+i,b+1+(i+1)%8);}
+        foreach(Vector2 p in q)v.AddVert(p,Color.Lerp(bottom,top,(p.y-r.yMin)/r.height)*color,Vector2.zero);for(int i=0;i<8;i++)v.AddTriangle(b,b+1+i,b+1+(i+1)%8);}
     void Diamond(VertexHelper v,Vector2 p,float s,Color c){Triangle(v,p+Vector2.up*s,p+Vector2.right*s,p+Vector2.down*s,c);Triangle(v,p+Vector2.down*s,p+Vector2.left*s,p+Vector2.up*s,c);}
-    void Triangle(VertexHelper v,Vector2 a,Vector2 b,Vector2 c,Color tint){int i=v.currentVertCount;v.AddVert(a,(Color)tint*color,Vector2.zero);v.AddVert(b,(Color)tint*color,Vector2.zero);v.AddVert(c,(Color)tint*color,Vector2.zero);v.AddTriangle(i,i+1,i+2);}
+    void Triangle(VertexHelper v,Vector2 a,Vector2 b,Vector2 c,Color tint){int i=v.currentVertCount;v.AddVert(a,tint*color,Vector2.zero);v.AddVert(b,tint*color,Vector2.zero);v.AddVert(c,tint*color,Vector2.zero);v.AddTriangle(i,i+1,i+2);}
     void Line(VertexHelper v,Vector2 a,Vector2 b,float width,Color c){var n=new Vector2(-(b-a).y,(b-a).x).normalized*width/2;Triangle(v,a-n,a+n,b+n,c);Triangle(v,a-n,b+n,b-n,c);}
     public static FantasyFrame Attach(RectTransform rect,Style style){
         // The parent Image is made transparent so only this frame shows, yet the Image stays for

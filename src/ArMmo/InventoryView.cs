@@ -601,8 +601,7 @@ namespace ArMmo
         Item DraggedItem()
         {
             if (draggedSlot != null) return Equipped(draggedSlot);
-            var item = FindItem(draggedId);
-            return item;
+            return FindItem(draggedId);
         }
         public bool BeginItemDrag(string id, string slot, string containerId, int containerSlot, PointerEventData e)
         {
@@ -1073,7 +1072,7 @@ namespace ArMmo
             CloseContextMenu();
             foreach (var label in sectionLabels) { label.SetActive(false); Destroy(label); }
             sectionLabels.Clear();
-            foreach (var button in itemButtons) { var item = (Component)button; item.gameObject.SetActive(false); Destroy(item.gameObject); }
+            foreach (var button in itemButtons) { button.gameObject.SetActive(false); Destroy(button.gameObject); }
             itemButtons.Clear();
         }
         void Render()

@@ -654,9 +654,9 @@ namespace ArMmo
             var outline=r.gameObject.AddComponent<Outline>();outline.effectColor=new Color(.32f,.29f,.2f,.75f);outline.effectDistance=new Vector2(1,-1);
             var hint=Text(r,secret?"Enter password" : label=="Email"?"you@example.com" : label=="Character name"?"Your adventurer’s name" : "Your account name",15);Place(hint.rectTransform,Vector2.zero,Vector2.one,new Vector2(12,8),new Vector2(-12,-8));hint.color=new Color(.48f,.53f,.53f);
             var input=r.gameObject.AddComponent<InputField>();input.placeholder=hint;input.caretColor=new Color(.5f,.8f,.72f);
-            input.selectionColor=new Color(.22f,.5f,.44f,.5f);var field = input;
-            field.textComponent=text;field.characterLimit=limit;field.contentType=secret?InputField.ContentType.Password:InputField.ContentType.Standard;
-            return field;
+            input.selectionColor=new Color(.22f,.5f,.44f,.5f);
+            input.textComponent=text;input.characterLimit=limit;input.contentType=secret?InputField.ContentType.Password:InputField.ContentType.Standard;
+            return input;
         }
     }
 }

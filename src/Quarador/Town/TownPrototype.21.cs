@@ -32,9 +32,8 @@ namespace Quarador.Town
             battleSortName = BattleChip(battleDock, "Name", new Vector2(122, -55), () => SetBattleSort(BattleListSort.Name));
             foreach (Button chip in new[] { battleFilterAll, battleFilterHostile, battleFilterTargeted, battleSortDistance, battleSortHealth, battleSortName })
             {
-                Component t = chip;
-                t.GetComponent<RectTransform>().sizeDelta = new Vector2(52, 18);
-                t.GetComponentInChildren<Text>().fontSize = 10;
+                chip.GetComponent<RectTransform>().sizeDelta = new Vector2(52, 18);
+                chip.GetComponentInChildren<Text>().fontSize = 10;
             }
             RefreshBattleFilterButtons();
             RefreshBattleSortButtons();

@@ -28,7 +28,7 @@ namespace Quarador.Town {
             var modelImage = UIRect(shownModel, "Preview image", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
             modelImage.anchorMax = Vector2.one;
             outfitPreview = modelImage.gameObject.AddComponent<RawImage>();
-            ((Graphic)outfitPreview).raycastTarget = false;
+            outfitPreview.raycastTarget = false;
             var fitter = modelImage.gameObject.AddComponent<AspectRatioFitter>();
             fitter.aspectMode = AspectRatioFitter.AspectMode.FitInParent; fitter.aspectRatio = .75f;
             outfitHeading = UIText(UIRect(previewFrame,"Outfit name",Vector2.zero,Vector2.zero,new Vector2(8,2),new Vector2(260,30)), "", 14);
