@@ -25,13 +25,13 @@ namespace ArMmo.Presentation
                 vh.AddVert(a, tint, Vector2.zero); vh.AddVert(b, tint, Vector2.zero); vh.AddVert(c, tint, Vector2.zero);
                 vh.AddTriangle(i, i + 1, i + 2);
             }
-            void Line(Vector2 a, Vector2 z, float width, Color tint)
+            void Line(Vector2 a, Vector2 b, float width, Color tint)
             {
                 // The offset is perpendicular to the segment with half the width on each side, so
                 // two triangles make a quad of full width; a zero-length segment normalizes to
                 // zero and yields degenerate triangles.
-                var n = new Vector2(-(z - a).y, (z - a).x).normalized * width / 2;
-                Tri(a - n, a + n, z + n, tint); Tri(a - n, z + n, z - n, tint);
+                var n = new Vector2(-(b - a).y, (b - a).x).normalized * width / 2;
+                Tri(a - n, a + n, b + n, tint); Tri(a - n, b + n, b - n, tint);
             }
             void Poly(Vector2[] points, Color tint)
             {

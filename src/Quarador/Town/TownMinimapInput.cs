@@ -22,15 +22,15 @@ namespace Quarador.Town
             // Shape coordinates are in units of the smaller rect side, centred on the rect, so the
             // arrow stays square and inside a non-square rect.
             Vector2 P(Vector2 p) => rect.center + (right * p.x + forward * p.y) * size;
-            void Triangle(Vector2 a, Vector2 f, Vector2 g, Color tint)
+            void Triangle(Vector2 a, Vector2 b, Vector2 c, Color tint)
             {
                 int i = mesh.currentVertCount;
                 mesh.AddVert(P(a), tint * color, Vector2.zero);
-                mesh.AddVert(P(f), tint * color, Vector2.zero);
-                mesh.AddVert(P(g), tint * color, Vector2.zero);
+                mesh.AddVert(P(b), tint * color, Vector2.zero);
+                mesh.AddVert(P(c), tint * color, Vector2.zero);
                 mesh.AddTriangle(i, i + 1, i + 2);
             }
-            void Quad(Vector2 a, Vector2 j, Vector2 l, Vector2 m, Color tint) { Triangle(a, j, l, tint); Triangle(a, l, m, tint); }
+            void Quad(Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color tint) { Triangle(a, b, c, tint); Triangle(a, c, d, tint); }
             Color outline = new Color(.30f, .23f, .13f), dark = new Color(.83f, .72f, .47f), shadow = new Color(.53f, .41f, .24f), gold = new Color(.96f, .86f, .63f);
             // Outline pieces are drawn first and are slightly larger, so the later fills leave a
             // dark edge around them.

@@ -59,60 +59,60 @@ namespace Quarador.Town
         }
         protected override void OnPopulateMesh(VertexHelper mesh)
         {
-            Stroke m;
-            m.mesh = mesh;
-            m.mesh.Clear();
-            m.rect = rectTransform.rect;
+            Stroke stroke;
+            stroke.mesh = mesh;
+            stroke.mesh.Clear();
+            stroke.rect = rectTransform.rect;
             // Locked picks the warm tint, and the Graphic color multiplies either tint, so an
             // alpha of zero hides the icon.
-            m.tint = (Locked ? new Color(.88f, .72f, .4f) : new Color(.68f, .72f, .72f)) * color;
+            stroke.tint = (Locked ? new Color(.88f, .72f, .4f) : new Color(.68f, .72f, .72f)) * color;
             if (Kind == Symbol.Lock)
             {
-                Polyline(new[] { new Vector2(.22f, .12f), new Vector2(.78f, .12f), new Vector2(.78f, .55f), new Vector2(.22f, .55f), new Vector2(.22f, .12f) }, ref m);
+                Polyline(new[] { new Vector2(.22f, .12f), new Vector2(.78f, .12f), new Vector2(.78f, .55f), new Vector2(.22f, .55f), new Vector2(.22f, .12f) }, ref stroke);
                 // Locked brings the shackle's right leg down to the body top at .55; unlocked
                 // stops it at .69, leaving a gap.
-                Polyline(new[] { new Vector2(.34f, .55f), new Vector2(.34f, .75f), new Vector2(.42f, .87f), new Vector2(.59f, .87f), new Vector2(.68f, .75f), new Vector2(.68f, Locked ? .55f : .69f) }, ref m);
-                Line(new Vector2(.5f, .27f), new Vector2(.5f, .4f), width: .09f, m: ref m);
+                Polyline(new[] { new Vector2(.34f, .55f), new Vector2(.34f, .75f), new Vector2(.42f, .87f), new Vector2(.59f, .87f), new Vector2(.68f, .75f), new Vector2(.68f, Locked ? .55f : .69f) }, ref stroke);
+                Line(new Vector2(.5f, .27f), new Vector2(.5f, .4f), width: .09f, stroke: ref stroke);
             }
             else if (Kind == Symbol.Options)
             {
-                Circle(new Vector2(.5f, .5f), .27f, ref m);
-                Circle(new Vector2(.5f, .5f), .1f, ref m);
+                Circle(new Vector2(.5f, .5f), .27f, ref stroke);
+                Circle(new Vector2(.5f, .5f), .1f, ref stroke);
                 for (int angle = 0; angle < 8; angle++)
                 {
                     Vector2 direction = new Vector2(Mathf.Cos(angle * Mathf.PI / 4), Mathf.Sin(angle * Mathf.PI / 4));
-                    Line(new Vector2(.5f, .5f) + direction * .29f, new Vector2(.5f, .5f) + direction * .42f, width: .1f, m: ref m);
+                    Line(new Vector2(.5f, .5f) + direction * .29f, new Vector2(.5f, .5f) + direction * .42f, width: .1f, stroke: ref stroke);
                 }
             }
-            else for (int i = 0; i < 3; i++) Line(new Vector2(.12f, .25f + i * .25f), new Vector2(.88f, .25f + i * .25f), width: .06f, m: ref m);
+            else for (int i = 0; i < 3; i++) Line(new Vector2(.12f, .25f + i * .25f), new Vector2(.88f, .25f + i * .25f), width: .06f, stroke: ref stroke);
         }
         /// <summary>
         /// Converts unit coordinates to local rect space; (0,0) is the rect's bottom-left and (1,1)
         /// its top-right.
         /// </summary>
-        static Vector2 ToRect(Vector2 p, ref Stroke a) { return a.rect.min + Vector2.Scale(p, a.rect.size); }
-        static void Line(Vector2 a, Vector2 b, float width, ref Stroke m)
+        static Vector2 ToRect(Vector2 p, ref Stroke stroke) { return stroke.rect.min + Vector2.Scale(p, stroke.rect.size); }
+        static void Line(Vector2 a, Vector2 b, float width, ref Stroke stroke)
         {
-            a = ToRect(a, ref m); b = ToRect(b, ref m);
+            a = ToRect(a, ref stroke); b = ToRect(b, ref stroke);
             // Width is a fraction of the shorter rect side; in a 20 by 14 rect a width of .07
             // gives a stroke 0.98 units thick.
-            Vector2 normal = new Vector2(-(b - a).y, (b - a).x).normalized * Mathf.Min(m.rect.width, m.rect.height) * width * .5f;
+            Vector2 normal = new Vector2(-(b - a).y, (b - a).x).normalized * Mathf.Min(stroke.rect.width, stroke.rect.height) * width * .5f;
             // Indices are offset from the current vertex count so that each quad's triangles point
             // at its own four vertices.
-            int start = m.mesh.currentVertCount;
-            foreach (Vector2 p in new[] { a - normal, b - normal, b + normal, a + normal }) m.mesh.AddVert(p, m.tint, Vector2.zero);
-            m.mesh.AddTriangle(start, start + 1, start + 2);
-            m.mesh.AddTriangle(start, start + 2, start + 3);
+            int start = stroke.mesh.currentVertCount;
+            foreach (Vector2 p in new[] { a - normal, b - normal, b + normal, a + normal }) stroke.mesh.AddVert(p, stroke.tint, Vector2.zero);
+            stroke.mesh.AddTriangle(start, start + 1, start + 2);
+            stroke.mesh.AddTriangle(start, start + 2, start + 3);
         }
-        static void Polyline(Vector2[] p, ref Stroke a) { for (int i = 1; i < p.Length; i++) Line(p[i - 1], p[i], width: .07f, m: ref a); }
-        static void Circle(Vector2 c, float r, ref Stroke m)
+        static void Polyline(Vector2[] p, ref Stroke stroke) { for (int i = 1; i < p.Length; i++) Line(p[i - 1], p[i], width: .07f, stroke: ref stroke); }
+        static void Circle(Vector2 c, float r, ref Stroke stroke)
         {
             // Each circle is 24 segments of 15 degrees, with consecutive segments overlapping at
             // their joints.
             for (int i = 0; i < 24; i++)
             {
                 float a = i * Mathf.PI / 12f, b = (i + 1) * Mathf.PI / 12f;
-                Line(c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r, c + new Vector2(Mathf.Cos(b), Mathf.Sin(b)) * r, width: .07f, m: ref m);
+                Line(c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r, c + new Vector2(Mathf.Cos(b), Mathf.Sin(b)) * r, width: .07f, stroke: ref stroke);
             }
         }
     }

@@ -131,11 +131,11 @@ RenderSettings.fog=false;
         int parent=0;
         while(true)
         {
-            int instrLeft=parent*2+1;if(instrLeft>=heap.Count)break;
+            int left=parent*2+1;if(left>=heap.Count)break;
             // Picks the smaller child; when only a left child exists it is used.
-            int instrRight=instrLeft+1,instrChild=instrRight<heap.Count&&heap[instrRight].priority<heap[instrLeft].priority?instrRight:instrLeft;
-            if(heap[instrChild].priority>=moved.priority)break;
-            heap[parent]=heap[instrChild];parent=instrChild;
+            int right=left+1,child=right<heap.Count&&heap[right].priority<heap[left].priority?right:left;
+            if(heap[child].priority>=moved.priority)break;
+            heap[parent]=heap[child];parent=child;
         }
         heap[parent]=moved;return result;
     }

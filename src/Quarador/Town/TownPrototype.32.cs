@@ -25,11 +25,11 @@ Mesh BeveledCube()
     List<Vector3> vertices = new();
     List<int> triangles = new();
     List<Vector2> uvs = new();
-    // Builds a point whose components on axes a, hi and hp are av, cv and dv; the three indices
+    // Builds a point whose components on axes a, b and c are aValue, bValue and cValue; the three indices
     // are always a permutation of 0..2, so every component is set exactly once.
-    Vector3 P(int a, float av, int hi, float cv, int hp, float dv)
+    Vector3 P(int a, float aValue, int b, float bValue, int c, float cValue)
     {
-        Vector3 p = Vector3.zero; p[a] = av; p[hi] = cv; p[hp] = dv; return p;
+        Vector3 p = Vector3.zero; p[a] = aValue; p[b] = bValue; p[c] = cValue; return p;
     }
     // Every face gets its own vertices and flat normal to restore masonry edges.
     void Face(Vector3[] p)
@@ -61,15 +61,15 @@ Mesh BeveledCube()
     // six faces (+-X outward, +-Y outward, +-Z outward), each inset by the bevel
     for (int a = 0; a < 3; a++)
     {
-        // hi and hp are the two other axes in cyclic order, e.g. a = 1 gives hi = 2 and hp = 0.
-        int hi = (a + 1) % 3, hp = (a + 2) % 3;
+        // b and c are the two other axes in cyclic order, e.g. a = 1 gives b = 2 and c = 0.
+        int b = (a + 1) % 3, c = (a + 2) % 3;
         foreach (int s in new[] { -1, 1 })
         {
             // each face is inset in its two remaining in-plane axes
             Face(new[]
             {
-                P(a,s*0.5f, hi,-0.5f+bevel, hp,-0.5f+bevel), P(a,s*0.5f, hi, 0.5f-bevel, hp,-0.5f+bevel),
-                P(a,s*0.5f, hi, 0.5f-bevel, hp, 0.5f-bevel), P(a,s*0.5f, hi,-0.5f+bevel, hp, 0.5f-bevel)
+                P(a,s*0.5f, b,-0.5f+bevel, c,-0.5f+bevel), P(a,s*0.5f, b, 0.5f-bevel, c,-0.5f+bevel),
+                P(a,s*0.5f, b, 0.5f-bevel, c, 0.5f-bevel), P(a,s*0.5f, b,-0.5f+bevel, c, 0.5f-bevel)
             });
         }
     }

@@ -11,14 +11,14 @@ public sealed class TownStoneFrame : MaskableGraphic {
     /// <summary>Modern style with a slim header strip.</summary>
     public bool slim;
     protected override void OnPopulateMesh(VertexHelper v) {
-        void Quad(float x, float y, float w, float q, Color r) {
-            r *= color;
-            int s = v.currentVertCount;
-            v.AddVert(new Vector3(x, y), r, Vector2.zero);
-            v.AddVert(new Vector3(x + w, y), r, Vector2.zero);
-            v.AddVert(new Vector3(x + w, y + q), r, Vector2.zero);
-            v.AddVert(new Vector3(x, y + q), r, Vector2.zero);
-            v.AddTriangle(s, s + 1, s + 2); v.AddTriangle(s, s + 2, s + 3);
+        void Quad(float x, float y, float width, float height, Color tint) {
+            tint *= color;
+            int start = v.currentVertCount;
+            v.AddVert(new Vector3(x, y), tint, Vector2.zero);
+            v.AddVert(new Vector3(x + width, y), tint, Vector2.zero);
+            v.AddVert(new Vector3(x + width, y + height), tint, Vector2.zero);
+            v.AddVert(new Vector3(x, y + height), tint, Vector2.zero);
+            v.AddTriangle(start, start + 1, start + 2); v.AddTriangle(start, start + 2, start + 3);
         }
         // The local Quad multiplies each colour by the graphic's color, so tint and alpha apply to
         // every layer.
