@@ -9,9 +9,9 @@ public static class GeoEncounterMath {
         // Equirectangular step: one degree is about 111,195 m, scaled by the cosine of the mean
         // latitude.
         float east=(float)(EarthRadius*dLon*radians*System.Math.Cos((originLat+targetLat)*.5d*radians));
-        float up=(float)(EarthRadius*(targetLat-originLat)*radians);
+        float northward=(float)(EarthRadius*(targetLat-originLat)*radians);
         north=Vector3.ProjectOnPlane(north,Vector3.up).normalized;
-        return north*up+Vector3.Cross(Vector3.up,north)*east;
+        return north*northward+Vector3.Cross(Vector3.up,north)*east;
     }
     public static Vector3 TrueNorth(Quaternion cameraRotation,Vector3 deviceField,float declination){
         // Flips z to turn the device field into Unity's handedness, then flattens it to the

@@ -31,18 +31,18 @@ namespace Quarador.Town
                 mesh.AddTriangle(i, i + 1, i + 2);
             }
             void Quad(Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color tint) { Triangle(a, b, c, tint); Triangle(a, c, d, tint); }
-            Color outline = new Color(.30f, .23f, .13f), dark = new Color(.83f, .72f, .47f), shadow = new Color(.53f, .41f, .24f), gold = new Color(.96f, .86f, .63f);
+            Color outline = new Color(.30f, .23f, .13f), light = new Color(.83f, .72f, .47f), shadow = new Color(.53f, .41f, .24f), gold = new Color(.96f, .86f, .63f);
             // Outline pieces are drawn first and are slightly larger, so the later fills leave a
             // dark edge around them.
             Quad(new Vector2(-.105f, -.34f), new Vector2(.105f, -.34f), new Vector2(.105f, .14f), new Vector2(-.105f, .14f), outline);
             Triangle(new Vector2(-.34f, .05f), new Vector2(.34f, .05f), new Vector2(0, .46f), outline);
             Quad(new Vector2(0, -.44f), new Vector2(.14f, -.29f), new Vector2(0, -.18f), new Vector2(-.14f, -.29f), outline);
-            Quad(new Vector2(-.055f, -.29f), new Vector2(0, -.29f), new Vector2(0, .14f), new Vector2(-.055f, .14f), dark);
+            Quad(new Vector2(-.055f, -.29f), new Vector2(0, -.29f), new Vector2(0, .14f), new Vector2(-.055f, .14f), light);
             Quad(new Vector2(0, -.29f), new Vector2(.055f, -.29f), new Vector2(.055f, .14f), new Vector2(0, .14f), shadow);
-            Triangle(new Vector2(-.25f, .1f), new Vector2(0, .1f), new Vector2(0, .38f), dark);
+            Triangle(new Vector2(-.25f, .1f), new Vector2(0, .1f), new Vector2(0, .38f), light);
             Triangle(new Vector2(0, .1f), new Vector2(.25f, .1f), new Vector2(0, .38f), shadow);
             Triangle(new Vector2(-.025f, .11f), new Vector2(.018f, .11f), new Vector2(0, .38f), gold);
-            Triangle(new Vector2(-.075f, -.29f), new Vector2(0, -.22f), new Vector2(0, -.37f), dark);
+            Triangle(new Vector2(-.075f, -.29f), new Vector2(0, -.22f), new Vector2(0, -.37f), light);
             Triangle(new Vector2(0, -.37f), new Vector2(0, -.22f), new Vector2(.075f, -.29f), shadow);
         }
     }

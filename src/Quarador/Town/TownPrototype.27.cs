@@ -346,9 +346,9 @@ RenderSettings.fog=false;
     {
         // Built once and cached; later calls return the same material.
         if(provinceTrail)return provinceTrail;
-        var exampleLandPath=Resources.Load<Material>("TownArt/BrennaTerrain");
+        var terrainSource=Resources.Load<Material>("TownArt/BrennaTerrain");
         provinceTrail=new Material(Resources.Load<Material>("TownArt/Stone")){name="Riverlands packed earth",color=new Color(.48f,.44f,.32f)};materials.Add(provinceTrail);
-        provinceTrail.SetTexture("_MainTex",exampleLandPath.GetTexture("_Dirt"));provinceTrail.SetTexture("_BumpMap",exampleLandPath.GetTexture("_DirtNormal"));
+        provinceTrail.SetTexture("_MainTex",terrainSource.GetTexture("_Dirt"));provinceTrail.SetTexture("_BumpMap",terrainSource.GetTexture("_DirtNormal"));
         provinceTrail.SetFloat("_Glossiness",.02f);provinceTrail.SetFloat("_Metallic",0);return provinceTrail;
     }
 }

@@ -248,7 +248,7 @@ namespace Quarador.Town
                 // An NPC window needs both the 2.101 tile reach and a clear line from the hero's
                 // rounded tile to the NPC.
                 return npc != null && Vector2.Distance(new Vector2(ownState.x, ownState.z), new Vector2(npc.x, npc.z)) <= 2.101f &&
-                    MerchantClearLine(new Vector2Int(Mathf.RoundToInt(ownState.x), Mathf.RoundToInt(ownState.z)), new Vector2Int(npc.x, npc.z));
+                    ClearLineBetween(new Vector2Int(Mathf.RoundToInt(ownState.x), Mathf.RoundToInt(ownState.z)), new Vector2Int(npc.x, npc.z));
             }
             if (source.kind == "corpse")
             {

@@ -86,7 +86,7 @@ namespace Quarador.Town
                 // The generated icon shows only when there is an ability and no sprite artwork
                 // covers it.
                 Icon.gameObject.SetActive(ability != null && (!Artwork || !Artwork.sprite));
-                float icon = (lowMana || unavailable) ? 0.10f : 1f; if (Icon.Saturation != icon) { Icon.Saturation = icon; Icon.SetVerticesDirty(); }
+                float saturation = (lowMana || unavailable) ? 0.10f : 1f; if (Icon.Saturation != saturation) { Icon.Saturation = saturation; Icon.SetVerticesDirty(); }
                 Color ic = unavailable ? new Color(.35f, .40f, .46f) : lowMana ? new Color(.60f, .64f, .72f) : Color.white;
                 if (Icon.color != ic) Icon.color = ic;
             }
@@ -141,13 +141,13 @@ namespace Quarador.Town
         }
         void Band(VertexHelper vh, float outer, float inner, Color top, Color bottom)
         {
-            Vector2[] o = Contour(outer), i = Contour(inner); int b = vh.currentVertCount;
+            Vector2[] outerPoints = Contour(outer), innerPoints = Contour(inner); int b = vh.currentVertCount;
             for (int k = 0; k < 8; k++)
             {
                 // The colour runs from bottom at the lower edge to top at the upper edge, mapped
                 // from y across the rect height.
-                Color c = Color.Lerp(bottom, top, o[k].y / rectTransform.rect.height + .5f);
-                vh.AddVert(o[k], c, Vector2.zero); vh.AddVert(i[k], c, Vector2.zero);
+                Color c = Color.Lerp(bottom, top, outerPoints[k].y / rectTransform.rect.height + .5f);
+                vh.AddVert(outerPoints[k], c, Vector2.zero); vh.AddVert(innerPoints[k], c, Vector2.zero);
             }
             for (int k = 0; k < 8; k++)
             {

@@ -269,9 +269,9 @@ namespace Quarador.Town
             // Trading needs a living player within 2.1 world units of the merchant on x/z and a
             // walkable line between their cells.
             return n != null && player && PlayerHealth > 0 && Vector2.Distance(new Vector2(player.position.x, player.position.z), new Vector2(n.x, n.z)) <= 2.1f
-                && MerchantClearLine(Cell, new Vector2Int(n.x, n.z));
+                && ClearLineBetween(Cell, new Vector2Int(n.x, n.z));
         }
-        bool MerchantClearLine(Vector2Int a, Vector2Int b)
+        bool ClearLineBetween(Vector2Int a, Vector2Int b)
         {
             // The line is sampled once per cell along the longer axis; equal cells give zero steps
             // and count as clear.

@@ -69,7 +69,7 @@ namespace Quarador.Town
             if(rune?.effect=="damage"||item.item_code!="mending_rune")return RuneAimProblem(rune,cell,range)==null;
             // Distance is measured from the player's exact position, while the line of sight runs
             // from the player's cell.
-            if(ownState==null||Vector2.Distance(new Vector2(ownState.x,ownState.z),new Vector2(cell.x,cell.y))>range||!MerchantClearLine(RuneCell(ownState),cell))return false;
+            if(ownState==null||Vector2.Distance(new Vector2(ownState.x,ownState.z),new Vector2(cell.x,cell.y))>range||!ClearLineBetween(RuneCell(ownState),cell))return false;
             // The player counts as a target before any visitor. After that the first live visitor
             // standing on the cell wins.
             if(ownState.hp>0&&RuneCell(ownState)==cell)id=worldSelf;
@@ -81,7 +81,7 @@ namespace Quarador.Town
         {
             if(ownState==null)return "Reconnect to aim a rune.";
             if(Vector2.Distance(new Vector2(ownState.x,ownState.z),new Vector2(tile.x,tile.y))>range)return "Aim within "+range.ToString("0.#")+" tiles.";
-            if(!Walkable(tile)||!MerchantClearLine(RuneCell(ownState),tile))return "That tile is blocked.";
+            if(!Walkable(tile)||!ClearLineBetween(RuneCell(ownState),tile))return "That tile is blocked.";
             if(rune?.code=="magic_wall_rune"&&(tile==Cell||Occupied(tile)||System.Array.Exists(currentRegion?.portals??Array.Empty<TownPortal>(),p=>p.x==tile.x&&p.z==tile.y)))return "Choose an empty tile away from a portal.";
             if(PvpProtected(ownState)||System.Array.Exists(currentRegion?.safe_zones??Array.Empty<TownBounds>(),b=>Inside(b,tile.x,tile.y)))return "Runes cannot be fired in or into a safe zone.";
             return null;
@@ -92,7 +92,7 @@ namespace Quarador.Town
             // A candidate counts only when it is outside every safe zone and in clear line from
             // the caster. For a ground-shaped rune it must also lie within radius_m of the aimed
             // cell with a clear line from that cell. Any other shape needs the exact cell.
-            bool At(float x,float z,Vector2Int t){if(System.Array.Exists(currentRegion?.safe_zones??Array.Empty<TownBounds>(),b=>Inside(b,x,z)))return false;if(!MerchantClearLine(RuneCell(ownState),t))return false;return rune.shape=="ground"?Vector2.Distance(new Vector2(x,z),new Vector2(cell.x,cell.y))<=rune.radius_m&&MerchantClearLine(cell,t):t==cell;}
+            bool At(float x,float z,Vector2Int t){if(System.Array.Exists(currentRegion?.safe_zones??Array.Empty<TownBounds>(),b=>Inside(b,x,z)))return false;if(!ClearLineBetween(RuneCell(ownState),t))return false;return rune.shape=="ground"?Vector2.Distance(new Vector2(x,z),new Vector2(cell.x,cell.y))<=rune.radius_m&&ClearLineBetween(cell,t):t==cell;}
             if(rune?.effect!="damage")return false;
             foreach(var monster in allMonsters)if(!monster.dead&&monster.hp>0&&At(monster.x,monster.z,RuneCell(monster)))return true;
             foreach(var visitor in visitors.Values)if(PvpTargetProblem(visitor.state)==null&&At(visitor.state.x,visitor.state.z,RuneCell(visitor.state)))return true;

@@ -41,10 +41,10 @@ namespace Quarador.Town
             if (Mana || target >= DamageFill) DamageFill = DisplayFill;
             else
             {
-                float p2 = dt;
+                float remaining = dt;
                 // The delay uses up dt before the trail moves.
-                if (trailDelay > 0) { float used = Mathf.Min(p2, trailDelay); trailDelay -= used; p2 -= used; }
-                trailElapsed = Mathf.Min(.4f, trailElapsed + p2);
+                if (trailDelay > 0) { float used = Mathf.Min(remaining, trailDelay); trailDelay -= used; remaining -= used; }
+                trailElapsed = Mathf.Min(.4f, trailElapsed + remaining);
                 float q = trailElapsed / .4f;
                 DamageFill = Mathf.Max(DisplayFill, Mathf.Lerp(trailStart, target, q * q * (3 - 2 * q)));
             }

@@ -14,13 +14,13 @@ public sealed class TownVitalArc : MaskableGraphic {
     protected override void OnPopulateMesh(VertexHelper vh) {
         // An empty fill draws nothing, not a degenerate sliver.
         vh.Clear(); if (fill <= 0) return;
-        float radius = rectTransform.rect.width * .5f, innerY = rectTransform.rect.height * .5f;
+        float radiusX = rectTransform.rect.width * .5f, radiusY = rectTransform.rect.height * .5f;
         const int steps = 48;
         for (int i = 0; i <= steps; i++) {
             // Fill shortens the sweep from startAngle; with defaults and fill .5, the end is 138
             // degrees.
             float a = Mathf.Lerp(startAngle, endAngle, i / (float)steps * fill) * Mathf.Deg2Rad;
-            Vector2 n = new Vector2(Mathf.Cos(a), Mathf.Sin(a)), p = new Vector2(n.x * radius, n.y * innerY);
+            Vector2 n = new Vector2(Mathf.Cos(a), Mathf.Sin(a)), p = new Vector2(n.x * radiusX, n.y * radiusY);
             vh.AddVert(p - n * thickness * .5f, color, Vector2.zero);
             vh.AddVert(p + n * thickness * .5f, color, Vector2.one);
             // Each step adds an inner and outer vertex; the two triangles join this pair to the
