@@ -179,7 +179,7 @@ namespace Quarador.Town
             {
                 // The tip travels from the caster to the endpoint in 0.07 s (FlightTime) and stays
                 // at the endpoint from 0.27 s on.
-                float f = Mathf.Clamp01((age - ChargeTime) / .07f); Vector3 tip = Vector3.Lerp(from, end, f); float flareAlpha = age < ImpactTime ? 1 : Mathf.Clamp01(1 - (age - ImpactTime) / .16f);
+                float f = Mathf.Clamp01((age - ChargeTime) / FlightTime); Vector3 tip = Vector3.Lerp(from, end, f); float flareAlpha = age < ImpactTime ? 1 : Mathf.Clamp01(1 - (age - ImpactTime) / .16f);
                 // After impact the bolt flickers: full brightness until 0.315 s, then 15 % for
                 // about 0.03 s, then 75 % until it disappears.
                 float forkAlpha = age < ImpactTime ? 1 : (age < .315f ? 1 : (age < .34500003f ? .15f : .75f));

@@ -326,7 +326,7 @@ namespace Quarador.Town
         /// IsAreaFullyExplored repeat this formula inline, so any change here must be made there
         /// too.
         /// </summary>
-        static int ChunkKey(int x, int z) => (x / 4) * 100000 + (z / 4);
+        static int ChunkKey(int x, int z) => (x / ExploreChunk) * 100000 + (z / ExploreChunk);
         public void RecordExploration(string mapId, float x, float z)
         {
             if (string.IsNullOrEmpty(mapId)) return;
@@ -449,8 +449,8 @@ namespace Quarador.Town
                 if (record.map == mapId && record.floor == floor)
                 {
                     record.explored ??= new HashSet<int>(record.chunks ?? Array.Empty<int>());
-                    for (int z = minZ / 4; z <= maxZ / 4; z++)
-                        for (int x = minX / 4; x <= maxX / 4; x++)
+                    for (int z = minZ / ExploreChunk; z <= maxZ / ExploreChunk; z++)
+                        for (int x = minX / ExploreChunk; x <= maxX / ExploreChunk; x++)
                             if (record.explored.Contains(x * 100000 + z)) return true;
                     return false;
                 }
@@ -463,8 +463,8 @@ namespace Quarador.Town
                 if (record.map == mapId && record.floor == floor)
                 {
                     record.explored ??= new HashSet<int>(record.chunks ?? Array.Empty<int>());
-                    for (int z = minZ / 4; z <= maxZ / 4; z++)
-                        for (int x = minX / 4; x <= maxX / 4; x++)
+                    for (int z = minZ / ExploreChunk; z <= maxZ / ExploreChunk; z++)
+                        for (int x = minX / ExploreChunk; x <= maxX / ExploreChunk; x++)
                             if (!record.explored.Contains(x * 100000 + z)) return false;
                     return true;
                 }

@@ -192,7 +192,7 @@ namespace Quarador.Town
         {
             // Values outside 1.0x to 2.0x are clamped before being stored, so the saved size
             // always stays within that range.
-            multiplier = Mathf.Clamp(multiplier, 1f, 2f);
+            multiplier = Mathf.Clamp(multiplier, MinCameraZoomMultiplier, MaxCameraZoomMultiplier);
             View.orthographicSize = multiplier * ClosestCameraSize;
             // The orthographic size, not the multiplier, is what gets persisted under this key.
             LocalPreferences.SetFloat("quarador.town.zoom", View.orthographicSize);
@@ -215,7 +215,7 @@ namespace Quarador.Town
             float old = CameraZoomMultiplier;
             // Rounding to four decimals removes float drift from repeated additions, so 1.0 plus
             // ten 0.1 steps lands on exactly 2.0 and the limit test below can succeed.
-            float next = Mathf.Clamp(Mathf.Round((old + direction * CameraZoomStep) * 10000f) / 10000f, 1f, 2f);
+            float next = Mathf.Clamp(Mathf.Round((old + direction * CameraZoomStep) * 10000f) / 10000f, MinCameraZoomMultiplier, MaxCameraZoomMultiplier);
             // The preference is saved only when the value actually changed, so holding at a limit
             // does not rewrite it every repeat.
             if (!Mathf.Approximately(old, next))
@@ -254,7 +254,7 @@ namespace Quarador.Town
                 cameraZoomHoldStarted = now;
                 // The first step fires on press; repeats begin 0.5 s later, or never if that step
                 // already hit a limit.
-                cameraZoomNextRepeat = StepCameraZoom(requested) ? now + 0.5f : float.PositiveInfinity;
+                cameraZoomNextRepeat = StepCameraZoom(requested) ? now + CameraZoomHoldDelay : float.PositiveInfinity;
                 return;
             }
             // Hold acceleration accrues from the previous scheduled tick. Catch up on
@@ -267,7 +267,7 @@ namespace Quarador.Town
                 // Acceleration starts 0.5 s after the first press and ramps over 1.5 s: a repeat
                 // at 1.25 s after hold start gives progress 0.5, so the next gap is Lerp(0.2,
                 // 0.04, 0.5) = 0.12 s.
-                float holdProgress = Mathf.Clamp01((cameraZoomNextRepeat - cameraZoomHoldStarted - 0.5f) / 1.5f);
+                float holdProgress = Mathf.Clamp01((cameraZoomNextRepeat - cameraZoomHoldStarted - CameraZoomHoldDelay) / 1.5f);
                 cameraZoomNextRepeat += Mathf.Lerp(0.2f, 0.04f, holdProgress);
             }
         }

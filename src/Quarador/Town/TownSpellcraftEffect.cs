@@ -491,7 +491,7 @@ public sealed class TownSpellcraftEffect : MonoBehaviour
         if (style.element == Element.Death) { var heart = new GameObject("Death singularity", typeof(MeshFilter), typeof(MeshRenderer)); heart.transform.SetParent(transform, false); heart.GetComponent<MeshFilter>().sharedMesh = Crystal(); heart.GetComponent<MeshRenderer>().sharedMaterial = voidMaterial; voidHeart = heart.transform; heart.SetActive(false); }
         // Point lights share a budget of 4 with TownLightningBoltEffect and are skipped entirely
         // when effects are reduced. The lamp is made dark and is brightened by Evaluate.
-        if (!reduced && ActiveLights + TownLightningBoltEffect.ActiveLights < 4) { var g = new GameObject("Bounded elemental illumination"); g.transform.SetParent(transform, false); lamp = g.AddComponent<Light>(); lamp.type = LightType.Point; lamp.color = EffectTint; lamp.range = style.form == Form.Storm ? 6 : 3.2f; lamp.shadows = LightShadows.None; lamp.intensity = 0; ActiveLights++; rentedLight = true; }
+        if (!reduced && ActiveLights + TownLightningBoltEffect.ActiveLights < MaximumLights) { var g = new GameObject("Bounded elemental illumination"); g.transform.SetParent(transform, false); lamp = g.AddComponent<Light>(); lamp.type = LightType.Point; lamp.color = EffectTint; lamp.range = style.form == Form.Storm ? 6 : 3.2f; lamp.shadows = LightShadows.None; lamp.intensity = 0; ActiveLights++; rentedLight = true; }
         CreateMotes();
         audioSource = gameObject.AddComponent<AudioSource>();
         // spatialBlend 0 makes the sound 2D, and volume is scaled by distance by hand. A lower
