@@ -958,7 +958,7 @@ namespace ArMmo
             statsText.text = !goblin ? "HOLD YOUR PHONE UPRIGHT" : combat.Defeated ? combat.Looted ? "SPOILS COLLECTED" : "CLAIM YOUR SPOILS BELOW" : $"ENEMY HEALTH  {combat.Health}";
             gpsText.text = $"HEALTH  {combat.PlayerHealth}     MANA  {combat.Mana:0} / 60     LV  {profile.Level}";
             playerBar.rectTransform.anchorMax = new Vector2(Mathf.Clamp01(combat.PlayerHealth / (100f + (profile.Level - 1) * 10)), 1);
-            manaBar.rectTransform.anchorMax = new Vector2(combat.Mana / 60, 1);
+            manaBar.rectTransform.anchorMax = new Vector2(combat.Mana / Combat.MaxMana, 1);
             // The bar divides by the profile's enemy health, or 100 in editor preview, and is
             // clamped to 0–1.
             enemyBar.rectTransform.anchorMax = new Vector2(goblin ? Mathf.Clamp01(combat.Health / (float)(editorPreview ? 100 : profile.EnemyHealth)) : 0, 1);
@@ -969,7 +969,7 @@ namespace ArMmo
             actionText.text = placing ? "Placing…" : !goblin ? automaticPlacement ? "Start AR encounter" : "Place goblin at crosshair" : combat.PlayerDefeated ? "Return to Map" : combat.Defeated ? combat.Looted ? "Return to Map" : "Collect " + profile.Reward + " gold & explore" : frostSelected ? "Frost Shard · 20 mana" : "Firebolt · 15 mana";
             // This repeats Cast's mana and cooldown checks (20 for frost, 15 for Firebolt) so the
             // button greys out instead of failing.
-            actionButton.interactable = CombatTracking && !placing && !casting && (!goblin || combat.Over || (combat.Mana >= (frostSelected ? 20 : 15) && Time.time >= combat.ReadyAt));
+            actionButton.interactable = CombatTracking && !placing && !casting && (!goblin || combat.Over || (combat.Mana >= (frostSelected ? 20 : Combat.ManaCost) && Time.time >= combat.ReadyAt));
             gpsButton.interactable = !located;
             // Return stays enabled after defeat only while the loot is unclaimed, since that path
             // collects it.

@@ -16,10 +16,10 @@ public sealed class TownExplorationMapGraphic : MaskableGraphic, IPointerClickHa
     public Vector2 Center;
     public bool Overview;
     private int labelCount;
-    private readonly Rect[] labelRects = new Rect[32];
+    private readonly Rect[] labelRects = new Rect[TownAtlasPresentation.LabelBudget];
     private bool labelsPending;
     private string pendingStatus;
-    private readonly LabelPlan[] labelPlans = new LabelPlan[32];
+    private readonly LabelPlan[] labelPlans = new LabelPlan[TownAtlasPresentation.LabelBudget];
     private struct LabelPlan { public Vector2 point, size; public string text; public Color tint; public int fontSize; }
     private int dragEndedFrame = -1;
 
@@ -129,8 +129,8 @@ public sealed class TownExplorationMapGraphic : MaskableGraphic, IPointerClickHa
 
         // Cells are grouped into tiles so that no more than 96 tiles are drawn on each axis; a
         // 401-cell span gives tiles 5 cells wide.
-        int tileX = Mathf.Max(1, Mathf.CeilToInt(spanX / 96f));
-        int tileZ = Mathf.Max(1, Mathf.CeilToInt(spanZ / 96f));
+        int tileX = Mathf.Max(1, Mathf.CeilToInt(spanX / TownAtlasPresentation.TileAxisBudget));
+        int tileZ = Mathf.Max(1, Mathf.CeilToInt(spanZ / TownAtlasPresentation.TileAxisBudget));
         for (int z = bounds.min_z; z <= bounds.max_z; z += tileZ)
         for (int x = bounds.min_x; x <= bounds.max_x; x += tileX) {
             int endX = Mathf.Min(bounds.max_x, x + tileX - 1), endZ = Mathf.Min(bounds.max_z, z + tileZ - 1);
@@ -181,7 +181,7 @@ public sealed class TownExplorationMapGraphic : MaskableGraphic, IPointerClickHa
         foreach (var area in Host.ExplorationRegion.areas ?? Array.Empty<TownPrototype.TownArea>()) {
             // Area names are the lowest-priority labels and are added last, so earlier labels win
             // any overlap.
-            if (labelCount >= 32) break;
+            if (labelCount >= TownAtlasPresentation.LabelBudget) break;
             if (Overview && area.difficulty == "safe") continue;
             int labelX = (area.min_x + area.max_x) / 2;
             int labelZ = (area.min_z + area.max_z) / 2;

@@ -40,7 +40,7 @@ namespace Quarador.Town
             // Returns null when there is no caster, when 16 lightning effects are already active,
             // or when this effect plus the other spell effects already total 24 or more. Callers
             // must handle the null result.
-            if (!caster || activeEffects >= MaximumEffects || activeEffects + TownSpellcraftEffect.ActiveEffects >= 24) return null;
+            if (!caster || activeEffects >= MaximumEffects || activeEffects + TownSpellcraftEffect.ActiveEffects >= TownSpellcraftEffect.MaximumEffects) return null;
             var go = new GameObject("Mage presentation · Lightning Bolt"); go.transform.SetParent(parent, false);
             var component = go.AddComponent<TownLightningBoltEffect>(); component.Initialize(caster, victim, confirmedPoint, listener, variation, reducedEffects); return component;
         }

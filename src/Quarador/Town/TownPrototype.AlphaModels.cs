@@ -454,12 +454,12 @@ namespace Quarador.Town
         /// These hotbar arrays share one 11-slot index and must stay the same length as modernSlots
         /// and hotbarKeyLabels.
         /// </summary>
-        readonly Button[] skillButtons = new Button[11];
-        readonly Text[] skillLabels = new Text[11];
-        readonly Text[] skillBadges = new Text[11];
-        readonly Text[] skillGlyphs = new Text[11];
-        readonly Image[] skillCooldowns = new Image[11];
-        readonly TownAbilityIcon[] abilityIcons = new TownAbilityIcon[11];
+        readonly Button[] skillButtons = new Button[MaxSpellSlots];
+        readonly Text[] skillLabels = new Text[MaxSpellSlots];
+        readonly Text[] skillBadges = new Text[MaxSpellSlots];
+        readonly Text[] skillGlyphs = new Text[MaxSpellSlots];
+        readonly Image[] skillCooldowns = new Image[MaxSpellSlots];
+        readonly TownAbilityIcon[] abilityIcons = new TownAbilityIcon[MaxSpellSlots];
         readonly HashSet<string> adminReceipts = new HashSet<string>();
         readonly Queue<string> adminReceiptOrder = new Queue<string>();
         readonly Dictionary<string,int> advancementRanks = new Dictionary<string,int>();
@@ -479,7 +479,7 @@ namespace Quarador.Town
         float enemyImpactAt = -1f;
         float playerImpactAt = -1f;
         readonly List<BindingRowUi> bindingRows = new List<BindingRowUi>();
-        readonly Text[] hotbarKeyLabels = new Text[11];
+        readonly Text[] hotbarKeyLabels = new Text[MaxSpellSlots];
         // Small retained set: the player sees each headline skill/ability once,
         // but repeated snapshots must not create duplicate level-up tests.
         readonly HashSet<string> xpNotices = new HashSet<string>();
@@ -513,7 +513,7 @@ namespace Quarador.Town
         readonly Dictionary<string, GameObject> festivalPrefabs = new Dictionary<string, GameObject>();
         int minimapZoom = -1;
         bool minimapFollowing = true;
-        TownHotbarSlot[] modernSlots = new TownHotbarSlot[11];
+        TownHotbarSlot[] modernSlots = new TownHotbarSlot[MaxSpellSlots];
         int dragAbilitySource = -1, hotbarDragSuppress = -1;
         /// <summary>
         /// -2 sits outside the slot range, which includes -1, so no tooltip is shown at first.

@@ -109,7 +109,7 @@ public sealed partial class TownPrototype : MonoBehaviour {
     [Serializable] class ExplorationBundle {public ExplorationSave[] floors=Array.Empty<ExplorationSave>();}
 
     [Serializable] class HotbarBindings {
-        public string[] slots = new string[11];public int visibleSlots = 3;public int enabledBars = 1; }
+        public string[] slots = new string[MaxSpellSlots];public int visibleSlots = 3;public int enabledBars = 1; }
     #pragma warning restore 0169, 0618, 0649
     #endregion
 

@@ -225,7 +225,7 @@ namespace Quarador.Town
             }
             // Returns whether another step in the same direction could still change the zoom;
             // false at 2.0 going up or 1.0 going down.
-            return direction > 0 ? next < 2f : next > 1f;
+            return direction > 0 ? next < MaxCameraZoomMultiplier : next > MinCameraZoomMultiplier;
         }
 
         private void ReadCameraZoomShortcuts(float now)

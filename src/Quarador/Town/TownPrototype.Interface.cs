@@ -251,7 +251,7 @@ namespace Quarador.Town
             // At most two chunks are built per frame across all calls; kingdomBuildCount resets
             // only when the frame number changes, so a second tick in the same frame builds fewer
             // or none.
-            int finish=Math.Min(2-kingdomBuildCount,missing.Count);
+            int finish=Math.Min(TownViewStreaming.BuildsPerFrame-kingdomBuildCount,missing.Count);
             for(int i=0;i<finish;i++){BuildKingdomChunk(missing[i],kingdomData[missing[i]]);changed=true;}
             // The window counts as ready only when every missing chunk was built this call;
             // otherwise the early return is skipped and later ticks keep building the rest.

@@ -68,7 +68,7 @@ namespace Quarador.Town
             explorationGraphic.ToggleWaypoint = ToggleExplorationWaypoint;
             // A fixed pool of 32 labels is created up front; the graphic reuses these rather than
             // creating labels per frame.
-            explorationGraphic.Labels = new Text[32];
+            explorationGraphic.Labels = new Text[TownAtlasPresentation.LabelBudget];
             for (int i = 0; i < explorationGraphic.Labels.Length; i++) {
                 Text label = UIText(UIRect(tiles, "Atlas label " + i, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(128, 30)), "", 11);
                 label.alignment = TextAnchor.MiddleCenter;

@@ -177,7 +177,7 @@ public sealed partial class TownPrototype : MonoBehaviour
                 // Runs are cut where they cross into the next 32-tile key column, so each span
                 // stays inside one chunk. For example, with key.x=0 a run at x=30 with count 5
                 // yields a span of 2 (x=30..31), and the loop resumes at x=32.
-                var key=KingdomKey(x,run.z);int next=Math.Min(run.x+run.count,(key.x+1)*32);
+                var key=KingdomKey(x,run.z);int next=Math.Min(run.x+run.count,(key.x+1)*TownViewStreaming.ChunkSize);
                 if(!paintedWorldChunks.TryGetValue(key,out var spans))paintedWorldChunks[key]=spans=new List<PaintedSpan>();
                 spans.Add(new PaintedSpan{x=x,z=run.z,count=next-x,tile=run.tile,y=layer.elevation});
                 KingdomBucket(x,run.z);x=next;
