@@ -129,9 +129,10 @@ namespace ArMmo
                     remembered[plane.trackableId] = bounds; // plane boundaries mutate
                 }
                 // Planes that Unity has removed no longer appear in the manager's collection.
+                var current = planes.trackables;
                 var removed = new List<TrackableId>();
                 foreach (var id in remembered.Keys)
-                    if (!planes.trackables.TryGetTrackable(id, out _)) removed.Add(id);
+                    if (!current.TryGetTrackable(id, out _)) removed.Add(id);
                 foreach (var id in removed) remembered.Remove(id);
             }
             obstacles.Clear();

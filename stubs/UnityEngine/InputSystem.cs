@@ -81,9 +81,9 @@ namespace UnityEngine.InputSystem
         static readonly Keyboard instance = new();
         readonly Dictionary<Key, KeyControl> keys = new();
         public static Keyboard current => instance;
-        Keyboard() { foreach (Key k in Enum.GetValues(typeof(Key))) if (k != Key.None) keys[k] = new KeyControl { keyCode = k, name = k.ToString().ToLowerInvariant() }; shiftKey = new ButtonControl { name = "shift" }; ctrlKey = new ButtonControl { name = "ctrl" }; altKey = new ButtonControl { name = "alt" }; }
+        Keyboard() { foreach (Key k in Enum.GetValues(typeof(Key))) if (k != Key.None) keys[k] = new KeyControl { keyCode = k, name = k.ToString().ToLowerInvariant() }; shiftKey = new ButtonControl { name = "shift" }; ctrlKey = new ButtonControl { name = "ctrl" }; altKey = new ButtonControl { name = "alt" }; allKeys = new List<KeyControl>(keys.Values); }
         public KeyControl this[Key key] => keys[key];
-        public IReadOnlyList<KeyControl> allKeys => new List<KeyControl>(keys.Values);
+        public IReadOnlyList<KeyControl> allKeys { get; }
         public ButtonControl shiftKey { get; protected set; }
         public ButtonControl ctrlKey { get; protected set; }
         public ButtonControl altKey { get; protected set; }
