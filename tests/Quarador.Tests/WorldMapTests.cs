@@ -123,7 +123,10 @@ namespace Quarador.Tests
             var wider = s.Do("click −", "click −", "click −", "click −", "click −", "frames 5", "screen");
             Assert.True(Count(wider, "button \"Goblin habitat\"") + Count(wider, "button \"Skeleton habitat\"") > shown);
             // The quest marker 60 m from the player leaves the view when the map is dragged far, and Recenter brings it back.
-            var panned = s.Do("click +", "click +", "click +", "click +", "click +", "drag 100 1000 1060 1000", "frames 5", "screen");
+            // As in the engine, a drag that starts on a creature's or quest's marker does not reach the map under it, so it starts lower down until it takes the map.
+            s.Do("click +", "click +", "click +", "click +", "click +");
+            Assert.True(Enumerable.Range(0, 8).Select(i => 1000 + 60 * i).Any(y => s.Do($"drag 100 {y} 1060 {y}").Contains("dragged Cartoon town")));
+            var panned = s.Do("frames 5", "screen");
             Assert.DoesNotContain("button \"!\"", panned);
             Assert.Contains("button \"!\"", s.Do("click Recenter", "frames 30", "screen"));
         }
